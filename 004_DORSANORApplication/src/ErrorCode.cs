@@ -1,6 +1,49 @@
 namespace DORSANOR.Application;
 
 /// <summary>
+/// None is member zero, so a default ErrorCode means no error; inserting members renumbers later
+/// codes.
+/// </summary>
+public enum ErrorCode
+{
+    /// <summary>
+    /// None marks success; every other value is a failure reason.
+    /// </summary>
+    None,
+    UnsupportedFormat,
+    MalformedFile,
+    MissingAnalysis,
+    ExistingVariant,
+    NotFound,
+    IoFailure,
+    SchemaFailure,
+    CapacityExceeded,
+    MissingFile,
+    ConcurrentChange,
+    CorruptDatabase,
+    CopyFailure,
+    RestoreFailure,
+    BackupNotFound,
+    InvalidInput,
+    ChangedInput,
+    AccessFailed,
+    VaultFailure,
+    PersistenceFailure,
+    DestinationExists,
+    SettingsFailure,
+    MetadataConflict,
+    EntitlementRequired,
+    FirmwareLimitReached,
+    ConfigurationTotalLimit,
+    ConfigurationDailyLimit,
+    AccountServiceUnavailable,
+    AnonymousAccessBlocked,
+    DeviceAccessConfirmationRequired,
+    DeviceAccessBlocked
+}
+
+
+/// <summary>
 /// Success is defined solely by Error being None, so a failed outcome may still carry a non-default
 /// Value if constructed directly.
 /// </summary>

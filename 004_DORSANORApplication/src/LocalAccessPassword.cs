@@ -1,10 +1,5 @@
 using DORSANOR.Domain;
 namespace DORSANOR.Application;
-/// <summary>
-/// None is member zero, so a default ErrorCode means no error; inserting members renumbers later
-/// codes.
-/// </summary>
-public enum ErrorCode { None, InvalidInput, ChangedInput, AccessFailed, VaultFailure, PersistenceFailure, DestinationExists, SettingsFailure, MetadataConflict, EntitlementRequired, FirmwareLimitReached, ConfigurationTotalLimit, ConfigurationDailyLimit, AccountServiceUnavailable, AnonymousAccessBlocked, DeviceAccessConfirmationRequired, DeviceAccessBlocked }
 public interface ILocalAccessPassword
 {
     bool IsConfigured { get; }
