@@ -47,16 +47,16 @@ public sealed class ApplicationUpdateService(HttpClient http, DorsanorServerConf
         // failure status throws.
         if (response.StatusCode is HttpStatusCode.NoContent or HttpStatusCode.NotFound) return null;
         response.EnsureSuccessStatusCode();
-        var update = await response.Content.ReadFromJsonAsync<ApplicationUpdateInfo>(ct) ?? throw new InvalidDataException("The update manifest is empty.");
-        if (!DorsanorReleaseVersion.TryParse(update.Version, out _)) throw new InvalidDataException("The update version is invalid.");
+        var update = await response.Content.ReadFromJsonAsync<ApplicationUpdateInfo>(ct) ?? throw new ReleaseValidationException("The update manifest is empty.");
+        if (!DorsanorReleaseVersion.TryParse(update.Version, out _)) throw new ReleaseValidationException("The update version is invalid.");
         // The release id becomes part of a file name, so it is rejected when empty or when it
         // contains invalid file name characters. The digest must be exactly 64 hex characters,
         // which is a SHA-256 digest.
         if (update.Size <= 0 || update.Sha256.Length != 64 || string.IsNullOrWhiteSpace(update.ReleaseId) ||
-            update.ReleaseId.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) throw new InvalidDataException("The update manifest is invalid.");
+            update.ReleaseId.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) throw new ReleaseValidationException("The update manifest is invalid.");
         // The signature is checked only when a public key is configured. With no key, a
         // structurally valid manifest is accepted unsigned.
-        if (!string.IsNullOrWhiteSpace(configuration.UpdatePublicKeyPem) && !VerifyManifest(update, configuration.UpdatePublicKeyPem)) throw new InvalidDataException("The update manifest signature is invalid.");
+        if (!string.IsNullOrWhiteSpace(configuration.UpdatePublicKeyPem) && !VerifyManifest(update, configuration.UpdatePublicKeyPem)) throw new AppUpdateException(AppUpdateErrorCode.InvalidSignature, "The update manifest signature is invalid.");
         return update;
     }
 
@@ -67,12 +67,12 @@ public sealed class ApplicationUpdateService(HttpClient http, DorsanorServerConf
         // Never let a retained older installer inadvertently service a new server
         // publication: version alone can collide, so the release id is part of the name.
         if (string.IsNullOrWhiteSpace(update.ReleaseId) || update.ReleaseId.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 ||
-            update.Version.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) throw new InvalidDataException("The update manifest is invalid.");
+            update.Version.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) throw new ReleaseValidationException("The update manifest is invalid.");
         var final = Path.Combine(paths.Updates, $"DORSANOR-Setup-{update.Version}-{update.ReleaseId}.exe");
         // The combined path must resolve directly inside the updates folder. Otherwise a version
         // or release id could move the installer elsewhere.
         if (!string.Equals(Path.GetDirectoryName(Path.GetFullPath(final)), Path.GetFullPath(paths.Updates).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
-            throw new InvalidDataException("The update manifest is invalid.");
+            throw new ReleaseValidationException("The update manifest is invalid.");
         // Reuse an already downloaded installer only when its size and SHA-256 match the manifest.
         if (await VerifyAsync(final, update, ct)) { await WriteReceiptAsync(final, update, ct); return new(update, final); }
         // Data is written beside the final name and renamed only after verification, so the final
@@ -81,7 +81,8 @@ public sealed class ApplicationUpdateService(HttpClient http, DorsanorServerConf
         try
         {
             using var response = await http.GetAsync(new Uri(configuration.BaseUri, "dorsanor/updates/" + Uri.EscapeDataString(update.ReleaseId) + "/download"), HttpCompletionOption.ResponseHeadersRead, ct);
-            response.EnsureSuccessStatusCode();
+            if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden) throw new AppUpdateException(AppUpdateErrorCode.DownloadUnauthorized, "The update download was refused.");
+            if (!response.IsSuccessStatusCode) throw new AppUpdateException(AppUpdateErrorCode.DownloadFailed, "The update download failed.");
             await using var input = await response.Content.ReadAsStreamAsync(ct);
             await using var output = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, FileOptions.WriteThrough | FileOptions.Asynchronous);
             using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
@@ -104,7 +105,8 @@ public sealed class ApplicationUpdateService(HttpClient http, DorsanorServerConf
             var digest = Convert.ToHexString(hash.GetHashAndReset());
             // Both the byte count and the digest must match the manifest. A short, long or altered
             // body throws, and the catch below deletes the temporary file.
-            if (written != update.Size || !digest.Equals(update.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("The downloaded update did not pass integrity verification.");
+            if (written != update.Size || !digest.Equals(update.Sha256, StringComparison.OrdinalIgnoreCase))
+                throw new AppUpdateException(written != update.Size ? AppUpdateErrorCode.DownloadSizeMismatch : AppUpdateErrorCode.DownloadHashMismatch, "The downloaded update did not pass integrity verification.");
             // On a same-filesystem publish, Move uses an atomic native rename. We
             // deliberately do not use Copy+Delete/File.Replace for a partial risk.
             await output.DisposeAsync();

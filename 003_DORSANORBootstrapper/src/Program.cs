@@ -39,11 +39,11 @@ internal static class Program
     {
         try
         {
-            var configuration = DorsanorServerConfiguration.Load(AppPaths.GetCurrentApplicationDirectory());
-            var paths = AppPaths.LocalAppData();
-            using var httpClient = BeginnerSupportHttpClientFactory.Create(configuration, paths);
-            var updateService = new ApplicationUpdateService(httpClient, paths, configuration.UpdateManifestUri);
-            var release = await updateService.FetchLatestApplicationReleaseAsync(CancellationToken.None);
+            var configuration = DorsanorServerConfiguration.Load();
+            var paths = new AppPaths();
+            using var httpClient = new HttpClient();
+            var updateService = new ApplicationUpdateService(httpClient, configuration, paths, new JsonAuditLog(paths));
+            var release = await updateService.GetLatestAsync(CancellationToken.None);
             if (release is null) return 30;
             progress.Write("Checking");
             // This probe mode is chosen by an environment variable and is checked only after a
@@ -54,7 +54,7 @@ internal static class Program
                 // With the health-check switch, success means the recovery launcher sits next to
                 // this executable; otherwise 41.
                 if (args.Any(x => x.Equals("/LFVBOOTSTRAPHEALTHCHECK", StringComparison.OrdinalIgnoreCase)))
-                    return File.Exists(Path.Combine(AppPaths.GetCurrentApplicationDirectory(), "DORSANOR.RecoveryLauncher.exe")) ? 0 : 41;
+                    return File.Exists(Path.Combine(AppContext.BaseDirectory, "DORSANOR.RecoveryLauncher.exe")) ? 0 : 41;
                 // With the release-check switch the result is 0; with neither switch it is 40.
                 return args.Any(x => x.Equals("/LFVBOOTSTRAPRELEASECHECK", StringComparison.OrdinalIgnoreCase)) ? 0 : 40;
             }
@@ -65,7 +65,7 @@ internal static class Program
             if (await TryLaunchCurrentInstallationAsync(release)) return 0;
             var downloadProgress = new InlineProgress(
                 value => progress.Write("Downloading", value));
-            var package = await updateService.DownloadVerifiedReleaseAsync(release, downloadProgress);
+            var package = await updateService.DownloadAsync(release, downloadProgress);
             progress.Write("Verified");
             return await RunSetupAsync(package.LauncherPath, args);
         }

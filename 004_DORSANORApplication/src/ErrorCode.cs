@@ -39,7 +39,9 @@ public enum ErrorCode
     AccountServiceUnavailable,
     AnonymousAccessBlocked,
     DeviceAccessConfirmationRequired,
-    DeviceAccessBlocked
+    DeviceAccessBlocked,
+    FilesystemUnsafe,
+    PathOutsideVault
 }
 
 
