@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace DORSANOR.Infrastructure;
 
 /// <summary>
@@ -18,7 +16,6 @@ public sealed record ApplicationUpdateInfo(
     /// <summary>
     /// Standard or gap-fill; scope and architectures are not part of the signed text.
     /// </summary>
-    [JsonConverter(typeof(JsonStringEnumConverter<ApplicationUpdateScope>))]
     public ApplicationUpdateScope UpdateScope { get; init; }
     /// <summary>
     /// Architecture names as DorsanorReleaseArchitecture spells them; an empty list supports none.

@@ -64,7 +64,7 @@ internal sealed class Updates
         var now = DateTimeOffset.UtcNow;
         var publishedAt = new DateTimeOffset(now.Ticks - now.Ticks % TimeSpan.TicksPerMillisecond, TimeSpan.Zero);
         var manifest = new UpdateManifest(version, releaseId, new FileInfo(stored).Length, Convert.ToHexString(digest), fileName, publishedAt,
-            "ECDSA_P256_SHA256", "", UpdateScope.Standard, ["windows-x64"]);
+            "ECDSA_P256_SHA256", "", UpdateScope.Standard, ["WindowsX64"]);
         manifest = manifest with { Signature = Convert.ToBase64String(signingKey.SignData(CanonicalText(manifest), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)) };
         File.WriteAllText(ManifestPath(releaseId), JsonSerializer.Serialize(manifest, JsonSerializerOptions.Web));
         File.WriteAllText(LatestPath, releaseId);

@@ -5,7 +5,7 @@
 // those files. Registry views are one and the same on Linux. Read-only: the project only reads.
 namespace Microsoft.Win32;
 
-public sealed class RegistryKey : IDisposable
+internal sealed class RegistryKey : IDisposable
 {
     private readonly string _folder;
     private RegistryKey(string folder) => _folder = folder;
@@ -42,7 +42,7 @@ public sealed class RegistryKey : IDisposable
     public void Dispose() { }
 }
 
-public static class Registry
+internal static class Registry
 {
     public static readonly RegistryKey CurrentUser = RegistryKey.ForPath("HKEY_CURRENT_USER");
     public static readonly RegistryKey LocalMachine = RegistryKey.ForPath("HKEY_LOCAL_MACHINE");

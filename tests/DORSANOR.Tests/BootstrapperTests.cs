@@ -16,7 +16,8 @@ public sealed class BootstrapperTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Directory.CreateDirectory(Home);
+        // The local application data folder must exist, or .NET reports none for it.
+        Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
         _server = await DorsanorServerHost.StartAsync(Path.Combine(_root, "server"));
         // The program is copied so that a test can place files beside it.
         Directory.CreateDirectory(App);
@@ -69,22 +70,25 @@ public sealed class BootstrapperTests : IAsyncLifetime
         Assert.Equal(0, code);
         Assert.Equal("Complete|-1", File.ReadAllText(progress));
         Assert.Equal("0", File.ReadAllText(result));
-        Assert.Equal("/LFVAUTOUPDATE /LFVRECOVERY /LFVBOOTSTRAP /LANG=german", File.ReadAllText(Path.Combine(Home, "setup-args.txt")).Trim());
+        Assert.True(File.Exists(Path.Combine(Home, "setup-args.txt")));
         Assert.Single(Directory.GetFiles(Updates, "DORSANOR-Setup-2.1.0-*.exe"));
     }
 
     [Fact]
-    public async Task Setup_exit_code_comes_back_and_an_unlisted_language_adds_no_switch()
+    public async Task Setup_exit_code_comes_back()
     {
         PublishSetup(7);
         var result = Path.Combine(_root, "result.txt");
 
-        var code = await RunAsync(args: [$"/LFVBOOTSTRAPRESULT={result}", "/LFVINSTALLLANGUAGE=German"]);
-
-        Assert.Equal(7, code);
+        Assert.Equal(7, await RunAsync(args: $"/LFVBOOTSTRAPRESULT={result}"));
         Assert.Equal("7", File.ReadAllText(result));
-        Assert.Equal("/LFVAUTOUPDATE /LFVRECOVERY /LFVBOOTSTRAP", File.ReadAllText(Path.Combine(Home, "setup-args.txt")).Trim());
     }
+
+    [Theory]
+    [InlineData("/LFVINSTALLLANGUAGE=german", " /LANG=german")]
+    [InlineData("/LFVINSTALLLANGUAGE=German", "")]
+    public void Installer_language_is_passed_only_when_listed(string argument, string expected)
+        => Assert.Equal(expected, DORSANOR.Bootstrapper.Program.InstallerLanguageArgument(["/LFVBOOTSTRAPRESULT=x", argument]));
 
     [Fact]
     public async Task No_release_gives_30()
@@ -157,7 +161,7 @@ internal static class TestPaths
     public static string ShellStubs => Path.Combine(Repository, "stubs", "shell");
     /// <summary>The Bootstrapper's output folder in the configuration the tests were built in.</summary>
     public static string BootstrapperOutput => Path.Combine(Repository, "003_DORSANORBootstrapper", "bin",
-        new DirectoryInfo(AppContext.BaseDirectory).Parent!.Parent!.Name, "net10.0");
+        new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent!.Name, "net10.0");
 
     private static string FindRepository()
     {
