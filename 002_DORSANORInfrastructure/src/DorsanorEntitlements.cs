@@ -92,6 +92,92 @@ internal sealed class DorsanorFeatureAccess : IDorsanorFeatureAccess
         }
     }
 
+    /// <summary>
+    /// Checks Configuration and then counts one run, under the gate so two runs cannot both take
+    /// the last allowance. A signed-in run is counted by the server; an anonymous run is counted
+    /// in the local counter and, with a server, by the server as well. A run the server cannot
+    /// count is refused.
+    /// </summary>
+    public async Task<DorsanorFeatureDecision> ConsumeConfigurationAsync(CancellationToken ct = default)
+    {
+        await gate.WaitAsync(ct);
+        try
+        {
+            var decision = await CheckAsync(DorsanorFeature.Configuration, ct);
+            if (!decision.Allowed) return decision;
+            // The server's counters include this run, so a count past a limit refuses it.
+            DorsanorFeatureDecision Counted(int? total, int usedTotal, int? daily, int used24h) =>
+                total is { } limit && usedTotal > limit ? new(false, ErrorCode.ConfigurationQuotaExhausted, decision.FirmwareLimit)
+                : daily is { } dailyLimit && used24h > dailyLimit ? new(false, ErrorCode.ConfigurationDailyQuotaExhausted, decision.FirmwareLimit)
+                : decision;
+            try
+            {
+                if (await sessions.LoadAsync(ct) is not null)
+                {
+                    var entitlements = await sync.ConsumeConfigurationAsync(ct);
+                    return Counted(entitlements.ConfigurationLimitTotal, entitlements.ConfigurationUsedTotal, entitlements.ConfigurationLimit24h, entitlements.ConfigurationUsed24h);
+                }
+                var usage = await LoadUsageAsync(ct);
+                var now = DateTimeOffset.UtcNow;
+                var recent = usage.ConfigurationEvents.Where(x => x > now.AddHours(-24)).ToArray();
+                if (sync.IsConfigured)
+                {
+                    var quota = await sync.ConsumeAnonymousConfigurationAsync(usage.ConfigurationTotal, recent.Length, ct);
+                    var counted = Counted(quota.ConfigurationLimitTotal, quota.ConfigurationUsedTotal, quota.ConfigurationLimit24h, quota.ConfigurationUsed24h);
+                    if (!counted.Allowed) return counted;
+                }
+                // Anonymous runs are kept in the local counter, which the server is told of as
+                // well; events older than 24 hours are dropped.
+                await SaveUsageAsync(new AnonymousUsage(usage.ConfigurationTotal + 1, [.. recent, now]), ct);
+                return decision;
+            }
+            catch (Exception ex) when (ex is DorsanorServerException or HttpRequestException or TaskCanceledException)
+            {
+                audit.Write("Configuration", "NotCounted", ex.GetType().Name);
+                return new DorsanorFeatureDecision(false, ErrorCode.ConnectionRequired, decision.FirmwareLimit);
+            }
+        }
+        finally { gate.Release(); }
+    }
+
+    /// <summary>
+    /// Refuses with FirmwareLimitReached when the candidates would take the library, firmware and
+    /// source artifacts together, past the firmware limit. New hashes are then reserved on the
+    /// server; an unreachable server leaves the local limit as the check.
+    /// </summary>
+    public async Task EnsureFirmwareCapacityAsync(
+        IReadOnlyCollection<string> currentSha256s,
+        IReadOnlyCollection<string> candidateSha256s,
+        CancellationToken ct = default)
+    {
+        var decision = await CheckAsync(DorsanorFeature.Firmware, ct);
+        if (!decision.Allowed) throw new OperationFailure(decision.Error);
+        var current = currentSha256s.ToHashSet(StringComparer.OrdinalIgnoreCase);
+        if (sourceArtifacts is not null) current.UnionWith(await sourceArtifacts.ListHashesAsync(ct));
+        var added = candidateSha256s.Where(x => !current.Contains(x)).Distinct(StringComparer.OrdinalIgnoreCase).Count();
+        // Hashes already stored take no new place, so they pass even at the limit.
+        if (added == 0) return;
+        if (decision.FirmwareLimit is { } limit && current.Count + added > limit)
+            throw new OperationFailure(ErrorCode.FirmwareLimitReached);
+        if (!sync.IsConfigured) return;
+        try
+        {
+            if (await sessions.LoadAsync(ct) is not null)
+                await sync.ReserveAccountFirmwareAsync(current, candidateSha256s, ct);
+            else if (await sync.ReserveAnonymousFirmwareAsync(current, candidateSha256s, ct) is { FirmwareLimit: { } serverLimit } quota && quota.FirmwareUsed > serverLimit)
+                throw new OperationFailure(ErrorCode.FirmwareLimitReached);
+        }
+        catch (DorsanorServerException ex)
+        {
+            audit.Write("FirmwareCapacity", "Refused", ex.Code);
+            throw new OperationFailure(ErrorCode.ServerAccessDenied);
+        }
+        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !ct.IsCancellationRequested)
+        {
+            audit.Write("FirmwareCapacity", "ReservationDeferred", ex.GetType().Name);
+        }
+    }
+
     private async Task<DorsanorFeatureDecision> CheckFeatureAsync(DorsanorFeature feature, CancellationToken ct)
     {
         var session = await sessions.LoadAsync(ct);

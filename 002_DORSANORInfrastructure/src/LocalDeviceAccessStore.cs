@@ -1,6 +1,7 @@
 using DORSANOR.Application;
 using DORSANOR.Sync;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 
@@ -27,6 +28,73 @@ internal sealed class LocalDeviceAccessStore(AppPaths paths, DorsanorServerConfi
         // The file lock is taken inside the in-process gate, so other processes touching the same
         // cache are also kept out while the file is deleted.
         try { await using var _ = await LockAsync(ct); File.Delete(paths.LocalDeviceAccess); } finally { gate.Release(); }
+    }
+    /// <summary>
+    /// Returns the claims of a lease signed for this device key, installation, subject and account,
+    /// or null when no such lease can be had, so access is refused. A cached lease serves until it
+    /// expires, the clock is seen to run back, or a denial marker it has not yet outlived appears.
+    /// The server is asked when forced, when no cached lease serves, and once a lease is past half
+    /// its lifetime; after a failed request it is asked again only after retryAfter, unless forced.
+    /// </summary>
+    public async Task<LocalAccessClaims?> ResolveAsync(ISyncControl sync, bool force, CancellationToken ct = default)
+    {
+        await gate.WaitAsync(ct);
+        try
+        {
+            var owner = (await keys.GetOrCreateAsync(ct)).Thumbprint;
+            var installation = (await states.LoadAsync(ct)).DeviceId;
+            // Without a signed-in account the lease is scoped to the empty account.
+            var scope = (await sessions.LoadAsync(ct))?.AccountId ?? "";
+            var now = clock.GetUtcNow();
+            var uptime = clock.GetTimestamp();
+            LocalAccessCache? cached = null;
+            LocalAccessClaims? claims = null;
+            LocalAccessDenial? denial;
+            await using (await LockAsync(ct))
+            {
+                denial = await ReadDenialAsync(owner, scope, ct);
+                try { cached = await ReadAsync(ct); if (cached is not null) claims = Verify(cached.Lease, owner, installation, scope); }
+                catch (Exception e) when (e is CryptographicException or JsonException or InvalidDataException or FormatException or ArgumentException)
+                { audit.Write("DeviceAccess", "CacheRejected", e.GetType().Name); cached = null; }
+                // A clock behind the last observation, or one that moved less than the time passed
+                // since then on the same boot, was set back; the lease is then expired for good.
+                if (cached is { Expired: false } && claims is not null && (now >= claims.ExpiresAt || now < cached.ObservedAt - ClockSkew ||
+                    uptime >= cached.Uptime && now - cached.ObservedAt < clock.GetElapsedTime(cached.Uptime, uptime) - ClockSkew))
+                { cached = cached with { Expired = true }; await SaveAsync(cached, ct); }
+                else if (cached is { Expired: false } && now - cached.ObservedAt > TimeSpan.FromMinutes(1))
+                { cached = cached with { ObservedAt = now, Uptime = uptime }; await SaveAsync(cached, ct); }
+            }
+            // A denial marker ends the cached lease until a lease received after it acknowledges it.
+            var usable = cached is { Expired: false } && claims is not null && (denial is null || denial.Nonce == cached.AcknowledgedDenial);
+            if (!force && usable && now - cached!.ReceivedAt < (claims!.ExpiresAt - claims.IssuedAt) / 2) return claims;
+            if (!force && now < retryAfter) return usable ? claims : null;
+            try
+            {
+                var lease = await sync.GetLocalAccessLeaseAsync(ct);
+                var fresh = Verify(lease, owner, installation, scope);
+                await using (await LockAsync(ct)) await SaveAsync(new LocalAccessCache(lease, now, now, uptime, AcknowledgedDenial: denial?.Nonce), ct);
+                retryAfter = default;
+                sync.LocalAccessDecisionConfirmed();
+                audit.Write("DeviceAccess", fresh.Allowed ? "LeaseAllowed" : "LeaseDenied", fresh.Reason);
+                return fresh;
+            }
+            catch (DorsanorServerException e) when (e.Code is "DORSANOR_DEVICE_REVOKED" or "DORSANOR_DEVICE_SECURITY_BLOCKED" or "DORSANOR_ACCOUNT_SUSPENDED")
+            {
+                // An explicit refusal ends the cached lease at once.
+                await using (await LockAsync(ct)) { File.Delete(paths.LocalDeviceAccess); await MarkDeniedAsync(paths, owner, scope, e.Code, ct); }
+                audit.Write("DeviceAccess", "Denied", e.Code);
+                return null;
+            }
+            catch (Exception e) when (!ct.IsCancellationRequested && e is DorsanorServerException or HttpRequestException or TaskCanceledException
+                or NotSupportedException or CryptographicException or JsonException or InvalidDataException or FormatException or ArgumentException)
+            {
+                // An unreachable server or a lease that does not verify leaves only the cached lease.
+                retryAfter = now + TimeSpan.FromMinutes(1);
+                audit.Write("DeviceAccess", "LeaseUnavailable", e.GetType().Name);
+                return usable ? claims : null;
+            }
+        }
+        finally { gate.Release(); }
     }
     private async Task<LocalAccessDenial?> ReadDenialAsync(string owner, string scope, CancellationToken ct)
     {
@@ -83,7 +151,23 @@ internal sealed class LocalDeviceAccessStore(AppPaths paths, DorsanorServerConfi
     /// Fixed entropy ties the protected data to this purpose as well as to the current user.
     /// </summary>
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("DORSANOR.LocalDeviceAccess.v1");
+    private static readonly TimeSpan ClockSkew = TimeSpan.FromMinutes(5);
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+}
+
+/// <summary>
+/// The device subject a local access lease is bound to: upper-case hex SHA-256 of the machine name
+/// and the current user's SID, so it is the same for one user on one machine and differs elsewhere.
+/// </summary>
+internal static class AnonymousDeviceIdentity
+{
+    public static string GetSubjectId()
+    {
+        var user = WindowsIdentity.GetCurrent().User?.Value ?? throw new OperationFailure(ErrorCode.FilesystemUnsafe);
+        // Length-delimited, so no two machine and user pairs give the same text.
+        var subject = $"DORSANOR-DEVICE-SUBJECT-V1\n{Environment.MachineName.Length}:{Environment.MachineName}{user}";
+        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(subject)));
+    }
 }
 
 public sealed class LocalSyncPackageTransport(ISyncDatasetStore datasets, ISyncKeyStore keys, AppPaths paths) : ISyncPackageTransport
