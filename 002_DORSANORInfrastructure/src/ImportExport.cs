@@ -46,14 +46,3 @@ public sealed class ExternalExportWriter : IExternalExportWriter
         }finally{if(File.Exists(temp)){try{File.Delete(temp);}catch(IOException){_log.Write("ExportCleanup","ExternalTemporaryFileRequiresRemoval",null);}catch(UnauthorizedAccessException){_log.Write("ExportCleanup","ExternalTemporaryFileRequiresRemoval",null);}}}
     }
 }
-public sealed record FirmwareDatabasePackage(string Format,int Version,DateTimeOffset CreatedAt,IReadOnlyList<FirmwareDatabaseVariant> Variants,IReadOnlyList<FirmwareDatabaseSource>? Sources=null);
-public sealed record FirmwareDatabaseSource(
-    SourceArtifact Artifact,
-    ProvenanceRecord Provenance,
-    IReadOnlyList<SourceArtifactSolution> Solutions,
-    IReadOnlyList<SourceArtifactEvidence> Evidence,
-    IReadOnlyList<SourceFirmwareRelation> Relations,
-    long RawSize,
-    string RawSha256,
-    string Compression,
-    string Payload);

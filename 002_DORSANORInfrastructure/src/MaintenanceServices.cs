@@ -97,7 +97,7 @@ public sealed class JsonSyncStateStore(AppPaths paths) : DORSANOR.Sync.ISyncStat
             {
                 await using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
-                    await JsonSerializer.SerializeAsync(stream, state, null, ct);
+                    await JsonSerializer.SerializeAsync(stream, state, (JsonSerializerOptions?)null, ct);
                     // Contents are flushed to disk before the rename, so a crash leaves either the
                     // old file or a complete new one.
                     stream.Flush(true);
@@ -117,7 +117,7 @@ public sealed class JsonSyncStateStore(AppPaths paths) : DORSANOR.Sync.ISyncStat
         {
         await using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
         {
-            await JsonSerializer.SerializeAsync(stream, state, null, ct);
+            await JsonSerializer.SerializeAsync(stream, state, (JsonSerializerOptions?)null, ct);
             stream.Flush(true);
         }
         File.Move(temp, paths.SyncState, true);
@@ -145,7 +145,7 @@ public sealed class JsonSyncStateStore(AppPaths paths) : DORSANOR.Sync.ISyncStat
             var updated = update(current);
             await using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
             {
-                await JsonSerializer.SerializeAsync(stream, updated, null, ct);
+                await JsonSerializer.SerializeAsync(stream, updated, (JsonSerializerOptions?)null, ct);
                 stream.Flush(true);
             }
             File.Move(temp, paths.SyncState, true);

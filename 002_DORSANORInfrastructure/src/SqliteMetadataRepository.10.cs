@@ -7,7 +7,7 @@ namespace DORSANOR.Infrastructure;
 
 public sealed partial class SqliteMetadataRepository : IMetadataRepository, IFirmwareDatabaseStore {
  private sealed partial class ImportSession : IImportSession, IAsyncDisposable {
- private async Task<string> ResolveVariantLabelAsync(BinaryObject binary,ImportRequest request,CancellationToken ct){
+ public async Task<string> ResolveAutomaticVersionLabelAsync(BinaryObject binary,ImportRequest request,CancellationToken ct){
   var requested=request.VariantLabel.Trim();
   if(request.State==FirmwareState.Original)return await ResolveOriginalRepresentationLabelAsync(binary,request.Metadata,requested,ct);
   if(request.State!=FirmwareState.Modified||request.ParentOriginalId is not{} parent)return requested;
@@ -49,7 +49,7 @@ public sealed partial class SqliteMetadataRepository : IMetadataRepository, IFir
   // A non-blank requested label takes precedence over the generated V-number.
   return string.IsNullOrWhiteSpace(requested)?labels[binary.BinaryId]:requested;
  }
- public async Task<string> ResolveArchivedVariantLabelAsync(BinaryObject binary,UserMetadata metadata,string requested,CancellationToken ct){
+ public async Task<string> ResolveOriginalRepresentationLabelAsync(BinaryObject binary,UserMetadata metadata,string requested,CancellationToken ct){
   var rows=new List<(Guid VariantId,Guid BinaryId,string Label)>();
   using var command=connection.CreateCommand();
   // Selects original variants (State 1) that are not archived yet. Identity matching is done in

@@ -107,6 +107,6 @@ ORDER BY r.RelationshipId
         if(reference!=null&&(!ValidSha(reference.Sha256)||!FirmwareDatabaseIdentity.IsIdentity(reference.VariantKey)))throw new OperationFailure(ErrorCode.InvalidRequest);
     }
     private static bool ValidSha(string value)=>value.Length==64&&value.All(Uri.IsHexDigit);
-    public SqliteMetadataRepository(AppPaths paths, IAuditLog log) { ada = paths; adb = log; }
-    private SqliteConnection Open(bool libraryScan = false) { AppPaths.RejectReparseAncestors(ada.Database);var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = ada.Database, ForeignKeys = true, DefaultTimeout = 30, Pooling = false }.ToString()); try { c.Open(); if (libraryScan) { using var command = c.CreateCommand(); command.CommandText = "PRAGMA cache_size=-32768"; command.ExecuteNonQuery(); } } catch { c.Dispose(); throw; } return c; }
+    public SqliteMetadataRepository(AppPaths paths, IAuditLog log) { this.paths = paths; audit = log; }
+    private SqliteConnection Open(bool libraryScan = false) { AppPaths.RejectReparseAncestors(paths.Database);var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = paths.Database, ForeignKeys = true, DefaultTimeout = 30, Pooling = false }.ToString()); try { c.Open(); if (libraryScan) { using var command = c.CreateCommand(); command.CommandText = "PRAGMA cache_size=-32768"; command.ExecuteNonQuery(); } } catch { c.Dispose(); throw; } return c; }
 }

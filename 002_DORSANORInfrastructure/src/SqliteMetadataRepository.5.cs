@@ -15,7 +15,7 @@ using DORSANOR.Domain;
 
 namespace DORSANOR.Infrastructure;
 
-public sealed partial class SqliteMetadataRepository(AppDataLayout layout, IObjectVault vault, ISettingsStore settings, IXdfRenderer renderer) : IMetadataRepository, IFirmwareDatabaseStore
+public sealed partial class SqliteMetadataRepository : IMetadataRepository, IFirmwareDatabaseStore
 {
     /// <summary>
     /// Opens the database, then runs every migration above the stored user_version in one
@@ -116,7 +116,7 @@ public sealed partial class SqliteMetadataRepository(AppDataLayout layout, IObje
         // These normalizations run after the commit, so the schema they query is already in place.
         await NormalizeFirmwareDatabaseCatalogAsync(connection, ct);
         await NormalizeAutomaticVariantLabelsAsync(connection, ct);
-        Diagnostic.Write("DatabaseMigration", version < 15 ? "Applied015" : "Current015");
+        audit.Write("DatabaseMigration", version < 15 ? "Applied015" : "Current015");
         await using var objects = connection.CreateCommand();
         objects.CommandText = "SELECT StorageKey FROM BinaryObjects";
         await using var reader = await objects.ExecuteReaderAsync(ct);
@@ -127,7 +127,7 @@ public sealed partial class SqliteMetadataRepository(AppDataLayout layout, IObje
         // This starts as every referenced name and shrinks as files are found. Whatever is left
         // after the scan is referenced by the database but absent on disk.
         var candidates = new HashSet<string>(referenced, StringComparer.OrdinalIgnoreCase);
-        foreach (var file in Directory.EnumerateFiles(layout.Objects))
+        foreach (var file in Directory.EnumerateFiles(paths.Objects))
         {
             ct.ThrowIfCancellationRequested();
             var fileName = Path.GetFileName(file);
@@ -145,16 +145,16 @@ public sealed partial class SqliteMetadataRepository(AppDataLayout layout, IObje
             {
                 // A file that is locked or denied is only logged, so that startup continues.
                 // Deletion is tried again on the next start.
-                try { File.Delete(file); Diagnostic.Write("VaultRecovery", "UnreferencedEncryptedObjectRemoved", key); }
-                catch (IOException) { Diagnostic.Write("VaultRecovery", "UnreferencedEncryptedObjectRequiresRemoval", key); }
-                catch (UnauthorizedAccessException) { Diagnostic.Write("VaultRecovery", "UnreferencedEncryptedObjectRequiresRemoval", key); }
+                try { File.Delete(file); audit.Write("VaultRecovery", "UnreferencedEncryptedObjectRemoved", key); }
+                catch (IOException) { audit.Write("VaultRecovery", "UnreferencedEncryptedObjectRequiresRemoval", key); }
+                catch (UnauthorizedAccessException) { audit.Write("VaultRecovery", "UnreferencedEncryptedObjectRequiresRemoval", key); }
                 continue;
             }
-            Diagnostic.Write("VaultRecovery", "UnexpectedObjectFile", key);
+            audit.Write("VaultRecovery", "UnexpectedObjectFile", key);
         }
         foreach (var key in candidates)
-            if (!File.Exists(Path.Combine(layout.Objects, key)))
-                Diagnostic.Write("VaultRecovery", "MissingReferencedObject", Path.GetFileNameWithoutExtension(key));
+            if (!File.Exists(Path.Combine(paths.Objects, key)))
+                audit.Write("VaultRecovery", "MissingReferencedObject", Path.GetFileNameWithoutExtension(key));
     }
 
     public Task<IImportSession> BeginImportAsync(CancellationToken ct = default)
@@ -199,9 +199,10 @@ ORDER BY p.ImportedAt,v.VariantId,r.ToVariantId,sv.SortOrder,sv.ModificationName
                 if (rows.Count == 0) return;
                 // A variant can join several SolutionVariants rows, so the reader yields one row
                 // per modification. Only the last row added stands for the current (variant,
-                // target) pair, and it receives the best of the modifications gathered for it.
+                // target) pair, and it receives the configuration key of the modifications
+                // gathered for it, as ReadAutomaticVersionLabelsAsync groups them.
                 var selected = rows[^1];
-                selected.Modification = Classifier.SelectBestModification(modifications);
+                selected.Modification = ImportSession.ConfigurationKey(modifications);
                 rows[^1] = selected;
                 modifications.Clear();
             }

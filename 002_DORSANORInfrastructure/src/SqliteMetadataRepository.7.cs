@@ -208,12 +208,6 @@ public sealed partial class SqliteMetadataRepository : IFirmwareDatabaseStore, I
 
  private static readonly JsonSerializerOptions FirmwareDatabaseJson=new(JsonSerializerDefaults.General){PropertyNamingPolicy=JsonNamingPolicy.CamelCase};
 
- private static void SetLastRowConfigurationKey(ref ln state,ref lo pending){
-  // The pending modifications become the configuration key of the last row and are then cleared
-  // for the next row; with no rows yet they are left untouched.
-  if(state.rows.Count==0)return;state.rows[^1]=state.rows[^1] with{Item6=ImportSession.ConfigurationKey(pending.modifications)};pending.modifications.Clear();
- }
-
  private sealed partial class ImportSession:IImportSession,IAsyncDisposable{
   private readonly SqliteConnection connection;private readonly SqliteTransaction transaction;
   public ImportSession(SqliteConnection connection){
