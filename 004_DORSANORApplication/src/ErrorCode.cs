@@ -39,7 +39,34 @@ public enum ErrorCode
     AccountServiceUnavailable,
     AnonymousAccessBlocked,
     DeviceAccessConfirmationRequired,
-    DeviceAccessBlocked
+    DeviceAccessBlocked,
+    /// <summary>Protected local state (password, lockout) could not be read or written intact.</summary>
+    IntegrityFailure,
+    // Names used by other parts for the codes above; an alias keeps the number of its twin.
+    Validation = InvalidInput,
+    InvalidRequest = InvalidInput,
+    Unavailable = InvalidInput,
+    PathOutsideVault = InvalidInput,
+    ArtifactUnavailable = NotFound,
+    UnknownFirmware = NotFound,
+    SourceArtifactNotFound = NotFound,
+    ImmutableObjectMissing = MissingFile,
+    DatabaseFailure = PersistenceFailure,
+    ReadOnly = PersistenceFailure,
+    Integrity = SchemaFailure,
+    StorageUnavailable = IoFailure,
+    Storage = IoFailure,
+    FilesystemUnsafe = AccessFailed,
+    ProtectedStorageUnavailable = VaultFailure,
+    LocationUnavailable = DestinationExists,
+    SourceArtifactConflict = ChangedInput,
+    InvalidSettings = SettingsFailure,
+    LocalWorkingSetExhausted = EntitlementRequired,
+    ConfigurationQuotaExhausted = ConfigurationTotalLimit,
+    ConfigurationDailyQuotaExhausted = ConfigurationDailyLimit,
+    ServerIntegrityRequired = AccountServiceUnavailable,
+    ConnectionRequired = DeviceAccessConfirmationRequired,
+    ServerAccessDenied = DeviceAccessBlocked
 }
 
 
