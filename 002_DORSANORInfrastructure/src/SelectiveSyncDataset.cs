@@ -66,7 +66,7 @@ internal static class SelectiveSyncDataset
         return Select(source, variantIds, artifactIds, preserveCrossLinks: false);
     }
 
-    private static SyncDataset Select(
+    internal static SyncDataset Select(
         SyncDataset source,
         HashSet<Guid> variantIds,
         HashSet<Guid> artifactIds,
