@@ -42,21 +42,27 @@ public enum ErrorCode
     DeviceAccessBlocked,
     /// <summary>Protected local state (password, lockout) could not be read or written intact.</summary>
     IntegrityFailure,
-    // Names used by other parts for the codes above; an alias keeps the number of its twin.
+    /// <summary>An external path names a place inside the application's own protected folders.</summary>
+    PathOutsideVault,
+    /// <summary>The folders cannot be made private to the current user.</summary>
+    FilesystemUnsafe,
+    /// <summary>The operation is not available in the current state (e.g. a password already set).</summary>
+    Unavailable,
+    /// <summary>The customer, vehicle or variant named by the call does not exist.</summary>
+    UnknownFirmware,
+    SourceArtifactNotFound,
+    /// <summary>A stored record the edit must rewrite was not written.</summary>
+    ReadOnly,
+    // Names other parts use for the codes above; an alias keeps the number of its twin, and
+    // ToString may give either name.
     Validation = InvalidInput,
     InvalidRequest = InvalidInput,
-    Unavailable = InvalidInput,
-    PathOutsideVault = InvalidInput,
     ArtifactUnavailable = NotFound,
-    UnknownFirmware = NotFound,
-    SourceArtifactNotFound = NotFound,
     ImmutableObjectMissing = MissingFile,
     DatabaseFailure = PersistenceFailure,
-    ReadOnly = PersistenceFailure,
     Integrity = SchemaFailure,
     StorageUnavailable = IoFailure,
     Storage = IoFailure,
-    FilesystemUnsafe = AccessFailed,
     ProtectedStorageUnavailable = VaultFailure,
     LocationUnavailable = DestinationExists,
     SourceArtifactConflict = ChangedInput,
