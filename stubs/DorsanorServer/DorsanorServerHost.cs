@@ -1,6 +1,7 @@
-// Stand-in for the DORSANOR server: hosts the endpoint groups (one file per area, e.g. Updates.cs)
-// over HTTPS on 127.0.0.1 with a self-signed certificate it writes out as PEM, so clients trust it
-// through SSL_CERT_FILE. Tests start it in-process; Program.cs starts it from the command line.
+// Stand-in for the DORSANOR server: hosts the endpoint groups (one file per area: Updates.cs,
+// Accounts.cs, Sync.cs) over HTTPS on 127.0.0.1 with a self-signed certificate it writes out as
+// PEM, so clients trust it through SSL_CERT_FILE. Tests start it in-process; Program.cs starts it
+// from the command line.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -11,11 +12,13 @@ public sealed class DorsanorServerHost : IAsyncDisposable
 {
     private readonly WebApplication app;
     private readonly Updates updates;
+    private readonly Accounts accounts;
 
-    private DorsanorServerHost(WebApplication app, Updates updates, Uri baseUri, string certificatePemPath)
+    private DorsanorServerHost(WebApplication app, Updates updates, Accounts accounts, Uri baseUri, string certificatePemPath)
     {
         this.app = app;
         this.updates = updates;
+        this.accounts = accounts;
         BaseUri = baseUri;
         CertificatePemPath = certificatePemPath;
     }
@@ -37,12 +40,17 @@ public sealed class DorsanorServerHost : IAsyncDisposable
         var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = dataDirectory });
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate)));
+        // Firmware payloads may be larger than Kestrel's default request body limit.
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Limits.MaxRequestBodySize = null);
         var app = builder.Build();
         var updates = new Updates(dataDirectory);
         updates.Map(app);
+        var accounts = new Accounts(dataDirectory);
+        accounts.Map(app);
+        new Sync(dataDirectory, accounts).Map(app);
         await app.StartAsync();
         var address = app.Urls.Single();
-        return new DorsanorServerHost(app, updates, new Uri(address.TrimEnd('/') + "/"), certificatePemPath);
+        return new DorsanorServerHost(app, updates, accounts, new Uri(address.TrimEnd('/') + "/"), certificatePemPath);
     }
 
     /// <summary>Publishes a setup file as the latest update; returns the new release id.</summary>
@@ -51,6 +59,9 @@ public sealed class DorsanorServerHost : IAsyncDisposable
     /// <summary>The stored setup file of a release (the bytes the download endpoint serves).</summary>
     public string ReleaseFilePath(string releaseId) => updates.ReleaseFilePath(releaseId)
         ?? throw new ArgumentException($"Unknown release {releaseId}.", nameof(releaseId));
+
+    /// <summary>The last registration code "mailed" to the address (<data>/mail/<email>.txt).</summary>
+    public string ReadRegistrationCode(string email) => File.ReadAllText(accounts.MailPath(email)).Trim();
 
     /// <summary>Completes when the server stops (Ctrl+C, SIGTERM or StopAsync).</summary>
     public Task WaitForShutdownAsync() => app.WaitForShutdownAsync();
