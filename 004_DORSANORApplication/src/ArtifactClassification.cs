@@ -3,7 +3,7 @@ namespace DORSANOR.Application;
 /// <summary>
 /// Members have no explicit values, so inserting one shifts the numbers of every later member.
 /// </summary>
-public enum ArtifactContentClass { FirmwareImage, ProjectSource, CalibrationSource, UnknownArtifact }
+public enum ArtifactContentClass { FirmwareImage, ProjectSource, CalibrationSource, UnknownArtifact, Unsupported }
 
 public interface ISourceArtifactAnalyzer
 {

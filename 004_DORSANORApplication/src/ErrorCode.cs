@@ -41,7 +41,36 @@ public enum ErrorCode
     DeviceAccessConfirmationRequired,
     DeviceAccessBlocked,
     FilesystemUnsafe,
-    PathOutsideVault
+    PathOutsideVault,
+    /// <summary>Protected local state (password, lockout) could not be read or written intact.</summary>
+    IntegrityFailure,
+    /// <summary>The operation is not available in the current state (e.g. a password already set).</summary>
+    Unavailable,
+    /// <summary>The customer, vehicle or variant named by the call does not exist.</summary>
+    UnknownFirmware,
+    SourceArtifactNotFound,
+    /// <summary>A stored record the edit must rewrite was not written.</summary>
+    ReadOnly,
+    // Names other parts use for the codes above; an alias keeps the number of its twin, and
+    // ToString may give either name.
+    Validation = InvalidInput,
+    InvalidRequest = InvalidInput,
+    ArtifactUnavailable = NotFound,
+    ImmutableObjectMissing = MissingFile,
+    DatabaseFailure = PersistenceFailure,
+    Integrity = SchemaFailure,
+    StorageUnavailable = IoFailure,
+    Storage = IoFailure,
+    ProtectedStorageUnavailable = VaultFailure,
+    LocationUnavailable = DestinationExists,
+    SourceArtifactConflict = ChangedInput,
+    InvalidSettings = SettingsFailure,
+    LocalWorkingSetExhausted = EntitlementRequired,
+    ConfigurationQuotaExhausted = ConfigurationTotalLimit,
+    ConfigurationDailyQuotaExhausted = ConfigurationDailyLimit,
+    ServerIntegrityRequired = AccountServiceUnavailable,
+    ConnectionRequired = DeviceAccessConfirmationRequired,
+    ServerAccessDenied = DeviceAccessBlocked
 }
 
 

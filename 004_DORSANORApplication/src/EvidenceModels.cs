@@ -1,7 +1,13 @@
 namespace DORSANOR.Application;
 public enum EvidenceType { Text, BinaryField, PatternSignature, StructuredRecord }
 public enum FindingType { ControllerManufacturer, ControllerFamily, ControllerType, HardwareIdentifier, SoftwareIdentifier, CalibrationIdentifier, OemPartNumber, VehicleIdentifier, EngineIdentifier, GenericIdentifier }
-public enum FirmwareRelationshipDisplayKind { ParentOriginal, SameSoftware, RelatedFirmware }
+/// <summary>
+/// FamilyRelated (kind 0), SourceSolution (purpose 0) and PatchedCopy (purpose 1) are the names the
+/// store uses; Replaced / BaseReplaced those of the unindexed fallback (kind 0 / any other kind).
+/// </summary>
+public enum FirmwareRelationshipDisplayKind { ParentOriginal, SameSoftware, RelatedFirmware,
+    FamilyRelated = ParentOriginal, SourceSolution = SameSoftware, PatchedCopy = RelatedFirmware,
+    Replaced = ParentOriginal, BaseReplaced = RelatedFirmware }
 /// <summary>
 /// A const is copied into calling assemblies at compile time, so changing it needs them rebuilt.
 /// </summary>

@@ -74,8 +74,8 @@ public sealed class FirmwareService : IFirmwareService
             else auditLog.Write("ExternalSourceCandidates", "Unavailable", knowledge.Error.ToString());
         }
         return new AnalysisResult(Path.GetFileName(path), analysis, MatchCategory.New, Array.Empty<LibraryEntry>(), inspection, null, history, databaseVariants,
-            representationMatches: representationMatches,
-            sourceKnowledge: sourceKnowledge);
+            RepresentationMatches: representationMatches,
+            SourceKnowledge: sourceKnowledge);
     }, "Analyze");
     async Task<IReadOnlyList<FirmwareRepresentationMatch>> FindRepresentationMatchesAsync(
         Stream input, long size, BinaryInspection? inspection, CancellationToken ct)
@@ -130,7 +130,7 @@ public sealed class FirmwareService : IFirmwareService
             });
         return bestByOriginal.Values.Select(x => new FirmwareRepresentationMatch(
             Original: x.Original,
-            Binary: x.Binary,
+            ReferenceBinary: x.Binary,
             Confidence: ConfidenceLevel.Possible,
             MatchedBytes: x.Comparison.MatchedBytes,
             Coverage: x.Comparison.Coverage,

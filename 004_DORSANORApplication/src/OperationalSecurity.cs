@@ -8,6 +8,10 @@ public interface IAuditLog { void Write(string eventName, string outcome, string
 /// </summary>
 public interface IExternalExportWriter { Task WriteAsync(string destination, Func<Stream,Task> write, CancellationToken ct = default); }
 public interface IProtectedKeyProvider { byte[] GetKey(); }
-public enum DorsanorFeature { Chat, Workshop, Export, Sync, Backup, Print, Configuration, LibraryWrite, LocalUse }
+/// <summary>
+/// Firmware is the local firmware library itself: using it (LocalUse), writing it (LibraryWrite)
+/// and importing into it (Import) are that one feature.
+/// </summary>
+public enum DorsanorFeature { Chat, Workshop, Export, Sync, Backup, Print, Configuration, Firmware, Logout, LibraryWrite = Firmware, LocalUse = Firmware, Import = Firmware, ManualBackupRestore = Backup }
 public interface IStorageInformationService { Task<StorageInformation> GetAsync(CancellationToken ct = default); }
-public enum WindowStartup { LastSize, Maximized }
+public enum WindowStartup { LastSize, Maximized, Normal = LastSize }

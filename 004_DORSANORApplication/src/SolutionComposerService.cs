@@ -18,7 +18,7 @@ public sealed class SolutionComposerService : ISolutionComposer
 
     public Task<Outcome<SolutionComposerAvailability>> AvailabilityAsync(Guid originalVariantId, string? targetOriginalSha256 = null, Guid? targetVariantId = null, CancellationToken ct = default) => Guard(async () =>
     {
-        var library = await _metadata.ListAsync(cancellationToken: ct);
+        var library = await _metadata.ListAsync(ct: ct);
         var original = library.SingleOrDefault(x => x.Variant.VariantId == originalVariantId && x.Variant.State == FirmwareState.OriginalReference) ?? throw new OperationFailure(ErrorCode.InvalidInput);
         var target = targetOriginalSha256?.Trim() ?? "";
         var representations = await ReadOriginalRepresentationsAsync(original, ct);
@@ -33,8 +33,7 @@ public sealed class SolutionComposerService : ISolutionComposer
             applied = evaluation.Applied;
         }
         else selectable = options.OrderBy(x => x.ModificationName, StringComparer.CurrentCultureIgnoreCase).ThenBy(x => x.VersionLabel, StringComparer.CurrentCultureIgnoreCase).ThenBy(x => x.VariantId).ToArray();
-        var availability = new SolutionComposerAvailability(original, selectable.Where(x => x.IsBaseStage).ToArray(), selectable.Where(x => !x.IsBaseStage).ToArray(), target) { AppliedOptions = applied };
-        availability.TargetVariantId = targetVariantId;
+        var availability = new SolutionComposerAvailability(original, selectable.Where(x => x.IsBaseStage).ToArray(), selectable.Where(x => !x.IsBaseStage).ToArray(), target) { AppliedOptions = applied, TargetVariantId = targetVariantId };
         if (_projectSources is null) return availability;
         var sources = await _projectSources.CandidatesAsync(originalVariantId, target, ct);
         // Project sources are optional; when they fail, the single-file result is still returned.
@@ -151,7 +150,7 @@ public sealed class SolutionComposerService : ISolutionComposer
 
     private async Task<byte[]> BuildTargetRepresentationDemoAsync(LibraryEntry original, IReadOnlyList<SolutionComposerOption> sources, string targetOriginalSha256, Guid? targetVariantId, CancellationToken ct)
     {
-        var library = await _metadata.ListAsync(cancellationToken: ct);
+        var library = await _metadata.ListAsync(ct: ct);
         var target = await ReadTargetAsync(original, targetOriginalSha256, targetVariantId, library, ct);
         var targetOriginal = target.Baseline;
         var result = (byte[])target.Current.Clone();
@@ -485,7 +484,7 @@ public sealed class SolutionComposerService : ISolutionComposer
 
     private async Task<(LibraryEntry Original, IReadOnlyList<SolutionComposerOption> Sources, IReadOnlyList<LibraryEntry> Library)> ResolveAsync(SolutionComposerSelection selection, CancellationToken ct)
     {
-        var library = await _metadata.ListAsync(cancellationToken: ct);
+        var library = await _metadata.ListAsync(ct: ct);
         var original = library.SingleOrDefault(x => x.Variant.VariantId == selection.OriginalVariantId && x.Variant.State == FirmwareState.OriginalReference) ?? throw new OperationFailure(ErrorCode.InvalidInput);
         var options = (await BuildOptionsAsync(original, library, ct)).ToArray();
         // Without deduplication every variant ID stays selectable, so an ID picked from a

@@ -8,16 +8,23 @@ public enum SourceArtifactKind
     /// </summary>
     Unknown,
     WinOlsProject,
-    CalibrationSource
+    CalibrationSource,
+    ProjectSource = WinOlsProject,
+    Calibration = CalibrationSource
 }
 
+/// <summary>
+/// Stored as a number (CHECK 0..4); callers sort on it, so Exact stays above Structural.
+/// </summary>
 public enum SourceEvidenceStatus
 {
-    Unknown,
-    Possible,
-    Verified,
-    Conflict,
-    Rejected
+    None,
+    Structural,
+    Exact,
+    Blocked,
+    Rejected,
+    /// <summary>No evidence found; never stored, the same value as None.</summary>
+    Missing = None
 }
 
 /// <summary>
@@ -27,28 +34,40 @@ public enum EvidenceOrigin
 {
     MachineExtracted,
     UserEntered,
-    UserConfirmed
+    UserConfirmed,
+    Machine = MachineExtracted,
+    StandardProcedure = MachineExtracted,
+    UserAssertion = UserEntered
 }
 
 public enum SourceGenerationReadiness
 {
     Blocked,
     Experimental,
-    Ready
+    Verified
 }
 
 public enum RelationshipKind
 {
     ParentOriginal,
     DerivedModified,
-    RelatedFirmware
+    RelatedFirmware,
+    Modification = ParentOriginal,
+    /// <summary>Kind 0 is the one kind shown apart from the others (as Replaced / FamilyRelated).</summary>
+    Replaces = ParentOriginal,
+    DerivedFrom = DerivedModified,
+    Duplicate = RelatedFirmware
 }
 
 public enum FirmwareState
 {
     Unknown,
     Original,
-    Modified
+    Modified,
+    OriginalReference = Original,
+    Solution = Modified,
+    ReadyVariant = Modified,
+    Developer = Modified
 }
 
 public enum ChecksumStatus
@@ -58,7 +77,15 @@ public enum ChecksumStatus
     Valid,
     Invalid,
     CorrectedByCalibrator,
-    CorrectedByFlasher
+    CorrectedByFlasher,
+    /// <summary>Checksum verified, calibration verification number not available.</summary>
+    ChecksumKnownCvnMissing,
+    NotValidated = NotDetermined,
+    Unchecked = NotDetermined,
+    NotFound = NotDetermined,
+    Unconfirmed = NotDetermined,
+    Certified = Valid,
+    CertificationFailed = Invalid
 }
 
 public enum ConfidenceLevel
@@ -68,7 +95,15 @@ public enum ConfidenceLevel
     Verified,
     HighConfidence,
     Possible,
-    Conflict
+    Conflict,
+    /// <summary>Likely but not established; counted with Definite and High, unlike Possible.</summary>
+    Probable,
+    /// <summary>No analysis result could be produced.</summary>
+    Failed,
+    None = Unknown,
+    Definite = VerifiedExact,
+    Confirmed = Verified,
+    High = HighConfidence
 }
 
 public enum MatchCategory
@@ -77,5 +112,7 @@ public enum MatchCategory
     ExactFileMatch,
     ExactCanonicalFirmwareMatch,
     SameSoftware,
-    RelatedFirmware
+    RelatedFirmware,
+    New = Unknown,
+    AlreadyStored = ExactFileMatch
 }
