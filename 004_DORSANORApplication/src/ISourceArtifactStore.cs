@@ -52,10 +52,10 @@ public interface ISourceArtifactStore
         IReadOnlyList<SourceFirmwareRelation> relations,
         CancellationToken ct = default);
     /// <summary>
-    /// Returns null when nothing was archived; Remaining reports whether other references to the
-    /// binary still exist, which decides whether its payload may be deleted.
+    /// Returns null when nothing was archived; BinaryStillUsed reports whether other references to
+    /// the binary still exist, which decides whether its payload may be deleted.
     /// </summary>
-    Task<(BinaryObject Binary, bool Remaining)?> ArchiveAsync(
+    Task<(BinaryObject Binary, bool BinaryStillUsed)?> ArchiveAsync(
         Guid sourceArtifactId,
         CancellationToken ct = default);
     /// <summary>
