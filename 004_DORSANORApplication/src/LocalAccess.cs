@@ -15,7 +15,8 @@ public sealed record LocalAccessLockoutStatus(int FailedAttempts, DateTimeOffset
 public static class LocalAccessPolicy
 {
   /// <summary>
-  /// Example: 6 failures give 14 days, 7 give 28; the exponent stops growing after 26 failures.
+  /// Example: 6 failures give 14 days, 7 give 28; the exponent stops growing after 25 failures,
+  /// where the duration is still within TimeSpan (14 days * 2^20 is not).
   /// </summary>
   public static TimeSpan? LockoutDuration(int failures) => failures switch
   {
@@ -23,6 +24,6 @@ public static class LocalAccessPolicy
     3 => TimeSpan.FromMinutes(15),
     4 => TimeSpan.FromHours(12),
     5 => TimeSpan.FromHours(36),
-    _ => TimeSpan.FromDays(14 * Math.Pow(2, Math.Min(failures - 6, 20))),
+    _ => TimeSpan.FromDays(14 * Math.Pow(2, Math.Min(failures - 6, 19))),
   };
 }

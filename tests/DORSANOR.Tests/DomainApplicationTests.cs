@@ -161,7 +161,7 @@ public sealed class DomainApplicationTests
         Assert.Equal(TimeSpan.FromHours(12), LocalAccessPolicy.LockoutDuration(4));
         Assert.Equal(TimeSpan.FromHours(36), LocalAccessPolicy.LockoutDuration(5));
         Assert.Equal(TimeSpan.FromDays(28), LocalAccessPolicy.LockoutDuration(7));
-        Assert.Equal(LocalAccessPolicy.LockoutDuration(26), LocalAccessPolicy.LockoutDuration(40));
+        Assert.Equal(LocalAccessPolicy.LockoutDuration(25), LocalAccessPolicy.LockoutDuration(int.MaxValue));
         var status = new LocalAccessLockoutStatus(5, DateTimeOffset.UnixEpoch.AddHours(1));
         Assert.Equal(TimeSpan.FromDays(14), status.NextFailureLockout);
         Assert.True(status.IsLocked(DateTimeOffset.UnixEpoch));
