@@ -541,7 +541,7 @@ public static class BackupMerge
     {
         // Keep or Skip, or no choice at all, leaves the current rows. Incoming rows are only used
         // to replace or merge rows that already exist by key; new keys are never added here.
-        if (!resolutions.TryGetValue(type, out var choice) || choice is BackupConflictChoice.Keep or BackupConflictChoice.Skip)
+        if (!resolutions.TryGetValue(type, out var choice) || choice is BackupConflictChoice.KeepLocal or BackupConflictChoice.Skip)
             return current;
         var replacements = incoming.ToDictionary(key);
         var dict = current.ToDictionary(key);

@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using DORSANOR.Application.Services;
 
 namespace DORSANOR.Sync;
 
@@ -46,7 +45,7 @@ public enum SyncConflictResolution
 }
 
 public enum BackupConflictChoice { KeepLocal, UseIncoming, Merge, Skip }
-public enum BackupDuplicateChoice { Merge, Skip, SeparateLogicalRecord }
+public enum BackupDuplicateChoice { Merge, Skip, SeparateLogicalRecord, RestoreRetired }
 public interface ISyncKeyStore { Task<byte[]?> LoadAsync(CancellationToken ct = default); Task SaveAsync(byte[] key, CancellationToken ct = default); Task ClearAsync(CancellationToken ct = default); }
 public interface IGoogleOAuthTokenStore { Task<GoogleOAuthToken?> LoadAsync(CancellationToken ct = default); Task SaveAsync(GoogleOAuthToken token, CancellationToken ct = default); Task ClearAsync(CancellationToken ct = default); }
 public interface ISyncRestoreCoordinator { ValueTask<IAsyncDisposable> EnterSyncAsync(CancellationToken ct = default); ValueTask<IAsyncDisposable> EnterRestoreAsync(CancellationToken ct = default); }

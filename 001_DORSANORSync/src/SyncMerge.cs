@@ -54,12 +54,8 @@ public static partial class SyncMerge
         // outranks both parents. Provenance is grouped again by id, keeping the first entry for
         // each id.
         var dataset = new SyncDataset(local.DeviceId, Math.Max(local.BaseRevision, remote.BaseRevision) + 1, DateTimeOffset.UtcNow, binaries, provenance.GroupBy(x => x.ProvenanceId).Select(x => x.First()).ToArray(), firmware, vehicleVariants, solutions, relationships, customers, vehicles, comments, associations)
-        { BundleFiles = bundleFiles, RelationshipAnnotations = annotations, LibraryLogos = logos, FirmwareDatabaseHiddenVariants = hiddenVariants, AccountSettings = account } with { };
-        dataset.SourceArtifacts = sourceArtifacts;
-        dataset.SourceArtifactSolutions = sourceSolutions;
-        dataset.SourceArtifactEvidence = sourceEvidence;
-        dataset.SourceFirmwareRelations = sourceRelations;
-        dataset.GeneratedSolutionLineage = lineage;
+        { BundleFiles = bundleFiles, RelationshipAnnotations = annotations, LibraryLogos = logos, FirmwareDatabaseHiddenVariants = hiddenVariants, AccountSettings = account } with
+        { SourceArtifacts = sourceArtifacts, SourceArtifactSolutions = sourceSolutions, SourceArtifactEvidence = sourceEvidence, SourceFirmwareRelations = sourceRelations, GeneratedSolutionLineage = lineage };
         return new SyncMergeResult(dataset, conflicts);
     }
 
