@@ -182,6 +182,13 @@ public static class BackupMerge
             var sourceVariant = incoming.Variants.Single(x => x.VariantId == item.IncomingVariantId);
             switch (selected.Value.Choice)
             {
+                case BackupDuplicateChoice.RestoreRetired:
+                    // The duplicate comes back under its own ids but archived, so it is kept beside
+                    // the active local variant without becoming active. Equal ids are one record:
+                    // that is left to the normal merge.
+                    if (sourceVariant.VariantId != item.ExistingVariantId)
+                        variants[variants.FindIndex(x => x.VariantId == sourceVariant.VariantId)] = sourceVariant with { ArchivedAt = DateTimeOffset.UtcNow };
+                    break;
                 case BackupDuplicateChoice.Skip:
                     variants.RemoveAll(x => x.VariantId == sourceVariant.VariantId);
                     solutions.RemoveAll(x => x.VariantId == sourceVariant.VariantId);

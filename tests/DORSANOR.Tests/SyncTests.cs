@@ -127,6 +127,11 @@ public class SyncTests
         Assert.Equal("Local", kept.Dataset.Customers.Single().DisplayName);
         Assert.Equal(new[] { localFile }, kept.Dataset.Variants.Select(v => v.VariantId));
 
+        choices[incomingFile] = new(BackupDuplicateChoice.RestoreRetired);
+        var retired = BackupMerge.Plan(local, BackupMerge.ApplyExactDuplicateChoices(local, incoming, choices), new Dictionary<string, BackupConflictChoice> { ["Customer"] = BackupConflictChoice.KeepLocal });
+        Assert.NotNull(retired.Dataset.Variants.Single(v => v.VariantId == incomingFile).ArchivedAt);
+        Assert.Null(retired.Dataset.Variants.Single(v => v.VariantId == localFile).ArchivedAt);
+
         var taken = BackupMerge.Plan(local, incoming, new Dictionary<string, BackupConflictChoice> { ["Customer"] = BackupConflictChoice.UseIncoming });
         Assert.Equal("Incoming", taken.Dataset.Customers.Single().DisplayName);
     }
