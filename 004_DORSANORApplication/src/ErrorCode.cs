@@ -40,12 +40,10 @@ public enum ErrorCode
     AnonymousAccessBlocked,
     DeviceAccessConfirmationRequired,
     DeviceAccessBlocked,
+    FilesystemUnsafe,
+    PathOutsideVault,
     /// <summary>Protected local state (password, lockout) could not be read or written intact.</summary>
     IntegrityFailure,
-    /// <summary>An external path names a place inside the application's own protected folders.</summary>
-    PathOutsideVault,
-    /// <summary>The folders cannot be made private to the current user.</summary>
-    FilesystemUnsafe,
     /// <summary>The operation is not available in the current state (e.g. a password already set).</summary>
     Unavailable,
     /// <summary>The customer, vehicle or variant named by the call does not exist.</summary>
