@@ -1,0 +1,178 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using DORSANOR.Application;
+using DORSANOR.Domain;
+using DORSANOR.Infrastructure;
+using DORSANOR.Stubs.DorsanorServer;
+using DORSANOR.Sync;
+using Xunit;
+
+namespace DORSANOR.Tests;
+
+/// <summary>
+/// The DORSANOR server client (DorsanorServerSyncControl) against the stand-in server started
+/// in-process, behind the licence gate: each device is an AppPaths root composed as
+/// ServiceRegistration composes it, with an HttpClient that trusts the stand-in's certificate.
+/// </summary>
+public sealed class DorsanorServerTests : IAsyncLifetime
+{
+    private const string Email = "owner@example.test", Password = "correct horse";
+    private readonly string root = Directory.CreateTempSubdirectory("dorsanor-server-").FullName;
+    private DorsanorServerHost server = null!;
+    private HttpClient http = null!;
+
+    public async Task InitializeAsync()
+    {
+        server = await DorsanorServerHost.StartAsync(Path.Combine(root, "server"));
+        // SSL_CERT_FILE set inside a running process does not reach the native TLS, so the client
+        // takes an HttpClient that trusts the stand-in's certificate, as the composition hands one in.
+        var handler = new SocketsHttpHandler();
+        handler.SslOptions.CertificateChainPolicy = new X509ChainPolicy { TrustMode = X509ChainTrustMode.CustomRootTrust };
+        handler.SslOptions.CertificateChainPolicy.CustomTrustStore.Add(X509Certificate2.CreateFromPem(File.ReadAllText(server.CertificatePemPath)));
+        http = new HttpClient(handler);
+    }
+
+    public async Task DisposeAsync()
+    {
+        http.Dispose();
+        await server.DisposeAsync();
+        Directory.Delete(root, true);
+    }
+
+    private sealed record Device(AppPaths Paths, SqliteMetadataRepository Repository, EncryptedVaultStore Vault, DorsanorAccountSessionStore Sessions, DorsanorServerSyncControl Control);
+
+    private async Task<Device> DeviceAsync(string name)
+    {
+        var paths = new AppPaths(Path.Combine(root, name));
+        paths.Initialize();
+        var log = new JsonAuditLog(paths);
+        var repository = new SqliteMetadataRepository(paths, log);
+        await repository.InitializeAsync();
+        var states = new JsonSyncStateStore(paths);
+        var sessions = new DorsanorAccountSessionStore(paths);
+        var vault = new EncryptedVaultStore(paths, new WindowsProtectedKeyProvider(paths, log), log);
+        var control = new DorsanorServerSyncControl(http, new DorsanorServerConfiguration(server.BaseUri, ""), paths, sessions,
+            new DorsanorDeviceKeyStore(paths), states, new WindowsSyncKeyStore(paths), new SqliteSyncDatasetStore(paths, vault, states),
+            new SyncRestoreCoordinator(), new LibraryLogoSyncStore(paths), new SyncAppliedNotifier(), log);
+        return new Device(paths, repository, vault, sessions, control);
+    }
+
+    /// <summary>
+    /// Stores a payload in the vault and a firmware variant over it, as an import does.
+    /// </summary>
+    private static async Task StoreFirmwareAsync(Device device, byte[] payload, string[]? recipients = null)
+    {
+        var sha = Convert.ToHexString(SHA256.HashData(payload));
+        var binary = new BinaryObject(Guid.NewGuid(), sha, payload.Length, await device.Vault.StoreAsync(new MemoryStream(payload), new FileAnalysis(payload.Length, sha)), DateTimeOffset.UtcNow);
+        var firmware = new FirmwareRecord(Guid.NewGuid(), new UserMetadata());
+        await using var session = await device.Repository.BeginImportAsync();
+        await session.SaveAsync(binary, true, new ProvenanceRecord(Guid.NewGuid(), binary.BinaryId, "ecu.bin", "test", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, ""), firmware,
+            new FirmwareVariant(Guid.NewGuid(), firmware.FirmwareId, binary.BinaryId, FirmwareState.Original, "Stock") { SyncRecipientDeviceIds = recipients }, [], default);
+        await session.CommitAsync(default);
+    }
+
+    private async Task RegisterAsync(Device device)
+    {
+        var challenge = await device.Control.StartRegistrationAsync(Email, Password, "en-US");
+        var wrong = await Assert.ThrowsAsync<DorsanorServerException>(() => device.Control.VerifyRegistrationAsync(challenge.ChallengeId, "x"));
+        Assert.Equal("DORSANOR_REGISTRATION_CODE_INVALID", wrong.Code);
+        var account = await device.Control.VerifyRegistrationAsync(challenge.ChallengeId, server.ReadRegistrationCode(Email));
+        Assert.Equal("ACTIVE", account.Status);
+    }
+
+    private static async Task<SyncState> SyncAsync(Device device)
+    {
+        await device.Control.SyncNowAsync();
+        var state = await device.Control.StateAsync();
+        Assert.Null(state.LastError);
+        return state;
+    }
+
+    [Fact]
+    public async Task RegistrationAndLoginGiveAnAccountAndASession()
+    {
+        var device = await DeviceAsync("a");
+        await RegisterAsync(device);
+        var taken = await Assert.ThrowsAsync<DorsanorServerException>(() => device.Control.StartRegistrationAsync(Email.ToUpperInvariant(), Password, "en-US"));
+        Assert.Equal("DORSANOR_EMAIL_TAKEN", taken.Code);
+        var refused = await Assert.ThrowsAsync<DorsanorServerException>(() => device.Control.LoginAsync(Email, "wrong", "Workshop"));
+        Assert.Equal("DORSANOR_INVALID_CREDENTIALS", refused.Code);
+
+        var account = await device.Control.LoginAsync(Email, Password, "Workshop");
+        Assert.True(account.IsPrimary);
+        var session = await device.Sessions.LoadAsync();
+        Assert.Equal(account.AccountId, session!.AccountId);
+        Assert.True(session.DeviceKeyBound);
+        // The account is unpaid: no paid feature, and the entitlements are kept in the session.
+        var entitlements = await device.Control.GetEntitlementsAsync();
+        Assert.False(entitlements!.Sync || entitlements.Export || entitlements.Backup);
+        Assert.Equal(entitlements, (await device.Sessions.LoadAsync())!.Entitlements);
+
+        await device.Control.LogoutAsync();
+        Assert.Null(await device.Sessions.LoadAsync());
+        Assert.Null(await device.Control.GetEntitlementsAsync());
+    }
+
+    [Fact]
+    public async Task TwoDevicesOfOneAccountExchangeChangeRecords()
+    {
+        var a = await DeviceAsync("a");
+        var b = await DeviceAsync("b");
+        await RegisterAsync(a);
+        await a.Control.LoginAsync(Email, Password, "Workshop");
+        Assert.False((await b.Control.LoginAsync(Email, Password, "Laptop")).IsPrimary);
+        var notEnabled = await Assert.ThrowsAsync<DorsanorServerException>(() => a.Control.ConnectAsync("shared passphrase"));
+        Assert.Equal("DORSANOR_SYNC_NOT_ENABLED", notEnabled.Code);
+        Assert.False(await a.Control.IsSyncKeyConfiguredAsync());
+        await a.Control.RequestSyncAsync(2);
+
+        var customer = await a.Repository.SaveCustomerAsync(new CustomerEdit(null, "Alice"));
+        var payload = RandomNumberGenerator.GetBytes(100_000);
+        await StoreFirmwareAsync(a, payload);
+        // Addressed to another device only, so it does not reach b.
+        await StoreFirmwareAsync(a, RandomNumberGenerator.GetBytes(1000), ["another-device"]);
+        await a.Control.ConnectAsync("shared passphrase");
+        Assert.Equal(2, (await a.Control.StateAsync()).ActiveDevices);
+        // Another passphrase cannot read the records, and the key it gave is not kept.
+        await Assert.ThrowsAnyAsync<CryptographicException>(() => b.Control.ConnectAsync("other passphrase"));
+        Assert.False(await b.Control.IsSyncKeyConfiguredAsync());
+        await b.Control.ConnectAsync("shared passphrase");
+        Assert.Equal("Alice", Assert.Single(await b.Repository.CustomersAsync()).DisplayName);
+        var received = new MemoryStream();
+        await b.Vault.CopyVerifiedAsync(Assert.Single(await b.Repository.ListAsync()).Binary, received);
+        Assert.Equal(payload, received.ToArray());
+
+        // The way back, and nothing left to send once both have the same records.
+        await b.Repository.SaveCustomerAsync(new CustomerEdit(customer, "Alice Smith"));
+        await SyncAsync(b);
+        await SyncAsync(a);
+        Assert.Equal("Alice Smith", Assert.Single(await a.Repository.CustomersAsync()).DisplayName);
+        Assert.False((await SyncAsync(b)).Pending);
+
+        // Both change the record: the second to sync finds the conflict and sends nothing.
+        await a.Repository.SaveCustomerAsync(new CustomerEdit(customer, "A"));
+        await b.Repository.SaveCustomerAsync(new CustomerEdit(customer, "B"));
+        await SyncAsync(a);
+        await b.Control.SyncNowAsync();
+        var state = await b.Control.StateAsync();
+        Assert.True(state.Conflict && state.Pending);
+        Assert.Equal("Customer", Assert.Single(state.Conflicts!).EntityType);
+        await SyncAsync(a);
+        Assert.Equal("A", Assert.Single(await a.Repository.CustomersAsync()).DisplayName);
+    }
+
+    [Fact]
+    public async Task TheStandInRefusesTheLocalAccessLeaseSoTheGateRefuses()
+    {
+        var device = await DeviceAsync("a");
+        var refused = await Assert.ThrowsAsync<DorsanorServerException>(() => device.Control.GetLocalAccessLeaseAsync());
+        Assert.Equal("DORSANOR_LOCAL_ACCESS_DENIED", refused.Code);
+
+        var log = new JsonAuditLog(device.Paths);
+        var states = new JsonSyncStateStore(device.Paths);
+        var access = new LocalDeviceAccessStore(device.Paths, new DorsanorServerConfiguration(server.BaseUri, ""), new DorsanorDeviceKeyStore(device.Paths),
+            states, device.Sessions, log);
+        var gate = new DorsanorFeatureAccess(device.Paths, device.Sessions, device.Control, log, null, access);
+        Assert.False((await gate.CheckAsync(DorsanorFeature.LocalUse)).Allowed);
+    }
+}
