@@ -25,6 +25,7 @@ if (publish is not null) Console.WriteLine($"Published {version} as release {hos
 Console.WriteLine($"Base URL:               {host.BaseUri}");
 Console.WriteLine($"Certificate PEM:        {host.CertificatePemPath}");
 Console.WriteLine($"Update public key PEM:  {host.UpdatePublicKeyPemPath}");
+Console.WriteLine($"Registration codes:     {Path.Combine(Path.GetFullPath(data), "mail")}/<email>.txt");
 Console.WriteLine();
 Console.WriteLine($"export DORSANOR_SERVER_BASE_URL='{host.BaseUri}'");
 Console.WriteLine($"export SSL_CERT_FILE='{host.CertificatePemPath}'");
