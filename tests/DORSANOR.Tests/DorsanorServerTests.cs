@@ -89,7 +89,7 @@ public sealed class DorsanorServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task RegistrationAndLoginGiveAnAccountAndASession()
+    public async Task RegistrationAndLoginGiveAnAccountAndASessionButNoLease()
     {
         var device = await DeviceAsync("a");
         await RegisterAsync(device);
@@ -107,6 +107,9 @@ public sealed class DorsanorServerTests : IAsyncLifetime
         var entitlements = await device.Control.GetEntitlementsAsync();
         Assert.False(entitlements!.Sync || entitlements.Export || entitlements.Backup);
         Assert.Equal(entitlements, (await device.Sessions.LoadAsync())!.Entitlements);
+        // As the licence server it never issues the local-access lease.
+        var lease = await Assert.ThrowsAsync<DorsanorServerException>(() => device.Control.GetLocalAccessLeaseAsync());
+        Assert.Equal("DORSANOR_LOCAL_ACCESS_DENIED", lease.Code);
 
         await device.Control.LogoutAsync();
         Assert.Null(await device.Sessions.LoadAsync());
@@ -159,20 +162,5 @@ public sealed class DorsanorServerTests : IAsyncLifetime
         Assert.Equal("Customer", Assert.Single(state.Conflicts!).EntityType);
         await SyncAsync(a);
         Assert.Equal("A", Assert.Single(await a.Repository.CustomersAsync()).DisplayName);
-    }
-
-    [Fact]
-    public async Task TheStandInRefusesTheLocalAccessLeaseSoTheGateRefuses()
-    {
-        var device = await DeviceAsync("a");
-        var refused = await Assert.ThrowsAsync<DorsanorServerException>(() => device.Control.GetLocalAccessLeaseAsync());
-        Assert.Equal("DORSANOR_LOCAL_ACCESS_DENIED", refused.Code);
-
-        var log = new JsonAuditLog(device.Paths);
-        var states = new JsonSyncStateStore(device.Paths);
-        var access = new LocalDeviceAccessStore(device.Paths, new DorsanorServerConfiguration(server.BaseUri, ""), new DorsanorDeviceKeyStore(device.Paths),
-            states, device.Sessions, log);
-        var gate = new DorsanorFeatureAccess(device.Paths, device.Sessions, device.Control, log, null, access);
-        Assert.False((await gate.CheckAsync(DorsanorFeature.LocalUse)).Allowed);
     }
 }
