@@ -300,7 +300,7 @@ ON CONFLICT(SourceArtifactId,SourceSolutionId,FirmwareVariantId) DO UPDATE SET
     /// anything live still references the binary, so the caller decides whether its stored content
     /// can go.
     /// </summary>
-    public async Task<(BinaryObject Binary, bool Remaining)?> ArchiveAsync(Guid sourceArtifactId, CancellationToken ct = default)
+    public async Task<(BinaryObject Binary, bool BinaryStillUsed)?> ArchiveAsync(Guid sourceArtifactId, CancellationToken ct = default)
     {
         using var db=Open();
         using var transaction=db.BeginTransaction();
