@@ -10,7 +10,8 @@ public static class ServiceRegistration
 {
     /// <summary>
     /// Registers everything as a singleton; paths is registered as given and shared by all
-    /// services.
+    /// services. The project-file reader (IArtifactClassifier and its ISourceArtifactAnalyzer) is
+    /// not part of it: the caller adds one before building the provider.
     /// </summary>
     public static IServiceCollection AddLocalInfrastructure(this IServiceCollection services, AppPaths paths)
     {
@@ -20,6 +21,7 @@ public static class ServiceRegistration
         // consumers share a single log.
         services.AddSingleton<IAuditLog>(sp => sp.GetRequiredService<JsonAuditLog>());
         services.AddSingleton<ISafeFileSource, SafeFileSource>();
+        services.AddSingleton<IFileAnalyzer, FileAnalyzer>();
         services.AddSingleton<IProtectedKeyProvider, WindowsProtectedKeyProvider>();
         services.AddSingleton<IVaultStore, EncryptedVaultStore>();
         services.AddSingleton<SqliteMetadataRepository>();
