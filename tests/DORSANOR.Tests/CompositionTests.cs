@@ -1,0 +1,84 @@
+using DORSANOR.Application;
+using DORSANOR.Domain;
+using DORSANOR.Infrastructure;
+using DORSANOR.Stubs.ProjectReader;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Xunit;
+
+namespace DORSANOR.Tests;
+
+/// <summary>
+/// The library as its caller composes it (AddLocalInfrastructure and the stand-in project-file
+/// reader), each test under its own temporary AppPaths root.
+/// </summary>
+public sealed class CompositionTests : IAsyncLifetime
+{
+    private readonly string root = Directory.CreateTempSubdirectory("dorsanor-composition-").FullName;
+    private readonly ServiceCollection services = new();
+    private AppPaths paths = null!;
+    private ServiceProvider? provider;
+
+    public Task InitializeAsync()
+    {
+        paths = new AppPaths(Path.Combine(root, "library"));
+        paths.Initialize();
+        services.AddLocalInfrastructure(paths).AddProjectReader();
+        return Task.CompletedTask;
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (provider is not null) await provider.DisposeAsync();
+        Directory.Delete(root, true);
+    }
+
+    private async Task<IFirmwareService> FirmwareAsync()
+    {
+        provider = services.BuildServiceProvider();
+        await provider.GetRequiredService<IMetadataRepository>().InitializeAsync();
+        return provider.GetRequiredService<IFirmwareService>();
+    }
+
+    /// <summary>Imports a small file from outside the library as an Original.</summary>
+    private async Task<Outcome<ImportResult>> ImportAsync(IFirmwareService firmware)
+    {
+        var file = Path.Combine(root, "firmware.bin");
+        await File.WriteAllBytesAsync(file, Enumerable.Range(0, 4096).Select(x => (byte)(x * 7)).ToArray());
+        FileAnalysis expected;
+        await using (var input = File.OpenRead(file)) expected = await provider!.GetRequiredService<IFileAnalyzer>().AnalyzeAsync(input);
+        return await firmware.ImportAsync(new ImportRequest(file, expected, new UserMetadata(), FirmwareState.Original,
+            "firmware", "", "test", DateTimeOffset.UtcNow, ""));
+    }
+
+    [Fact]
+    public void Every_registered_service_resolves()
+    {
+        provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });
+        foreach (var descriptor in services)
+            Assert.NotNull(provider.GetRequiredService(descriptor.ServiceType));
+    }
+
+    [Fact]
+    public async Task Without_a_server_the_gate_refuses_library_calls_with_ConnectionRequired()
+    {
+        services.Replace(ServiceDescriptor.Singleton(new DorsanorServerConfiguration(null, "")));
+        var firmware = await FirmwareAsync();
+
+        Assert.Equal(ErrorCode.ConnectionRequired, (await ImportAsync(firmware)).Error);
+        Assert.Equal(ErrorCode.ConnectionRequired, (await firmware.LibraryAsync()).Error);
+    }
+
+    [Fact]
+    public async Task Without_the_gate_the_composed_library_imports_a_file_and_lists_it()
+    {
+        services.RemoveAll<IDorsanorFeatureAccess>();
+        var firmware = await FirmwareAsync();
+
+        var import = await ImportAsync(firmware);
+        Assert.True(import.Succeeded, import.Error.ToString());
+        var library = await firmware.LibraryAsync();
+        Assert.True(library.Succeeded, library.Error.ToString());
+        Assert.Equal(import.Value.VariantId, Assert.Single(library.Value).Variant.VariantId);
+    }
+}
