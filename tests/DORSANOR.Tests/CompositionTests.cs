@@ -1,9 +1,11 @@
 using DORSANOR.Application;
 using DORSANOR.Domain;
 using DORSANOR.Infrastructure;
+using DORSANOR.Stubs.DorsanorServer;
 using DORSANOR.Stubs.ProjectReader;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
 namespace DORSANOR.Tests;
@@ -59,14 +61,25 @@ public sealed class CompositionTests : IAsyncLifetime
             Assert.NotNull(provider.GetRequiredService(descriptor.ServiceType));
     }
 
-    [Fact]
-    public async Task Without_a_server_the_gate_refuses_library_calls_with_ConnectionRequired()
+    /// <summary>
+    /// With the licence gate in force and no lease: no server configured, or the stand-in server
+    /// refusing the lease as it always does.
+    /// </summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Without_a_lease_the_gate_refuses_library_calls_with_ConnectionRequired(bool server)
     {
-        services.Replace(ServiceDescriptor.Singleton(new DorsanorServerConfiguration(null, "")));
+        await using var host = server ? await DorsanorServerHost.StartAsync(Path.Combine(root, "server")) : null;
+        var recorder = new Recorder(host);
+        services.Replace(ServiceDescriptor.Singleton(new DorsanorServerConfiguration(host?.BaseUri, "")));
+        services.Replace(ServiceDescriptor.Singleton(new HttpClient(recorder)));
         var firmware = await FirmwareAsync();
 
         Assert.Equal(ErrorCode.ConnectionRequired, (await ImportAsync(firmware)).Error);
         Assert.Equal(ErrorCode.ConnectionRequired, (await firmware.LibraryAsync()).Error);
+        // With a server, the refusal is its answer to the lease request, not a failed connection.
+        Assert.Equal(server, recorder.Exchanges.Contains(("/dorsanor/devices/local-access", 403)));
     }
 
     [Fact]
@@ -80,5 +93,29 @@ public sealed class CompositionTests : IAsyncLifetime
         var library = await firmware.LibraryAsync();
         Assert.True(library.Succeeded, library.Error.ToString());
         Assert.Equal(import.Value.VariantId, Assert.Single(library.Value).Variant.VariantId);
+    }
+
+    /// <summary>
+    /// Trusts the stand-in server's own certificate and records each request's path and status.
+    /// </summary>
+    private sealed class Recorder : DelegatingHandler
+    {
+        public List<(string Path, int Status)> Exchanges { get; } = new();
+
+        public Recorder(DorsanorServerHost? host)
+        {
+            var trusted = host is null ? null : X509Certificate2.CreateFromPem(File.ReadAllText(host.CertificatePemPath));
+            InnerHandler = new HttpClientHandler
+            {
+                ServerCertificateCustomValidationCallback = (_, certificate, _, _) => trusted is not null && certificate is not null && certificate.RawData.SequenceEqual(trusted.RawData)
+            };
+        }
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var response = await base.SendAsync(request, ct);
+            lock (Exchanges) Exchanges.Add((request.RequestUri!.AbsolutePath, (int)response.StatusCode));
+            return response;
+        }
     }
 }
