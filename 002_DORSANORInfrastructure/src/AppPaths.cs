@@ -30,6 +30,7 @@ public sealed class AppPaths
     public string LocalDeviceAccess => Path.Combine(Keys, "dorsanor-local-device-access.dpapi");
     public string ServerSyncQueue => Path.Combine(Root, "server-sync-queue.json");
     public string ServerSyncBaseline => Path.Combine(Root, "server-sync-baseline.json");
+    public string DorsanorTariffs => Path.Combine(Root, "dorsanor-tariffs.json");
     public string Updates => Path.Combine(Root, "updates");
     public string SyncBaseline => Path.Combine(Root, "last-successful-sync.lfvsync");
 

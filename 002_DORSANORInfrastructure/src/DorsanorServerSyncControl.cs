@@ -11,7 +11,7 @@ namespace DORSANOR.Infrastructure;
 
 /// <summary>
 /// The client of the DORSANOR server: accounts and sessions, entitlements and quotas, the
-/// local-access lease, and record sync of the library through per-record AES-GCM change records
+/// local-access lease, password recovery, devices, support tickets, chat, tariffs, and record sync of the library through per-record AES-GCM change records
 /// (DatasetRecords) with their recipients, binaries by SHA-256, a durable queue and a baseline.
 /// </summary>
 internal sealed class DorsanorServerSyncControl(
@@ -26,7 +26,9 @@ internal sealed class DorsanorServerSyncControl(
     ISyncRestoreCoordinator restore,
     LibraryLogoSyncStore logos,
     SyncAppliedNotifier applied,
-    IAuditLog audit) : ISyncControl
+    IAuditLog audit,
+    DorsanorRecoveryRequestStore recoveries,
+    SqliteMetadataRepository library) : ISyncControl
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     /// <summary>
@@ -179,6 +181,166 @@ internal sealed class DorsanorServerSyncControl(
         var access = await SendAsync<SyncAccess>(HttpMethod.Post, "dorsanor/sync/request", new SyncRequest(requestedDeviceCount), session, ct);
         await sessions.RefreshIfCurrentAsync(session, current => current with { SyncEnabled = access.SyncEnabled }, ct);
         await states.UpdateAsync(state => state with { AccountId = session.AccountId, ActiveDevices = access.ActiveDevices, AwaitingDevices = access.AwaitingDevices }, ct);
+    }
+
+    /// <summary>
+    /// Asks for a credential that resets the local access password. The request is bound to this
+    /// installation and to a nonce kept on the device, so a credential issued for another request
+    /// or device does not redeem here; a new request replaces the one before.
+    /// </summary>
+    public async Task<DorsanorRecoveryRequestResult> RequestPasswordRecoveryAsync(string email, string locale, CancellationToken ct = default)
+    {
+        var proof = await ProofAsync("recovery", ct);
+        var nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+        var result = await SendAsync<DorsanorRecoveryRequestResult>(HttpMethod.Post, "dorsanor/recovery", new RecoveryRequest(email.Trim(), locale, nonce, proof), null, ct);
+        await recoveries.SaveAsync(new DorsanorRecoveryRequestState(result.RequestId, proof.InstallationId, nonce), ct);
+        audit.Write("DorsanorRecovery", "Requested", result.RequestId);
+        return result;
+    }
+
+    public async Task<DorsanorRecoveryStatus> GetPasswordRecoveryStatusAsync(CancellationToken ct = default)
+    {
+        var request = await recoveries.LoadAsync(ct) ?? throw new DorsanorServerException("DORSANOR_RECOVERY_NOT_FOUND");
+        var status = await SendAsync<RecoveryStatusBody>(HttpMethod.Post, RecoveryPath(request) + "/status", await ProofAsync("recovery", ct), null, ct);
+        return new DorsanorRecoveryStatus(status.Status, status.Credential ?? "", status.ExpiresAt);
+    }
+
+    /// <summary>
+    /// True when the credential is signed with the server's recovery key for this device's pending
+    /// request and the server takes it as used; the request then ends. A credential that does not
+    /// verify gives false and leaves the request pending.
+    /// </summary>
+    public async Task<bool> RedeemPasswordRecoveryAsync(string credential, CancellationToken ct = default)
+    {
+        if (await recoveries.LoadAsync(ct) is not { } request) return false;
+        credential = credential.Trim();
+        if (!RecoveryCredentialVerifier.Verify(credential, request.DeviceId, request.RequestId, request.Nonce, configuration.RecoveryPublicKeyPem))
+        {
+            audit.Write("DorsanorRecovery", "CredentialRejected", request.RequestId);
+            return false;
+        }
+        using (await SendCoreAsync(HttpMethod.Post, RecoveryPath(request) + "/redeem", JsonContent.Create(new RecoveryRedemption(await ProofAsync("recovery", ct), credential), options: Json), null, ct)) { }
+        recoveries.Clear();
+        audit.Write("DorsanorRecovery", "Redeemed", request.RequestId);
+        return true;
+    }
+
+    /// <summary>
+    /// Queries answer null, empty or zero without a session; actions need one.
+    /// </summary>
+    public Task<DorsanorAccountState?> GetAccountAsync(CancellationToken ct = default) => QueryAsync<DorsanorAccountState?>("dorsanor/account", null, ct);
+
+    public Task<DorsanorDeviceRegistry?> GetDevicesAsync(CancellationToken ct = default) => QueryAsync<DorsanorDeviceRegistry?>("dorsanor/devices", null, ct);
+
+    /// <summary>
+    /// A null value leaves that setting as it is. A device renames itself; the primary renames any
+    /// device and allows or refuses its sync.
+    /// </summary>
+    public async Task<DorsanorDeviceInfo> UpdateDeviceAsync(string deviceId, string? displayName = null, bool? syncAllowed = null, CancellationToken ct = default)
+        => await SendAsync<DorsanorDeviceInfo>(HttpMethod.Patch, DevicePath(deviceId), new DeviceUpdate(displayName?.Trim(), syncAllowed), await RequireSessionAsync(ct), ct);
+
+    /// <summary>
+    /// Only the primary blocks a secondary device; the server refuses the blocked device
+    /// (DORSANOR_DEVICE_REVOKED) until the primary restores it.
+    /// </summary>
+    public async Task<DorsanorDeviceInfo> BlockSecondaryAsync(string deviceId, CancellationToken ct = default)
+        => await SendAsync<DorsanorDeviceInfo>(HttpMethod.Post, DevicePath(deviceId) + "/block", null, await RequireSessionAsync(ct), ct);
+
+    public async Task<DorsanorDeviceInfo> RestoreSecondaryAsync(string deviceId, CancellationToken ct = default)
+        => await SendAsync<DorsanorDeviceInfo>(HttpMethod.Post, DevicePath(deviceId) + "/restore", null, await RequireSessionAsync(ct), ct);
+
+    /// <summary>
+    /// Tickets belong to the account, so every device of it sees them.
+    /// </summary>
+    public Task<IReadOnlyList<DorsanorSupportTicket>> GetTicketsAsync(CancellationToken ct = default) => QueryAsync<IReadOnlyList<DorsanorSupportTicket>>("dorsanor/tickets", [], ct);
+
+    public async Task<DorsanorSupportTicket> CreateTicketAsync(string subject, string message, string locale, CancellationToken ct = default)
+        => await SendAsync<DorsanorSupportTicket>(HttpMethod.Post, "dorsanor/tickets", new TicketRequest(subject.Trim(), message, locale), await RequireSessionAsync(ct), ct);
+
+    public async Task<DorsanorSupportTicket> ReplyTicketAsync(string ticketId, string message, CancellationToken ct = default)
+        => await SendAsync<DorsanorSupportTicket>(HttpMethod.Post, TicketPath(ticketId) + "/replies", new TicketReply(message), await RequireSessionAsync(ct), ct);
+
+    public Task<DorsanorSupportAttachment> UploadTicketFileAsync(string ticketId, string messageId, string path, CancellationToken ct = default)
+        => SendFileAsync<DorsanorSupportAttachment>(TicketPath(ticketId) + "/messages/" + Uri.EscapeDataString(messageId) + "/attachments", path, null, ct);
+
+    public Task DownloadTicketFileAsync(string attachmentId, string destination, CancellationToken ct = default)
+        => DownloadFileAsync("dorsanor/tickets/attachments/" + Uri.EscapeDataString(attachmentId), destination, ct);
+
+    /// <summary>
+    /// Replies from support the account has not read yet, over all its tickets.
+    /// </summary>
+    public async Task<int> GetUnreadTicketRepliesAsync(CancellationToken ct = default)
+        => (await QueryAsync<UnreadTicketReplyCount?>("dorsanor/tickets/unread", null, ct))?.UnreadCount ?? 0;
+
+    public Task MarkTicketReadAsync(string ticketId, CancellationToken ct = default) => SendSignedInAsync(HttpMethod.Post, TicketPath(ticketId) + "/read", null, ct);
+
+    public Task MarkTicketMessagesReadAsync(string ticketId, IReadOnlyList<string> messageIds, CancellationToken ct = default)
+        => SendSignedInAsync(HttpMethod.Post, TicketPath(ticketId) + "/messages/read", new TicketMessageIds(messageIds), ct);
+
+    /// <summary>
+    /// The list as last fetched; empty before the first fetch.
+    /// </summary>
+    public async Task<IReadOnlyList<DorsanorTariff>> GetCachedTariffsAsync(CancellationToken ct = default)
+        => await ReadJsonAsync<List<DorsanorTariff>>(paths.DorsanorTariffs, ct) ?? [];
+
+    /// <summary>
+    /// Tariffs need no session; the answer is kept for GetCachedTariffsAsync.
+    /// </summary>
+    public async Task<IReadOnlyList<DorsanorTariff>> GetTariffsAsync(CancellationToken ct = default)
+    {
+        var tariffs = await SendAsync<List<DorsanorTariff>>(HttpMethod.Get, "dorsanor/tariffs", null, null, ct);
+        await WriteJsonAsync(paths.DorsanorTariffs, tariffs, ct);
+        return tariffs;
+    }
+
+    /// <summary>
+    /// The request reaches support as a ticket of the account.
+    /// </summary>
+    public async Task<DorsanorSupportTicket> RequestTariffAsync(DorsanorTariffRequest request, CancellationToken ct = default)
+        => await SendAsync<DorsanorSupportTicket>(HttpMethod.Post, "dorsanor/tariffs/request", request, await RequireSessionAsync(ct), ct);
+
+    /// <summary>
+    /// Tells the server the name this device's user goes by in the chat and returns the contacts:
+    /// the primary talks with every device that is not blocked, a secondary with the primary.
+    /// Without a session the chat is unavailable.
+    /// </summary>
+    public async Task<DorsanorChatState> GetChatStateAsync(string masterName, CancellationToken ct = default)
+        => await sessions.LoadAsync(ct) is { } session
+            ? await SendAsync<DorsanorChatState>(HttpMethod.Post, "dorsanor/chat/state", new ChatStateRequest(masterName.Trim()), session, ct)
+            : new DorsanorChatState(false, false, string.Empty, [], 0);
+
+    public Task<IReadOnlyList<DorsanorChatMessage>> GetChatMessagesAsync(string contactDeviceId, CancellationToken ct = default)
+        => QueryAsync<IReadOnlyList<DorsanorChatMessage>>(ChatPath(contactDeviceId) + "/messages", [], ct);
+
+    public async Task<DorsanorChatMessage> SendChatMessageAsync(string contactDeviceId, string text, CancellationToken ct = default)
+        => await SendAsync<DorsanorChatMessage>(HttpMethod.Post, ChatPath(contactDeviceId) + "/messages", new ChatText(text), await RequireSessionAsync(ct), ct);
+
+    public Task<DorsanorChatMessage> SendChatFileAsync(string contactDeviceId, string path, string text, CancellationToken ct = default)
+        => SendFileAsync<DorsanorChatMessage>(ChatPath(contactDeviceId) + "/files", path, text, ct);
+
+    public Task DownloadChatFileAsync(string messageId, string destination, CancellationToken ct = default)
+        => DownloadFileAsync("dorsanor/chat/files/" + Uri.EscapeDataString(messageId), destination, ct);
+
+    public Task MarkChatReadAsync(string contactDeviceId, CancellationToken ct = default) => SendSignedInAsync(HttpMethod.Post, ChatPath(contactDeviceId) + "/read", null, ct);
+
+    /// <summary>
+    /// Deleting and clearing take messages out of this device's view of the conversation; the
+    /// other device keeps its own.
+    /// </summary>
+    public Task DeleteChatMessageAsync(string messageId, CancellationToken ct = default)
+        => SendSignedInAsync(HttpMethod.Delete, "dorsanor/chat/messages/" + Uri.EscapeDataString(messageId), null, ct);
+
+    public Task ClearChatAsync(string contactDeviceId, CancellationToken ct = default) => SendSignedInAsync(HttpMethod.Delete, ChatPath(contactDeviceId) + "/messages", null, ct);
+
+    /// <summary>
+    /// Reports the library's counts (not its hashes) under this installation's device proof, and
+    /// the account when signed in.
+    /// </summary>
+    public async Task ReportInstallationActivityAsync(CancellationToken ct = default)
+    {
+        var statistics = await library.InstallationStatisticsAsync(ct, false);
+        using var _ = await SendCoreAsync(HttpMethod.Post, "dorsanor/installations/activity",
+            JsonContent.Create(new InstallationActivity(await ProofAsync("activity", ct), statistics), options: Json), await sessions.LoadAsync(ct), ct);
     }
 
     /// <summary>
@@ -446,12 +608,54 @@ internal sealed class DorsanorServerSyncControl(
         return new DeviceProof(key.Thumbprint, key.PublicKey, installation, subject, timestamp, Convert.ToBase64String(key.Sign(signed)));
     }
 
+    private async Task<T> QueryAsync<T>(string path, T none, CancellationToken ct)
+        => await sessions.LoadAsync(ct) is { } session ? await SendAsync<T>(HttpMethod.Get, path, null, session, ct) : none;
+
+    private async Task SendSignedInAsync(HttpMethod method, string path, object? body, CancellationToken ct)
+    {
+        using var _ = await SendCoreAsync(method, path, body is null ? null : JsonContent.Create(body, body.GetType(), options: Json), await RequireSessionAsync(ct), ct);
+    }
+
+    /// <summary>
+    /// The file goes as multipart form data: "file" with its name, and "text" when given.
+    /// </summary>
+    private async Task<T> SendFileAsync<T>(string path, string file, string? text, CancellationToken ct)
+    {
+        var session = await RequireSessionAsync(ct);
+        await using var input = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var form = new MultipartFormDataContent();
+        if (text is not null) form.Add(new StringContent(text), "text");
+        form.Add(new StreamContent(input), "file", Path.GetFileName(file));
+        return await SendAsync<T>(HttpMethod.Post, path, form, session, ct);
+    }
+
+    /// <summary>
+    /// Written beside the destination and moved over it once whole.
+    /// </summary>
+    private async Task DownloadFileAsync(string path, string destination, CancellationToken ct)
+    {
+        using var response = await SendCoreAsync(HttpMethod.Get, path, null, await RequireSessionAsync(ct), ct);
+        var temporary = destination + ".part";
+        try
+        {
+            await using (var output = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None))
+                await response.Content.CopyToAsync(output, ct);
+            File.Move(temporary, destination, true);
+        }
+        finally { if (File.Exists(temporary)) File.Delete(temporary); }
+    }
+
+    private static string RecoveryPath(DorsanorRecoveryRequestState request) => "dorsanor/recovery/" + Uri.EscapeDataString(request.RequestId);
+    private static string DevicePath(string deviceId) => "dorsanor/devices/" + Uri.EscapeDataString(deviceId);
+    private static string TicketPath(string ticketId) => "dorsanor/tickets/" + Uri.EscapeDataString(ticketId);
+    private static string ChatPath(string contactDeviceId) => "dorsanor/chat/" + Uri.EscapeDataString(contactDeviceId);
+
     private async Task<DorsanorAccountSession> RequireSessionAsync(CancellationToken ct)
         => await sessions.LoadAsync(ct) ?? throw new DorsanorServerException("DORSANOR_AUTH_REQUIRED");
 
     private async Task<T> SendAsync<T>(HttpMethod method, string path, object? body, DorsanorAccountSession? session, CancellationToken ct)
     {
-        using var response = await SendCoreAsync(method, path, body is null ? null : JsonContent.Create(body, body.GetType(), options: Json), session, ct);
+        using var response = await SendCoreAsync(method, path, body as HttpContent ?? (body is null ? null : JsonContent.Create(body, body.GetType(), options: Json)), session, ct);
         try { return await response.Content.ReadFromJsonAsync<T>(Json, ct) ?? throw new DorsanorServerException("DORSANOR_SERVER_REQUEST_FAILED"); }
         catch (JsonException) { throw new DorsanorServerException("DORSANOR_SERVER_REQUEST_FAILED"); }
     }
@@ -524,3 +728,13 @@ internal sealed record AnonymousConfigurationRequest(DeviceProof Proof, int Loca
 internal sealed record SyncRequest(int RequestedDeviceCount);
 internal sealed record SyncAccess(bool SyncEnabled, int DeviceLimit, int ActiveDevices, int AwaitingDevices);
 internal sealed record ServerChanges(IReadOnlyList<ServerChange> Changes, int ActiveDevices, int AwaitingDevices);
+internal sealed record RecoveryRequest(string Email, string Locale, string Nonce, DeviceProof Proof);
+internal sealed record RecoveryStatusBody(string Status, string? Credential, DateTimeOffset? ExpiresAt);
+internal sealed record RecoveryRedemption(DeviceProof Proof, string Credential);
+internal sealed record DeviceUpdate(string? DisplayName, bool? SyncAllowed);
+internal sealed record TicketRequest(string Subject, string Message, string Locale);
+internal sealed record TicketReply(string Message);
+internal sealed record TicketMessageIds(IReadOnlyList<string> MessageIds);
+internal sealed record ChatStateRequest(string MasterName);
+internal sealed record ChatText(string Text);
+internal sealed record InstallationActivity(DeviceProof Proof, InstallationLibraryStatistics Statistics);

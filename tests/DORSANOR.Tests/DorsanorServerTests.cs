@@ -53,7 +53,7 @@ public sealed class DorsanorServerTests : IAsyncLifetime
         var vault = new EncryptedVaultStore(paths, new WindowsProtectedKeyProvider(paths, log), log);
         var control = new DorsanorServerSyncControl(http, new DorsanorServerConfiguration(server.BaseUri, ""), paths, sessions,
             new DorsanorDeviceKeyStore(paths), states, new WindowsSyncKeyStore(paths), new SqliteSyncDatasetStore(paths, vault, states),
-            new SyncRestoreCoordinator(), new LibraryLogoSyncStore(paths), new SyncAppliedNotifier(), log);
+            new SyncRestoreCoordinator(), new LibraryLogoSyncStore(paths), new SyncAppliedNotifier(), log, new DorsanorRecoveryRequestStore(paths), repository);
         return new Device(paths, repository, vault, sessions, control);
     }
 
