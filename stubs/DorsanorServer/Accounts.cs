@@ -63,6 +63,11 @@ public sealed class Device
     public bool IsPrimary { get; set; }
     public DateTimeOffset CreatedAt { get; set; }
     public DateTimeOffset LastSeenAt { get; set; }
+    public bool SyncAllowed { get; set; } = true;
+    /// <summary>Set while the primary has this device blocked.</summary>
+    public DateTimeOffset? BlockedAt { get; set; }
+    /// <summary>The name this device's user goes by in the chat.</summary>
+    public string MasterName { get; set; } = "";
 }
 
 public sealed record Registration(string ChallengeId, string Email, string PasswordSalt, string PasswordHash, string Locale,
@@ -76,8 +81,8 @@ internal sealed class Accounts
     /// The unpaid allowance: the same 1000 firmware, 400 configuration runs and 2 per 24 hours
     /// that the client keeps for anonymous use offline; every paid feature is off.
     /// </summary>
-    private const int FirmwareLimit = 1000, ConfigurationLimitTotal = 400, ConfigurationLimit24h = 2;
-    private const int OfflineGraceHours = 72;
+    internal const int FirmwareLimit = 1000, ConfigurationLimitTotal = 400, ConfigurationLimit24h = 2;
+    internal const int OfflineGraceHours = 72;
     private static readonly TimeSpan CodeLifetime = TimeSpan.FromMinutes(15), ResendDelay = TimeSpan.FromMinutes(1);
     private readonly string data;
 
@@ -168,6 +173,19 @@ internal sealed class Accounts
     public static IResult Error(int status, string code) => Results.Json(new ErrorBody(code), statusCode: status);
 
     /// <summary>
+    /// A file sent as multipart form data ("file", and "text" when given), or null when none came.
+    /// </summary>
+    public static async Task<(string Name, byte[] Bytes, string Text)?> ReadUploadAsync(HttpRequest request)
+    {
+        if (!request.HasFormContentType) return null;
+        var form = await request.ReadFormAsync();
+        if (form.Files.GetFile("file") is not { } file) return null;
+        using var buffer = new MemoryStream();
+        await file.CopyToAsync(buffer);
+        return (Path.GetFileName(file.FileName), buffer.ToArray(), form["text"].ToString());
+    }
+
+    /// <summary>
     /// The account and device of the request's bearer token, or the refusal to answer with.
     /// </summary>
     public IResult? Authenticate(HttpRequest request, out Account account, out Device device)
@@ -181,7 +199,8 @@ internal sealed class Accounts
         device = account.Devices.Single(x => x.DeviceId == session.DeviceId);
         device.LastSeenAt = DateTimeOffset.UtcNow;
         Save(account);
-        return null;
+        // A blocked device is refused until the primary restores it.
+        return device.BlockedAt is null ? null : Error(403, "DORSANOR_DEVICE_REVOKED");
     }
 
     public void Save(Account account) => File.WriteAllText(Path.Combine(data, "accounts", account.AccountId + ".json"), JsonSerializer.Serialize(account, JsonSerializerOptions.Web));
@@ -192,7 +211,7 @@ internal sealed class Accounts
         return File.Exists(path) ? JsonSerializer.Deserialize<Account>(File.ReadAllText(path), JsonSerializerOptions.Web) : null;
     }
 
-    private Account? FindByEmail(string email) => Directory.EnumerateFiles(Path.Combine(data, "accounts"), "*.json")
+    public Account? FindByEmail(string email) => Directory.EnumerateFiles(Path.Combine(data, "accounts"), "*.json")
         .Select(path => JsonSerializer.Deserialize<Account>(File.ReadAllText(path), JsonSerializerOptions.Web)!)
         .FirstOrDefault(x => x.Email.Equals(email.Trim(), StringComparison.OrdinalIgnoreCase));
 
@@ -245,6 +264,7 @@ internal sealed class Accounts
         // A device is its key: the same key signs in as the same device, a new key is a new device.
         var now = DateTimeOffset.UtcNow;
         var device = account.Devices.FirstOrDefault(x => x.Thumbprint == body.Proof.Owner);
+        if (device?.BlockedAt is not null) return Error(403, "DORSANOR_DEVICE_REVOKED");
         if (device is null)
         {
             device = new Device
@@ -316,7 +336,7 @@ internal sealed class Accounts
 
     private string AnonymousPath(string owner) => Path.Combine(data, "anonymous", Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(owner))) + ".json");
 
-    private static Entitlements EntitlementsOf(Usage usage)
+    public static Entitlements EntitlementsOf(Usage usage)
     {
         var window = Recent(usage);
         return new Entitlements(false, false, false, false, false, false, true, FirmwareLimit, ConfigurationLimitTotal, ConfigurationLimit24h,
@@ -363,7 +383,7 @@ internal sealed class Accounts
     /// <summary>
     /// The key signs the request and the thumbprint is the hash of that key.
     /// </summary>
-    private static bool Verify(DeviceProof proof, string purpose)
+    public static bool Verify(DeviceProof proof, string purpose)
     {
         try
         {
@@ -388,5 +408,5 @@ internal sealed class Accounts
             Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromBase64String(account.PasswordSalt), 100_000, HashAlgorithmName.SHA256, 32),
             Convert.FromBase64String(account.PasswordHash));
 
-    private static string Base64Url(byte[] value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    public static string Base64Url(byte[] value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }

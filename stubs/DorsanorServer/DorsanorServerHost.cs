@@ -1,5 +1,5 @@
 // Stand-in for the DORSANOR server: hosts the endpoint groups (one file per area: Updates.cs,
-// Accounts.cs, Sync.cs) over HTTPS on 127.0.0.1 with a self-signed certificate it writes out as
+// Accounts.cs, Recovery.cs, Devices.cs, Support.cs, Chat.cs, Sync.cs) over HTTPS on 127.0.0.1 with a self-signed certificate it writes out as
 // PEM, so clients trust it through SSL_CERT_FILE. Tests start it in-process; Program.cs starts it
 // from the command line.
 using System.Net;
@@ -13,12 +13,16 @@ public sealed class DorsanorServerHost : IAsyncDisposable
     private readonly WebApplication app;
     private readonly Updates updates;
     private readonly Accounts accounts;
+    private readonly Recovery recovery;
+    private readonly Support support;
 
-    private DorsanorServerHost(WebApplication app, Updates updates, Accounts accounts, Uri baseUri, string certificatePemPath)
+    private DorsanorServerHost(WebApplication app, Updates updates, Accounts accounts, Recovery recovery, Support support, Uri baseUri, string certificatePemPath)
     {
         this.app = app;
         this.updates = updates;
         this.accounts = accounts;
+        this.recovery = recovery;
+        this.support = support;
         BaseUri = baseUri;
         CertificatePemPath = certificatePemPath;
     }
@@ -29,6 +33,8 @@ public sealed class DorsanorServerHost : IAsyncDisposable
     public string CertificatePemPath { get; }
     /// <summary>The update signing public key as PEM (DORSANOR_UPDATE_PUBLIC_KEY_PEM).</summary>
     public string UpdatePublicKeyPemPath => updates.PublicKeyPemPath;
+    /// <summary>The recovery signing public key as PEM (DORSANOR_RECOVERY_PUBLIC_KEY_PEM).</summary>
+    public string RecoveryPublicKeyPemPath => recovery.PublicKeyPemPath;
 
     /// <summary>Starts the server on 127.0.0.1; port 0 takes any free port. State lives in dataDirectory.</summary>
     public static async Task<DorsanorServerHost> StartAsync(string dataDirectory, int port = 0)
@@ -47,10 +53,16 @@ public sealed class DorsanorServerHost : IAsyncDisposable
         updates.Map(app);
         var accounts = new Accounts(dataDirectory);
         accounts.Map(app);
+        var recovery = new Recovery(dataDirectory, accounts);
+        recovery.Map(app);
+        new Devices(dataDirectory, accounts).Map(app);
+        var support = new Support(dataDirectory, accounts);
+        support.Map(app);
+        new Chat(dataDirectory, accounts).Map(app);
         new Sync(dataDirectory, accounts).Map(app);
         await app.StartAsync();
         var address = app.Urls.Single();
-        return new DorsanorServerHost(app, updates, accounts, new Uri(address.TrimEnd('/') + "/"), certificatePemPath);
+        return new DorsanorServerHost(app, updates, accounts, recovery, support, new Uri(address.TrimEnd('/') + "/"), certificatePemPath);
     }
 
     /// <summary>Publishes a setup file as the latest update; returns the new release id.</summary>
@@ -62,6 +74,12 @@ public sealed class DorsanorServerHost : IAsyncDisposable
 
     /// <summary>The last registration code "mailed" to the address (<data>/mail/<email>.txt).</summary>
     public string ReadRegistrationCode(string email) => File.ReadAllText(accounts.MailPath(email)).Trim();
+
+    /// <summary>The last recovery credential "mailed" to the address (<data>/mail/<email>.recovery.txt).</summary>
+    public string ReadRecoveryCredential(string email) => File.ReadAllText(recovery.MailPath(email)).Trim();
+
+    /// <summary>Plays the support desk: adds its reply to a ticket; returns the reply's message id.</summary>
+    public string AddSupportReply(string ticketId, string message) => support.Reply(ticketId, message);
 
     /// <summary>Completes when the server stops (Ctrl+C, SIGTERM or StopAsync).</summary>
     public Task WaitForShutdownAsync() => app.WaitForShutdownAsync();

@@ -25,13 +25,15 @@ if (publish is not null) Console.WriteLine($"Published {version} as release {hos
 Console.WriteLine($"Base URL:               {host.BaseUri}");
 Console.WriteLine($"Certificate PEM:        {host.CertificatePemPath}");
 Console.WriteLine($"Update public key PEM:  {host.UpdatePublicKeyPemPath}");
-Console.WriteLine($"Registration codes:     {Path.Combine(Path.GetFullPath(data), "mail")}/<email>.txt");
+Console.WriteLine($"Recovery key PEM:       {host.RecoveryPublicKeyPemPath}");
+Console.WriteLine($"Registration codes:     {Path.Combine(Path.GetFullPath(data), "mail")}/<email>.txt (recovery credentials: <email>.recovery.txt)");
 Console.WriteLine();
 Console.WriteLine($"export DORSANOR_SERVER_BASE_URL='{host.BaseUri}'");
 Console.WriteLine($"export SSL_CERT_FILE='{host.CertificatePemPath}'");
 // Debian's curl reads its own bundle setting rather than SSL_CERT_FILE.
 Console.WriteLine($"export CURL_CA_BUNDLE='{host.CertificatePemPath}'");
 Console.WriteLine($"export DORSANOR_UPDATE_PUBLIC_KEY_PEM='{File.ReadAllText(host.UpdatePublicKeyPemPath).Trim()}'");
+Console.WriteLine($"export DORSANOR_RECOVERY_PUBLIC_KEY_PEM='{File.ReadAllText(host.RecoveryPublicKeyPemPath).Trim()}'");
 Console.WriteLine();
 Console.WriteLine("Serving; Ctrl+C stops.");
 await host.WaitForShutdownAsync();

@@ -4,7 +4,8 @@
 // stores them as JSON and files in its data folder, numbers the changes, refuses a change made
 // against an older version of a record another device has changed since, and hands each device
 // the changes addressed to it (and a delete where a record was taken from it). With no
-// administrator to approve a sync request, it enables sync for the number of devices asked.
+// administrator to approve a sync request, it enables sync for the number of devices asked; a
+// device whose sync the primary refused (Devices.cs) is refused here.
 using System.Text.Json;
 
 namespace DORSANOR.Stubs.DorsanorServer;
@@ -112,6 +113,7 @@ internal sealed class Sync(string dataDirectory, Accounts accounts)
     {
         if (accounts.Authenticate(request, out account, out device) is { } refused) return refused;
         if (!account.SyncEnabled) return Accounts.Error(403, "DORSANOR_SYNC_NOT_ENABLED");
+        if (!device.SyncAllowed) return Accounts.Error(403, "DORSANOR_SYNC_DEVICE_NOT_ALLOWED");
         return device.Number > account.SyncDeviceLimit ? Accounts.Error(403, "DORSANOR_SYNC_DEVICE_LIMIT") : null;
     }
 
