@@ -49,6 +49,9 @@ public sealed partial class SqliteMetadataRepository : IMetadataRepository, IFir
                 {
                     await Execute("INSERT INTO SolutionVariants(SolutionId,VariantId,ModificationName,SortOrder) VALUES($id,$variant,$name,$position)",ct,("$id",Guid.NewGuid().ToString()),("$variant",variantId.ToString()),("$name",modification),("$position",position++));
                 }
+            // Deleting the variant removed the payloads of bundle files no one else used, so its
+            // bundle files, like its modifications, come from the request and are saved after this.
+            await Execute("DELETE FROM FirmwareBundleFiles WHERE OwnerVariantId=$variant",ct,("$variant",variantId.ToString()));
             if(request.SameSoftwareVariantId is { } sameSoftware)
             {
                 // Only kind-2 links from this variant with annotation purpose 0 are replaced.
