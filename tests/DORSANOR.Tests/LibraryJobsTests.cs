@@ -315,6 +315,14 @@ public sealed class LibraryJobsTests : IAsyncLifetime
         Assert.Equal((FirmwareRelationshipDisplayKind.RelatedFirmware, "same car"), (related.DisplayKind, related.Note));
         Assert.Contains(Ok(await Firmware.RelationshipDetailsAsync(originalId)), x => x.Related.Variant.VariantId == otherId);
 
+        // Links given at import: the same software on other bytes, and related firmware.
+        var third = await FileAsync("third.bin", Bytes(8));
+        var thirdId = await ImportAsync(Request(third, FirmwareState.Original, Ecu with { Hw = "Y" }) with { SameSoftwareVariantId = otherId, RelatedFirmwareVariantId = modifiedId });
+        Assert.Equal([(FirmwareRelationshipDisplayKind.SameSoftware, otherId), (FirmwareRelationshipDisplayKind.RelatedFirmware, modifiedId)],
+            Ok(await Firmware.RelationshipDetailsAsync(thirdId)).Select(x => (x.DisplayKind, x.Related.Variant.VariantId)).OrderBy(x => x.DisplayKind));
+        Assert.Equal(ErrorCode.ArtifactUnavailable, (await Firmware.ImportAsync(Request(await FileAsync("fourth.bin", Bytes(9)), FirmwareState.Original) with { RelatedFirmwareVariantId = Guid.NewGuid() })).Error);
+
+        Assert.Equal(ErrorCode.UnknownFirmware, (await Firmware.LinkRelatedFirmwareAsync(otherId, Guid.NewGuid(), "")).Error);
         Assert.Equal(ErrorCode.InvalidInput, (await Firmware.LinkRelatedFirmwareAsync(otherId, otherId, "")).Error);
         Assert.Equal(ErrorCode.InvalidInput, (await Firmware.LinkRelatedFirmwareAsync(otherId, Guid.Empty, "")).Error);
     }
@@ -334,20 +342,24 @@ public sealed class LibraryJobsTests : IAsyncLifetime
         var secondComment = Ok(await customers.SaveCommentAsync(customerId, null, "Paid"));
         Assert.True(Ok(await customers.DeleteCommentAsync(customerId, secondComment)));
         Assert.True(Ok(await customers.LinkFirmwareAsync(customerId, vehicleId, modifiedId)));
+        // A firmware imported for the vehicle is linked to it as well.
+        var importedId = await ImportAsync(Request(await FileAsync("car.bin", Bytes(8)), FirmwareState.Original) with { CustomerVehicleId = vehicleId });
 
         var details = Ok(await customers.DetailsAsync(customerId));
         Assert.Equal(("Anna Novak-Shevchenko", "+380 2", ""), (details.Customer.DisplayName, details.Customer.Phone, details.Customer.City));
         Assert.Equal("2012", Assert.Single(details.Vehicles).Year);
         Assert.Equal("Wants Stage2", Assert.Single(details.Comments).Body);
-        Assert.Equal((vehicleId, modifiedId), (Assert.Single(details.Firmware).VehicleId, details.Firmware[0].Firmware.Variant.VariantId));
+        Assert.Equal([(vehicleId, importedId), (vehicleId, modifiedId)],
+            details.Firmware.Select(x => (x.VehicleId, x.Firmware.Variant.VariantId)).OrderBy(x => x.VariantId == modifiedId));
         Assert.Equal(customerId, Assert.Single(Ok(await Firmware.LibraryEntryAsync(modifiedId)).Associations!).CustomerId);
-        Assert.Equal([modifiedId], Ok(await Firmware.LibraryAsync("Shevchenko")).Select(x => x.Variant.VariantId));
+        Assert.Equal([importedId, modifiedId], Ok(await Firmware.LibraryAsync("Shevchenko")).Select(x => x.Variant.VariantId));
         Assert.Single(Ok(await customers.SearchAsync("novak")));
         var options = Ok(await customers.LinkOptionsAsync());
         Assert.Equal((customerId, vehicleId), (Assert.Single(options.Customers).CustomerId, Assert.Single(options.Vehicles).VehicleId));
 
         Assert.True(Ok(await customers.UnlinkFirmwareAsync(customerId, vehicleId, modifiedId)));
-        Assert.Empty(Ok(await customers.DetailsAsync(customerId)).Firmware);
+        Assert.Equal(importedId, Assert.Single(Ok(await customers.DetailsAsync(customerId)).Firmware).Firmware.Variant.VariantId);
+        Assert.Equal(ErrorCode.Validation, (await customers.UnlinkFirmwareAsync(customerId, vehicleId, modifiedId)).Error);
         Assert.Equal(ErrorCode.InvalidInput, (await customers.SaveAsync(new CustomerEdit(null, "  "))).Error);
         Assert.Equal(ErrorCode.InvalidInput, (await customers.SaveCommentAsync(customerId, null, " ")).Error);
 
