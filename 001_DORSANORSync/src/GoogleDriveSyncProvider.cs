@@ -81,7 +81,9 @@ public sealed class GoogleDriveSyncProvider : ISyncProvider
   if(encryptedPackage.CanSeek)begin.Headers.Add("X-Upload-Content-Length",encryptedPackage.Length.ToString(CultureInfo.InvariantCulture));
   using var started=await SendAsync(begin,ct,HttpCompletionOption.ResponseContentRead);
   var location=started.Headers.Location??throw new HttpRequestException("Google Drive did not return a resumable upload URL.");
-  using var upload=new HttpRequestMessage(HttpMethod.Put,location){Content=new StreamContent(encryptedPackage)};
+  // Left undisposed: disposing it would close the caller's stream, which SyncCoordinator rewinds
+  // and reads again for the baseline.
+  var upload=new HttpRequestMessage(HttpMethod.Put,location){Content=new StreamContent(encryptedPackage)};
   upload.Content.Headers.ContentType=new MediaTypeHeaderValue("application/octet-stream");
   using var response=await SendAsync(upload,ct,HttpCompletionOption.ResponseHeadersRead);
   using var json=JsonDocument.Parse(await response.Content.ReadAsStreamAsync(ct));
