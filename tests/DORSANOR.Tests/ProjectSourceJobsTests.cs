@@ -1,0 +1,552 @@
+using System.Text;
+using DORSANOR.Application;
+using DORSANOR.Domain;
+using DORSANOR.Infrastructure;
+using DORSANOR.Stubs.ProjectReader;
+using DORSANOR.Sync;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Xunit;
+
+namespace DORSANOR.Tests;
+
+/// <summary>
+/// The project-source service and the solution composer as the caller runs them: the composed
+/// library with the stand-in project-file reader, behind the licence gate (its registration taken
+/// out), on files each test writes under its own temporary root.
+/// </summary>
+public sealed class ProjectSourceJobsTests : IAsyncLifetime
+{
+    private readonly string root = Directory.CreateTempSubdirectory("dorsanor-sources-").FullName;
+    private ServiceProvider provider = null!;
+    private int files;
+
+    // The Original every project carries, and its Stage 1 (three bytes changed).
+    private static readonly byte[] Baseline = Random(64 * 1024, 11);
+    private static readonly byte[] Stage1 = Modify(Baseline, 40000, 40001, 48000);
+
+    public async Task InitializeAsync()
+    {
+        var paths = new AppPaths(Path.Combine(root, "library"));
+        paths.Initialize();
+        var services = new ServiceCollection();
+        services.AddLocalInfrastructure(paths).AddProjectReader();
+        services.RemoveAll<IDorsanorFeatureAccess>();
+        provider = services.BuildServiceProvider();
+        await provider.GetRequiredService<IMetadataRepository>().InitializeAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await provider.DisposeAsync();
+        // A commit's sync trigger runs on after the call returns and may still write its log.
+        for (var attempt = 0; ; attempt++)
+        {
+            try { Directory.Delete(root, true); return; }
+            catch (IOException) when (attempt < 20) { await Task.Delay(100); }
+        }
+    }
+
+    private IProjectSourceService Sources => provider.GetRequiredService<IProjectSourceService>();
+    private ISolutionComposer Composer => provider.GetRequiredService<ISolutionComposer>();
+
+    private static byte[] Random(int length, int seed)
+    {
+        var bytes = new byte[length];
+        new Random(seed).NextBytes(bytes);
+        return bytes;
+    }
+
+    private static byte[] Modify(byte[] bytes, params int[] positions)
+    {
+        var result = bytes.ToArray();
+        foreach (var position in positions) result[position] ^= 0x5A;
+        return result;
+    }
+
+    /// <summary>A file in the stand-in reader's format, with the given solutions.</summary>
+    private static byte[] Project(string kind, params (string Label, byte[] Payload)[] solutions)
+    {
+        var file = new MemoryStream();
+        void Line(string text) => file.Write(Encoding.UTF8.GetBytes(text + "\n"));
+        Line(ProjectTextReader.Header);
+        Line("kind=" + kind);
+        Line("EcuFamily=EDC17C46");
+        Line("Hw=0281017000");
+        Line("Sw=1037512345");
+        Line("VehicleMake=Skoda");
+        foreach (var (label, payload) in solutions)
+        {
+            Line($"solution={label}|{label}|{payload.Length}");
+            file.Write(payload);
+            Line("");
+        }
+        return file.ToArray();
+    }
+
+    private static byte[] StandardProject => Project("ProjectSource", ("Original", Baseline), ("Stage 1", Stage1));
+
+    private string Write(byte[] bytes, string name = "")
+    {
+        var path = Path.Combine(root, name.Length > 0 ? name : $"file{++files}.bin");
+        File.WriteAllBytes(path, bytes);
+        return path;
+    }
+
+    private async Task<FileAnalysis> AnalysisAsync(string path)
+    {
+        await using var input = File.OpenRead(path);
+        return await provider.GetRequiredService<IFileAnalyzer>().AnalyzeAsync(input);
+    }
+
+    private async Task<Guid> ImportAsync(byte[] bytes, string modification = "", Guid? parent = null, IReadOnlyList<FirmwareFileImport>? additional = null)
+    {
+        var path = Write(bytes);
+        var state = parent is null ? FirmwareState.Original : FirmwareState.Modified;
+        var import = await provider.GetRequiredService<IFirmwareService>().ImportAsync(new ImportRequest(path, await AnalysisAsync(path),
+            new UserMetadata(), state, modification.Length > 0 ? modification : "original", modification, "test", DateTimeOffset.UtcNow, "", parent)
+            { AdditionalFiles = additional ?? Array.Empty<FirmwareFileImport>() });
+        Assert.True(import.Succeeded, import.Error.ToString());
+        return import.Value.VariantId;
+    }
+
+    private async Task<SourceArtifactDetail> SaveAsync(byte[] project, string name = "tune.prj")
+    {
+        var path = Write(project, name);
+        var saved = await Sources.SaveAsync(new SourceArtifactSaveRequest(path, await AnalysisAsync(path),
+            new SourceArtifactMetadata("EDC17C46", "0281017000", "1037512345"), "workshop", DateTimeOffset.UtcNow, ""));
+        Assert.True(saved.Succeeded, saved.Error.ToString());
+        return saved.Value;
+    }
+
+    private async Task<LibraryEntry> EntryAsync(Guid variantId)
+        => Assert.Single((await provider.GetRequiredService<IFirmwareService>().LibraryAsync()).Value, x => x.Variant.VariantId == variantId);
+
+    private async Task<byte[]> BytesAsync(Guid variantId)
+    {
+        var destination = Path.Combine(root, $"export{++files}.bin");
+        var export = await provider.GetRequiredService<IFirmwareService>().ExportAsync(variantId, destination);
+        Assert.True(export.Succeeded, export.Error.ToString());
+        return await File.ReadAllBytesAsync(destination);
+    }
+
+    [Fact]
+    public async Task With_the_gate_in_force_and_no_lease_both_services_refuse()
+    {
+        var paths = new AppPaths(Path.Combine(root, "gated"));
+        paths.Initialize();
+        var services = new ServiceCollection();
+        services.AddLocalInfrastructure(paths).AddProjectReader();
+        services.Replace(ServiceDescriptor.Singleton(new DorsanorServerConfiguration(null, "")));
+        await using var gated = services.BuildServiceProvider();
+        await gated.GetRequiredService<IMetadataRepository>().InitializeAsync();
+
+        Assert.Equal(ErrorCode.ConnectionRequired, (await gated.GetRequiredService<IProjectSourceService>().AnalyzeAsync(Write(StandardProject))).Error);
+        Assert.Equal(ErrorCode.ConnectionRequired, (await gated.GetRequiredService<ISolutionComposer>().AvailabilityAsync(Guid.NewGuid())).Error);
+    }
+
+    // ---- IProjectSourceService: one test per job ----
+
+    [Fact]
+    public async Task Analyze_reads_a_project_file_without_storing_it()
+    {
+        var analysis = await Sources.AnalyzeAsync(Write(StandardProject, "tune.prj"));
+
+        Assert.True(analysis.Succeeded, analysis.Error.ToString());
+        Assert.Equal(ArtifactContentClass.ProjectSource, analysis.Value.Classification.ContentClass);
+        Assert.Equal("EDC17C46", analysis.Value.Metadata.EcuFamily);
+        Assert.Equal(new[] { "Original", "Stage 1" }, analysis.Value.Solutions.Select(x => x.SemanticLabel));
+        Assert.Null(analysis.Value.Existing);
+        Assert.Empty((await Sources.ListAsync()).Value);
+    }
+
+    /// <summary>A file without the header, one with an unknown kind, and one that breaks the format.</summary>
+    [Theory]
+    [InlineData("plain", null)]
+    [InlineData("unknown", "UnknownSourceKind")]
+    [InlineData("malformed", "UnsupportedOrMalformedSource")]
+    public async Task Analyze_reports_unsupported_unknown_and_malformed_files(string file, string? diagnostic)
+    {
+        var bytes = file switch
+        {
+            "plain" => Baseline,
+            "unknown" => Encoding.UTF8.GetBytes(ProjectTextReader.Header + "\nkind=Spreadsheet\n"),
+            _ => Encoding.UTF8.GetBytes(ProjectTextReader.Header + "\nkind=ProjectSource\nsolution=Original|Original|999\nshort\n")
+        };
+        var analysis = await Sources.AnalyzeAsync(Write(bytes));
+
+        Assert.True(analysis.Succeeded, analysis.Error.ToString());
+        Assert.Equal(diagnostic, analysis.Value?.Diagnostic);
+        if (diagnostic is not null) Assert.Equal(ArtifactContentClass.UnknownArtifact, analysis.Value!.Classification.ContentClass);
+        // None of them can be saved.
+        var path = Write(bytes);
+        var save = await Sources.SaveAsync(new SourceArtifactSaveRequest(path, await AnalysisAsync(path), new SourceArtifactMetadata(), "x", DateTimeOffset.UtcNow, ""));
+        Assert.Equal(ErrorCode.InvalidInput, save.Error);
+    }
+
+    [Fact]
+    public async Task Save_stores_the_project_with_its_solutions_and_evidence_and_list_shows_it()
+    {
+        var saved = await SaveAsync(StandardProject);
+
+        Assert.Equal(SourceArtifactKind.ProjectSource, saved.Artifact.Kind);
+        Assert.Equal(2, saved.Solutions.Count);
+        Assert.Contains(saved.Evidence, x => x.Field == "VehicleMake" && x.Value == "Skoda");
+        Assert.Contains(saved.Evidence, x => x.Field == "ProjectVersion" && x.SolutionId == saved.Solutions[1].SolutionId);
+        var listed = Assert.Single((await Sources.ListAsync()).Value);
+        Assert.Equal(saved.Artifact.SourceArtifactId, listed.Artifact.SourceArtifactId);
+        // Analysing the same file again finds the stored record; saving it again keeps that record.
+        Assert.Equal(saved.Artifact.SourceArtifactId, (await Sources.AnalyzeAsync(Path.Combine(root, "tune.prj"))).Value.Existing?.Artifact.SourceArtifactId);
+        Assert.Equal(saved.Provenance.ProvenanceId, (await SaveAsync(StandardProject, "again.prj")).Provenance.ProvenanceId);
+        Assert.Single((await Sources.ListAsync()).Value);
+    }
+
+    [Fact]
+    public async Task Save_refuses_a_file_changed_since_the_callers_analysis()
+    {
+        var path = Write(StandardProject);
+        var expected = await AnalysisAsync(path);
+        File.WriteAllBytes(path, Project("ProjectSource", ("Original", Baseline)));
+
+        var save = await Sources.SaveAsync(new SourceArtifactSaveRequest(path, expected, new SourceArtifactMetadata(), "x", DateTimeOffset.UtcNow, ""));
+        Assert.Equal(ErrorCode.ChangedInput, save.Error);
+        Assert.Empty((await Sources.ListAsync()).Value);
+    }
+
+    [Fact]
+    public async Task Export_writes_the_stored_project_file()
+    {
+        var saved = await SaveAsync(StandardProject);
+        var destination = Path.Combine(root, "out.prj");
+
+        var export = await Sources.ExportAsync(saved.Artifact.SourceArtifactId, destination);
+        Assert.True(export.Succeeded && export.Value, export.Error.ToString());
+        Assert.Equal(StandardProject, await File.ReadAllBytesAsync(destination));
+        // An existing destination is not overwritten.
+        Assert.Equal(ErrorCode.DestinationExists, (await Sources.ExportAsync(saved.Artifact.SourceArtifactId, destination)).Error);
+    }
+
+    [Fact]
+    public async Task UpdateMetadata_edits_against_the_expected_value_and_refuses_a_stale_one()
+    {
+        var saved = await SaveAsync(StandardProject);
+        var id = saved.Artifact.SourceArtifactId;
+        var edited = saved.Artifact.Metadata with { Engine = " 2.0 TDI ", Project = "Fleet" };
+
+        var update = await Sources.UpdateMetadataAsync(id, saved.Artifact.Metadata, edited);
+        Assert.True(update.Succeeded, update.Error.ToString());
+        Assert.Equal("2.0 TDI", update.Value.Artifact.Metadata.Engine);
+        Assert.Contains(update.Value.Evidence, x => x.Field == "Project" && x.Value == "Fleet" && x.Origin == EvidenceOrigin.UserAssertion);
+        // The first expected value is stale now.
+        Assert.Equal(ErrorCode.ChangedInput, (await Sources.UpdateMetadataAsync(id, saved.Artifact.Metadata, edited with { Engine = "x" })).Error);
+        Assert.Equal("2.0 TDI", (await Sources.ListAsync()).Value.Single().Artifact.Metadata.Engine);
+    }
+
+    [Fact]
+    public async Task Delete_archives_the_project_and_a_second_delete_finds_nothing()
+    {
+        var saved = await SaveAsync(StandardProject);
+
+        var delete = await Sources.DeleteAsync(saved.Artifact.SourceArtifactId);
+        Assert.True(delete.Succeeded && delete.Value, delete.Error.ToString());
+        Assert.Empty((await Sources.ListAsync()).Value);
+        Assert.False((await Sources.DeleteAsync(saved.Artifact.SourceArtifactId)).Value);
+        Assert.False((await Sources.ExportAsync(saved.Artifact.SourceArtifactId, Path.Combine(root, "deleted.prj"))).Succeeded);
+        Assert.Equal(ErrorCode.ChangedInput, (await Sources.UpdateMetadataAsync(saved.Artifact.SourceArtifactId, saved.Artifact.Metadata, new SourceArtifactMetadata("x"))).Error);
+    }
+
+    [Fact]
+    public async Task Sync_selection_and_recipients_are_stored_on_the_project()
+    {
+        var id = (await SaveAsync(StandardProject)).Artifact.SourceArtifactId;
+
+        Assert.True((await Sources.SetSyncEnabledAsync(id, true)).Succeeded);
+        Assert.True((await Sources.ListAsync()).Value.Single().Artifact.SyncEnabled);
+        Assert.True((await Sources.SetSyncRecipientsAsync(id, new[] { " b", "a", "b", "" }, "owner")).Succeeded);
+        var artifact = (await Sources.ListAsync()).Value.Single().Artifact;
+        Assert.Equal(new[] { "a", "b" }, artifact.SyncRecipientDeviceIds);
+        Assert.Equal("owner", artifact.SyncOwnerDeviceId);
+        // No recipients left turns sync off; an unknown project is reported.
+        Assert.True((await Sources.SetSyncRecipientsAsync(id, Array.Empty<string>(), "owner")).Succeeded);
+        Assert.False((await Sources.ListAsync()).Value.Single().Artifact.SyncEnabled);
+        Assert.Equal(ErrorCode.SourceArtifactNotFound, (await Sources.SetSyncEnabledAsync(Guid.NewGuid(), true)).Error);
+    }
+
+    /// <summary>
+    /// The Original imported as is matches the project's baseline exactly (Verified); the same
+    /// content behind a header matches it by structure only (Experimental).
+    /// </summary>
+    [Theory]
+    [InlineData(false, SourceEvidenceStatus.Exact, SourceGenerationReadiness.Verified)]
+    [InlineData(true, SourceEvidenceStatus.Structural, SourceGenerationReadiness.Experimental)]
+    public async Task Candidates_of_an_imported_Original_rank_the_projects_solutions(bool shifted, SourceEvidenceStatus status, SourceGenerationReadiness readiness)
+    {
+        var saved = await SaveAsync(StandardProject);
+        var original = await ImportAsync(shifted ? Random(5000, 12).Concat(Baseline).ToArray() : Baseline);
+
+        var candidates = await Sources.CandidatesAsync(original);
+        Assert.True(candidates.Succeeded, candidates.Error.ToString());
+        var candidate = Assert.Single(candidates.Value);
+        Assert.Equal("Stage 1", candidate.Solution.SemanticLabel);
+        Assert.Equal(status, candidate.Relation.Status);
+        Assert.Equal(readiness, candidate.Readiness);
+        Assert.Equal(shifted, candidate.Uncertainty.Length > 0);
+        Assert.Equal(status, Assert.Single((await Sources.ListAsync()).Value.Single().Relations).Status);
+    }
+
+    [Fact]
+    public async Task Refresh_for_a_firmware_relates_the_stored_projects_to_an_Original_imported_later()
+    {
+        var saved = await SaveAsync(StandardProject);
+        Assert.Empty(saved.Relations);
+        var original = await ImportAsync(Baseline);
+
+        var refresh = await Sources.RefreshForFirmwareAsync(original);
+        Assert.True(refresh.Succeeded, refresh.Error.ToString());
+        var relation = Assert.Single((await Sources.ListAsync()).Value.Single().Relations);
+        Assert.Equal((original, SourceEvidenceStatus.Exact), (relation.FirmwareVariantId, relation.Status));
+        Assert.Equal(ErrorCode.InvalidInput, (await Sources.RefreshForFirmwareAsync(Guid.NewGuid())).Error);
+    }
+
+    [Fact]
+    public async Task Generate_onto_an_Original_creates_the_modified_variant_with_its_lineage()
+    {
+        var saved = await SaveAsync(StandardProject);
+        var original = await ImportAsync(Baseline);
+        var stage = saved.Solutions.Single(x => x.SemanticLabel == "Stage 1");
+
+        var generated = await Sources.GenerateAsync(new SourceGenerationRequest(saved.Artifact.SourceArtifactId, stage.SolutionId, original, false));
+        Assert.True(generated.Succeeded, generated.Error.ToString());
+        Assert.Equal(SourceGenerationReadiness.Verified, generated.Value.Readiness);
+        var entry = await EntryAsync(generated.Value.OutputVariantId);
+        Assert.Equal((FirmwareState.Modified, original, "Stage 1"), (entry.Variant.State, entry.ParentOriginalId, entry.ModificationName));
+        Assert.Equal(Stage1, await BytesAsync(entry.Variant.VariantId));
+        var lineage = Assert.Single((await provider.GetRequiredService<ISyncDatasetStore>().ExportBackupAsync()).GeneratedSolutionLineage);
+        Assert.Equal((generated.Value.OutputVariantId, original, saved.Artifact.SourceArtifactId, stage.SolutionId, SourceGenerationReadiness.Verified),
+            (lineage.OutputVariantId, lineage.TargetVariantId, lineage.SourceArtifactId, lineage.SourceSolutionId, lineage.Readiness));
+    }
+
+    [Fact]
+    public async Task Generate_onto_a_target_file_of_an_Original_patches_that_file()
+    {
+        var saved = await SaveAsync(StandardProject);
+        var header = Random(5000, 13);
+        var bundled = header.Concat(Baseline).ToArray();
+        var bundlePath = Write(bundled);
+        var original = await ImportAsync(Random(32 * 1024, 14), additional: new[] { new FirmwareFileImport(bundlePath, await AnalysisAsync(bundlePath), "Flash") });
+        var stage = saved.Solutions.Single(x => x.SemanticLabel == "Stage 1");
+        var target = (await AnalysisAsync(bundlePath)).Sha256;
+
+        var request = new SourceGenerationRequest(saved.Artifact.SourceArtifactId, stage.SolutionId, original, true) { TargetSha256 = target };
+        var generated = await Sources.GenerateAsync(request);
+        Assert.True(generated.Succeeded, generated.Error.ToString());
+        Assert.Equal(SourceGenerationReadiness.Experimental, generated.Value.Readiness);
+        Assert.Equal(header.Concat(Stage1).ToArray(), await BytesAsync(generated.Value.OutputVariantId));
+        Assert.Equal(original, (await EntryAsync(generated.Value.OutputVariantId)).ParentOriginalId);
+    }
+
+    [Fact]
+    public async Task External_file_gets_candidates_and_its_generated_image_is_exported()
+    {
+        var saved = await SaveAsync(StandardProject);
+        var path = Write(Baseline);
+        var expected = await AnalysisAsync(path);
+
+        var knowledge = await Sources.CandidatesAsync(path, expected);
+        Assert.True(knowledge.Succeeded, knowledge.Error.ToString());
+        Assert.Equal(SourceEvidenceStatus.Exact, knowledge.Value.MatchStatus);
+        Assert.Equal("Skoda", knowledge.Value.IdentifiedMetadata?.Make);
+        var candidate = Assert.Single(knowledge.Value.Candidates);
+        Assert.Equal(SourceGenerationReadiness.Verified, candidate.Readiness);
+
+        var destination = Path.Combine(root, "stage1.bin");
+        var export = await Sources.ExportExternalAsync(new ExternalSourceGenerationRequest(saved.Artifact.SourceArtifactId, candidate.Solution.SolutionId, path, expected, false, destination));
+        Assert.True(export.Succeeded && export.Value, export.Error.ToString());
+        Assert.Equal(Stage1, await File.ReadAllBytesAsync(destination));
+        // Unrelated content has no source.
+        var other = Write(Random(64 * 1024, 15));
+        Assert.Null((await Sources.CandidatesAsync(other, await AnalysisAsync(other))).Value);
+    }
+
+    // ---- readiness, acknowledgement and ambiguity ----
+
+    /// <summary>
+    /// An external file with the baseline behind a header is only Experimental; one that already is
+    /// Stage 1 is identified as that version with nothing left to apply; a file changed since the
+    /// caller's analysis is refused.
+    /// </summary>
+    [Fact]
+    public async Task External_generation_follows_the_evidence_and_the_acknowledgement()
+    {
+        var saved = await SaveAsync(StandardProject);
+        var header = Random(5000, 19);
+        var path = Write(header.Concat(Baseline).ToArray());
+        var expected = await AnalysisAsync(path);
+
+        var candidate = Assert.Single((await Sources.CandidatesAsync(path, expected)).Value.Candidates);
+        Assert.Equal(SourceGenerationReadiness.Experimental, candidate.Readiness);
+        ExternalSourceGenerationRequest Request(bool acknowledge, string name) => new(saved.Artifact.SourceArtifactId, candidate.Solution.SolutionId, path, expected, acknowledge, Path.Combine(root, name));
+        Assert.Equal(ErrorCode.InvalidInput, (await Sources.ExportExternalAsync(Request(false, "refused.bin"))).Error);
+        Assert.False(File.Exists(Path.Combine(root, "refused.bin")));
+        Assert.True((await Sources.ExportExternalAsync(Request(true, "accepted.bin"))).Succeeded);
+        Assert.Equal(header.Concat(Stage1).ToArray(), await File.ReadAllBytesAsync(Path.Combine(root, "accepted.bin")));
+
+        var modified = Write(Stage1);
+        var knowledge = (await Sources.CandidatesAsync(modified, await AnalysisAsync(modified))).Value;
+        Assert.Equal("Stage 1", knowledge.ExactVersion?.SemanticLabel);
+        Assert.Empty(knowledge.Candidates);
+
+        File.WriteAllBytes(path, Baseline);
+        Assert.Equal(ErrorCode.ChangedInput, (await Sources.CandidatesAsync(path, expected)).Error);
+    }
+
+    /// <summary>
+    /// Untargeted, the Original solution is Experimental (it needs the acknowledgement) and any
+    /// other solution is Blocked.
+    /// </summary>
+    [Fact]
+    public async Task Untargeted_generation_needs_the_acknowledgement_for_the_Original_and_blocks_the_rest()
+    {
+        var saved = await SaveAsync(StandardProject);
+        var originalSolution = saved.Solutions.Single(x => x.SemanticLabel == "Original");
+        var stage = saved.Solutions.Single(x => x.SemanticLabel == "Stage 1");
+        var id = saved.Artifact.SourceArtifactId;
+
+        Assert.Equal(ErrorCode.InvalidInput, (await Sources.GenerateAsync(new(id, originalSolution.SolutionId, null, false))).Error);
+        Assert.Equal(ErrorCode.InvalidInput, (await Sources.GenerateAsync(new(id, stage.SolutionId, null, true))).Error);
+        var generated = await Sources.GenerateAsync(new(id, originalSolution.SolutionId, null, true));
+        Assert.True(generated.Succeeded, generated.Error.ToString());
+        Assert.Equal(SourceGenerationReadiness.Experimental, generated.Value.Readiness);
+        var entry = await EntryAsync(generated.Value.OutputVariantId);
+        Assert.Equal(FirmwareState.Original, entry.Variant.State);
+        Assert.EndsWith("EXPERIMENTAL", entry.Variant.Label);
+        Assert.Equal(Baseline, await BytesAsync(entry.Variant.VariantId));
+    }
+
+    [Fact]
+    public async Task Structural_target_needs_the_acknowledgement_and_an_unrelated_Original_is_blocked()
+    {
+        var saved = await SaveAsync(StandardProject);
+        var stage = saved.Solutions.Single(x => x.SemanticLabel == "Stage 1").SolutionId;
+        var shifted = await ImportAsync(Random(5000, 16).Concat(Baseline).ToArray());
+        var unrelated = await ImportAsync(Random(64 * 1024, 17));
+        var id = saved.Artifact.SourceArtifactId;
+
+        Assert.Equal(ErrorCode.InvalidInput, (await Sources.GenerateAsync(new(id, stage, shifted, false))).Error);
+        Assert.Equal(ErrorCode.InvalidInput, (await Sources.GenerateAsync(new(id, stage, unrelated, true))).Error);
+        Assert.Empty((await Sources.CandidatesAsync(unrelated)).Value);
+        var generated = await Sources.GenerateAsync(new(id, stage, shifted, true));
+        Assert.True(generated.Succeeded, generated.Error.ToString());
+        Assert.Equal(SourceGenerationReadiness.Experimental, generated.Value.Readiness);
+    }
+
+    /// <summary>
+    /// The target repeats the part of the content that Stage 1 changes, so the change has no single
+    /// place in it: the relation stays Structural, but the solution is neither offered nor generated.
+    /// </summary>
+    [Fact]
+    public async Task An_ambiguous_mapping_is_neither_offered_nor_generated()
+    {
+        var saved = await SaveAsync(StandardProject);
+        var stage = saved.Solutions.Single(x => x.SemanticLabel == "Stage 1").SolutionId;
+        var ambiguous = await ImportAsync(Random(5000, 18).Concat(Baseline).Concat(Baseline[36000..52000]).ToArray());
+
+        Assert.Empty((await Sources.CandidatesAsync(ambiguous)).Value);
+        Assert.Equal(SourceEvidenceStatus.Structural, (await Sources.ListAsync()).Value.Single().Relations.Single().Status);
+        Assert.Equal(ErrorCode.InvalidInput, (await Sources.GenerateAsync(new(saved.Artifact.SourceArtifactId, stage, ambiguous, true))).Error);
+    }
+
+    // ---- ISolutionComposer ----
+
+    /// <summary>An Original with a Stage 1 child and a Pops add-on child (separate bytes changed).</summary>
+    private async Task<(Guid Original, Guid Stage, Guid Pops)> ComposerLibraryAsync()
+    {
+        var original = await ImportAsync(Baseline);
+        var stage = await ImportAsync(Stage1, "Stage 1", original);
+        var pops = await ImportAsync(Modify(Baseline, 20000, 20001), "Pops", original);
+        return (original, stage, pops);
+    }
+
+    [Fact]
+    public async Task Availability_offers_base_stages_and_add_ons_of_an_Original()
+    {
+        var (original, stage, pops) = await ComposerLibraryAsync();
+        await SaveAsync(StandardProject);
+
+        var availability = await Composer.AvailabilityAsync(original);
+        Assert.True(availability.Succeeded, availability.Error.ToString());
+        Assert.Equal(stage, Assert.Single(availability.Value.BaseStages).VariantId);
+        Assert.Equal(pops, Assert.Single(availability.Value.AdditionalFunctions).VariantId);
+        Assert.All(availability.Value.BaseStages.Concat(availability.Value.AdditionalFunctions), x => Assert.True(x.ReferenceOriginalKnown));
+        Assert.Equal("Stage 1", Assert.Single(availability.Value.SourceCandidates).Solution.SemanticLabel);
+    }
+
+    /// <summary>
+    /// With a Modified variant as the target, its stage counts as applied and the add-on goes on top
+    /// of it.
+    /// </summary>
+    [Fact]
+    public async Task On_a_ready_target_the_applied_stage_is_kept_and_an_add_on_is_added()
+    {
+        var (original, stage, pops) = await ComposerLibraryAsync();
+        var stageSha = (await EntryAsync(stage)).Binary.Sha256;
+
+        var availability = await Composer.AvailabilityAsync(original, stageSha, stage);
+        Assert.True(availability.Succeeded, availability.Error.ToString());
+        Assert.Equal(stage, Assert.Single(availability.Value.AppliedOptions).VariantId);
+        Assert.Empty(availability.Value.BaseStages);
+        Assert.Equal(pops, Assert.Single(availability.Value.AdditionalFunctions).VariantId);
+
+        var generated = await Composer.GenerateAsync(new SolutionComposerSelection(original, null, new[] { pops }, stageSha) { TargetVariantId = stage }, "on-stage.bin");
+        Assert.True(generated.Succeeded, generated.Error.ToString());
+        Assert.Equal(new[] { "Pops", "Stage 1" }, (await EntryAsync(generated.Value)).ModificationNames.Order());
+        Assert.Equal(Modify(Stage1, 20000, 20001), await BytesAsync(generated.Value));
+    }
+
+    [Fact]
+    public async Task Match_generate_and_export_demo_combine_a_stage_with_an_add_on()
+    {
+        var (original, stage, pops) = await ComposerLibraryAsync();
+        var selection = new SolutionComposerSelection(original, stage, new[] { pops });
+        var combined = Modify(Stage1, 20000, 20001);
+
+        var match = await Composer.MatchAsync(selection);
+        Assert.True(match.Succeeded && match.Value.CanGenerateDemo, match.Value?.BlockingReason ?? match.Error.ToString());
+        Assert.Empty(match.Value.ReadySolutions);
+
+        var generated = await Composer.GenerateAsync(selection, "combined.bin");
+        Assert.True(generated.Succeeded, generated.Error.ToString());
+        var entry = await EntryAsync(generated.Value);
+        Assert.Equal(original, entry.ParentOriginalId);
+        Assert.Equal(new[] { "Pops", "Stage 1" }, entry.ModificationNames.Order());
+        Assert.Equal(combined, await BytesAsync(generated.Value));
+        // The combined variant now stands ready for the same selection.
+        Assert.Equal(generated.Value, Assert.Single((await Composer.MatchAsync(selection)).Value.ReadySolutions).Variant.VariantId);
+
+        var destination = Path.Combine(root, "demo.bin");
+        var export = await Composer.ExportDemoAsync(selection, destination);
+        Assert.True(export.Succeeded, export.Error.ToString());
+        Assert.Equal(combined, await File.ReadAllBytesAsync(destination));
+    }
+
+    [Fact]
+    public async Task An_invalid_or_overlapping_selection_is_refused()
+    {
+        var (original, stage, pops) = await ComposerLibraryAsync();
+        // A second add-on that writes one of Stage 1's bytes with another value.
+        var clash = Baseline.ToArray();
+        clash[40000] ^= 0x33;
+        var overlapping = await ImportAsync(clash, "Speed limiter off", original);
+
+        // An add-on given as the base stage, and an add-on chosen twice.
+        var wrongStage = new SolutionComposerSelection(original, pops, Array.Empty<Guid>());
+        Assert.Equal("NonDeterministicSource", (await Composer.MatchAsync(wrongStage)).Value.BlockingReason);
+        Assert.Equal(ErrorCode.InvalidInput, (await Composer.GenerateAsync(wrongStage, "x.bin")).Error);
+        Assert.Equal(ErrorCode.InvalidInput, (await Composer.GenerateAsync(new(original, stage, new[] { pops, pops }), "x.bin")).Error);
+        Assert.Equal("NoSelection", (await Composer.MatchAsync(new(original, null, Array.Empty<Guid>()))).Value.BlockingReason);
+        var clashing = new SolutionComposerSelection(original, stage, new[] { overlapping });
+        Assert.Equal("OverlapConflict", (await Composer.MatchAsync(clashing)).Value.BlockingReason);
+        Assert.Equal(ErrorCode.MetadataConflict, (await Composer.GenerateAsync(clashing, "x.bin")).Error);
+        Assert.Equal(ErrorCode.InvalidInput, (await Composer.AvailabilityAsync(stage)).Error);
+    }
+}
