@@ -162,7 +162,7 @@ public sealed class ProjectSourceService : IProjectSourceService
             DateTimeOffset now = DateTimeOffset.UtcNow;
             Guid artifactId = existing?.Artifact.SourceArtifactId ?? StableGuid("source:" + analysis.File.Sha256);
             ProvenanceRecord provenance = new(Guid.NewGuid(), binary.BinaryId,
-                Path.GetFileName(request.ExternalPath), request.Source.Trim(), request.ObservedAt.ToUniversalTime(), now, request.Note.Trim());
+                Path.GetFileName(request.ExternalPath), request.Source.Trim(), request.ObservedAt.ToUniversalTime(), now, request.Note?.Trim() ?? "");
             SourceArtifactKind kind = analysis.Classification.ContentClass == ArtifactContentClass.ProjectSource
                 ? SourceArtifactKind.ProjectSource : SourceArtifactKind.Calibration;
             SourceArtifact artifact = new(artifactId, binary.BinaryId, provenance.ProvenanceId, kind,
@@ -1341,7 +1341,7 @@ public sealed class ProjectSourceService : IProjectSourceService
     {
         if (request.Expected.Size <= 0 || request.Expected.Sha256.Length != 64
             || Fields(request.Metadata).Any(x => x.Value.Length > 4096)
-            || request.Source.Length > 4096 || request.Note.Length > 4096)
+            || request.Source.Length > 4096 || request.Note?.Length > 4096)
         {
             throw new OperationFailure(ErrorCode.InvalidInput);
         }

@@ -114,7 +114,7 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
     {
         var path = Write(project, name);
         var saved = await Sources.SaveAsync(new SourceArtifactSaveRequest(path, await AnalysisAsync(path),
-            new SourceArtifactMetadata("EDC17C46", "0281017000", "1037512345"), "workshop", DateTimeOffset.UtcNow, ""));
+            new SourceArtifactMetadata("EDC17C46", "0281017000", "1037512345"), "workshop", DateTimeOffset.UtcNow));
         Assert.True(saved.Succeeded, saved.Error.ToString());
         return saved.Value;
     }
@@ -253,6 +253,9 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
         Assert.False((await Sources.DeleteAsync(saved.Artifact.SourceArtifactId)).Value);
         Assert.False((await Sources.ExportAsync(saved.Artifact.SourceArtifactId, Path.Combine(root, "deleted.prj"))).Succeeded);
         Assert.Equal(ErrorCode.ChangedInput, (await Sources.UpdateMetadataAsync(saved.Artifact.SourceArtifactId, saved.Artifact.Metadata, new SourceArtifactMetadata("x"))).Error);
+        // Saved again, it comes back with its payload.
+        Assert.Equal(saved.Artifact.SourceArtifactId, (await SaveAsync(StandardProject, "again.prj")).Artifact.SourceArtifactId);
+        Assert.True((await Sources.ExportAsync(saved.Artifact.SourceArtifactId, Path.Combine(root, "restored.prj"))).Succeeded);
     }
 
     [Fact]
