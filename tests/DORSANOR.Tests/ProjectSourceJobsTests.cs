@@ -25,15 +25,30 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
     private static readonly byte[] Baseline = Random(64 * 1024, 11);
     private static readonly byte[] Stage1 = Modify(Baseline, 40000, 40001, 48000);
 
-    public async Task InitializeAsync()
+    public Task InitializeAsync() => ComposeAsync();
+
+    /// <summary>Composes the library over the test's root, optionally with another project analyzer.</summary>
+    private async Task ComposeAsync(ISourceArtifactAnalyzer? analyzer = null)
     {
+        if (provider is not null) await provider.DisposeAsync();
         var paths = new AppPaths(Path.Combine(root, "library"));
         paths.Initialize();
         var services = new ServiceCollection();
         services.AddLocalInfrastructure(paths).AddProjectReader();
         services.RemoveAll<IDorsanorFeatureAccess>();
+        if (analyzer is not null) services.Replace(ServiceDescriptor.Singleton(analyzer));
         provider = services.BuildServiceProvider();
         await provider.GetRequiredService<IMetadataRepository>().InitializeAsync();
+    }
+
+    /// <summary>The stand-in reader under a newer analyzer version.</summary>
+    private sealed class NewerReader : ISourceArtifactAnalyzer
+    {
+        private readonly ProjectTextReader reader = new();
+        public string Format => reader.Format;
+        public string AnalyzerVersion => "2";
+        public async Task<SourceArtifactAnalysis> AnalyzeAsync(Stream input, string filename, FileAnalysis file, CancellationToken ct = default)
+            => await reader.AnalyzeAsync(input, filename, file, ct) with { AnalyzerVersion = AnalyzerVersion };
     }
 
     public async Task DisposeAsync()
@@ -105,7 +120,7 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
         var state = parent is null ? FirmwareState.Original : FirmwareState.Modified;
         var import = await provider.GetRequiredService<IFirmwareService>().ImportAsync(new ImportRequest(path, await AnalysisAsync(path),
             new UserMetadata(), state, modification.Length > 0 ? modification : "original", modification, "test", DateTimeOffset.UtcNow, "", parent)
-            { AdditionalFiles = additional ?? Array.Empty<FirmwareFileImport>() });
+            { AdditionalFiles = additional ?? Array.Empty<FirmwareFileImport>(), ModificationNames = modification.Split(" + ", StringSplitOptions.RemoveEmptyEntries) });
         Assert.True(import.Succeeded, import.Error.ToString());
         return import.Value.VariantId;
     }
@@ -297,6 +312,24 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
         Assert.Equal(status, Assert.Single((await Sources.ListAsync()).Value.Single().Relations).Status);
     }
 
+    /// <summary>
+    /// Under a newer analyzer, candidates first re-analyse the stored project: the version is
+    /// stamped anew and the user's metadata edit survives.
+    /// </summary>
+    [Fact]
+    public async Task Candidates_bring_a_project_up_to_the_current_analyzer()
+    {
+        var saved = await SaveAsync(StandardProject);
+        Assert.True((await Sources.UpdateMetadataAsync(saved.Artifact.SourceArtifactId, saved.Artifact.Metadata, saved.Artifact.Metadata with { Hw = "user" })).Succeeded);
+        var original = await ImportAsync(Baseline);
+        await ComposeAsync(new NewerReader());
+
+        Assert.Single((await Sources.CandidatesAsync(original)).Value);
+        var current = (await Sources.ListAsync()).Value.Single();
+        Assert.Equal(("2", "user", "EDC17C46"), (current.Artifact.AnalyzerVersion, current.Artifact.Metadata.Hw, current.Artifact.Metadata.EcuFamily));
+        Assert.Contains(current.Evidence, x => x.Field == "ProjectVersion" && x.AnalyzerVersion == "2");
+    }
+
     [Fact]
     public async Task Refresh_for_a_firmware_relates_the_stored_projects_to_an_Original_imported_later()
     {
@@ -482,6 +515,25 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
         Assert.Equal(pops, Assert.Single(availability.Value.AdditionalFunctions).VariantId);
         Assert.All(availability.Value.BaseStages.Concat(availability.Value.AdditionalFunctions), x => Assert.True(x.ReferenceOriginalKnown));
         Assert.Equal("Stage 1", Assert.Single(availability.Value.SourceCandidates).Solution.SemanticLabel);
+    }
+
+    /// <summary>
+    /// An add-on known only from a child that carries it on top of Stage 1 is offered with Stage 1
+    /// as its difference base, and combines with that stage.
+    /// </summary>
+    [Fact]
+    public async Task An_add_on_from_a_combined_child_is_offered_against_its_base_stage()
+    {
+        var original = await ImportAsync(Baseline);
+        var stage = await ImportAsync(Stage1, "Stage 1", original);
+        var combined = Modify(Stage1, 20000, 20001);
+        var both = await ImportAsync(combined, "Stage 1 + Pops", original);
+
+        var pops = Assert.Single((await Composer.AvailabilityAsync(original)).Value.AdditionalFunctions);
+        Assert.Equal((both, "Pops", stage), (pops.VariantId, pops.ModificationName, pops.DifferenceBaseVariantId));
+        var generated = await Composer.GenerateAsync(new SolutionComposerSelection(original, stage, new[] { both }), "again.bin");
+        Assert.True(generated.Succeeded, generated.Error.ToString());
+        Assert.Equal(combined, await BytesAsync(generated.Value));
     }
 
     /// <summary>
