@@ -24,18 +24,24 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
     // The Original every project carries, and its Stage 1 (three bytes changed).
     private static readonly byte[] Baseline = Random(64 * 1024, 11);
     private static readonly byte[] Stage1 = Modify(Baseline, 40000, 40001, 48000);
+    // Stage 1 with Pops on top (two other bytes changed).
+    private static readonly byte[] Combined = Modify(Stage1, 20000, 20001);
 
     public Task InitializeAsync() => ComposeAsync();
 
-    /// <summary>Composes the library over the test's root, optionally with another project analyzer.</summary>
-    private async Task ComposeAsync(ISourceArtifactAnalyzer? analyzer = null)
+    /// <summary>
+    /// Composes the library over the test's root, behind the gate unless gated (then with no server
+    /// to lease from), optionally with another project analyzer.
+    /// </summary>
+    private async Task ComposeAsync(ISourceArtifactAnalyzer? analyzer = null, bool gated = false)
     {
         if (provider is not null) await provider.DisposeAsync();
         var paths = new AppPaths(Path.Combine(root, "library"));
         paths.Initialize();
         var services = new ServiceCollection();
         services.AddLocalInfrastructure(paths).AddProjectReader();
-        services.RemoveAll<IDorsanorFeatureAccess>();
+        if (gated) services.Replace(ServiceDescriptor.Singleton(new DorsanorServerConfiguration(null, "")));
+        else services.RemoveAll<IDorsanorFeatureAccess>();
         if (analyzer is not null) services.Replace(ServiceDescriptor.Singleton(analyzer));
         provider = services.BuildServiceProvider();
         await provider.GetRequiredService<IMetadataRepository>().InitializeAsync();
@@ -65,12 +71,13 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
     private IProjectSourceService Sources => provider.GetRequiredService<IProjectSourceService>();
     private ISolutionComposer Composer => provider.GetRequiredService<ISolutionComposer>();
 
-    private static byte[] Random(int length, int seed)
+    private static T Ok<T>(Outcome<T> outcome)
     {
-        var bytes = new byte[length];
-        new Random(seed).NextBytes(bytes);
-        return bytes;
+        Assert.True(outcome.Succeeded, outcome.Error.ToString());
+        return outcome.Value;
     }
+
+    private static byte[] Random(int length, int seed) { var bytes = new byte[length]; new Random(seed).NextBytes(bytes); return bytes; }
 
     private static byte[] Modify(byte[] bytes, params int[] positions)
     {
@@ -84,12 +91,7 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
     {
         var file = new MemoryStream();
         void Line(string text) => file.Write(Encoding.UTF8.GetBytes(text + "\n"));
-        Line(ProjectTextReader.Header);
-        Line("kind=" + kind);
-        Line("EcuFamily=EDC17C46");
-        Line("Hw=0281017000");
-        Line("Sw=1037512345");
-        Line("VehicleMake=Skoda");
+        foreach (var line in new[] { ProjectTextReader.Header, "kind=" + kind, "EcuFamily=EDC17C46", "Hw=0281017000", "VehicleMake=Skoda" }) Line(line);
         foreach (var (label, payload) in solutions)
         {
             Line($"solution={label}|{label}|{payload.Length}");
@@ -118,20 +120,16 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
     {
         var path = Write(bytes);
         var state = parent is null ? FirmwareState.Original : FirmwareState.Modified;
-        var import = await provider.GetRequiredService<IFirmwareService>().ImportAsync(new ImportRequest(path, await AnalysisAsync(path),
+        return Ok(await provider.GetRequiredService<IFirmwareService>().ImportAsync(new ImportRequest(path, await AnalysisAsync(path),
             new UserMetadata(), state, modification.Length > 0 ? modification : "original", modification, "test", DateTimeOffset.UtcNow, "", parent)
-            { AdditionalFiles = additional ?? Array.Empty<FirmwareFileImport>(), ModificationNames = modification.Split(" + ", StringSplitOptions.RemoveEmptyEntries) });
-        Assert.True(import.Succeeded, import.Error.ToString());
-        return import.Value.VariantId;
+            { AdditionalFiles = additional ?? Array.Empty<FirmwareFileImport>(), ModificationNames = modification.Split(" + ", StringSplitOptions.RemoveEmptyEntries) })).VariantId;
     }
 
     private async Task<SourceArtifactDetail> SaveAsync(byte[] project, string name = "tune.prj")
     {
         var path = Write(project, name);
-        var saved = await Sources.SaveAsync(new SourceArtifactSaveRequest(path, await AnalysisAsync(path),
-            new SourceArtifactMetadata("EDC17C46", "0281017000", "1037512345"), "workshop", DateTimeOffset.UtcNow));
-        Assert.True(saved.Succeeded, saved.Error.ToString());
-        return saved.Value;
+        return Ok(await Sources.SaveAsync(new SourceArtifactSaveRequest(path, await AnalysisAsync(path),
+            new SourceArtifactMetadata("EDC17C46", "0281017000", "1037512345"), "workshop", DateTimeOffset.UtcNow)));
     }
 
     private async Task<LibraryEntry> EntryAsync(Guid variantId)
@@ -140,24 +138,17 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
     private async Task<byte[]> BytesAsync(Guid variantId)
     {
         var destination = Path.Combine(root, $"export{++files}.bin");
-        var export = await provider.GetRequiredService<IFirmwareService>().ExportAsync(variantId, destination);
-        Assert.True(export.Succeeded, export.Error.ToString());
+        Ok(await provider.GetRequiredService<IFirmwareService>().ExportAsync(variantId, destination));
         return await File.ReadAllBytesAsync(destination);
     }
 
     [Fact]
     public async Task With_the_gate_in_force_and_no_lease_both_services_refuse()
     {
-        var paths = new AppPaths(Path.Combine(root, "gated"));
-        paths.Initialize();
-        var services = new ServiceCollection();
-        services.AddLocalInfrastructure(paths).AddProjectReader();
-        services.Replace(ServiceDescriptor.Singleton(new DorsanorServerConfiguration(null, "")));
-        await using var gated = services.BuildServiceProvider();
-        await gated.GetRequiredService<IMetadataRepository>().InitializeAsync();
+        await ComposeAsync(gated: true);
 
-        Assert.Equal(ErrorCode.ConnectionRequired, (await gated.GetRequiredService<IProjectSourceService>().AnalyzeAsync(Write(StandardProject))).Error);
-        Assert.Equal(ErrorCode.ConnectionRequired, (await gated.GetRequiredService<ISolutionComposer>().AvailabilityAsync(Guid.NewGuid())).Error);
+        Assert.Equal(ErrorCode.ConnectionRequired, (await Sources.AnalyzeAsync(Write(StandardProject))).Error);
+        Assert.Equal(ErrorCode.ConnectionRequired, (await Composer.AvailabilityAsync(Guid.NewGuid())).Error);
     }
 
     // ---- IProjectSourceService: one test per job ----
@@ -165,13 +156,12 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
     [Fact]
     public async Task Analyze_reads_a_project_file_without_storing_it()
     {
-        var analysis = await Sources.AnalyzeAsync(Write(StandardProject, "tune.prj"));
+        var analysis = Ok(await Sources.AnalyzeAsync(Write(StandardProject, "tune.prj")));
 
-        Assert.True(analysis.Succeeded, analysis.Error.ToString());
-        Assert.Equal(ArtifactContentClass.ProjectSource, analysis.Value.Classification.ContentClass);
-        Assert.Equal("EDC17C46", analysis.Value.Metadata.EcuFamily);
-        Assert.Equal(new[] { "Original", "Stage 1" }, analysis.Value.Solutions.Select(x => x.SemanticLabel));
-        Assert.Null(analysis.Value.Existing);
+        Assert.Equal(ArtifactContentClass.ProjectSource, analysis.Classification.ContentClass);
+        Assert.Equal("EDC17C46", analysis.Metadata.EcuFamily);
+        Assert.Equal(new[] { "Original", "Stage 1" }, analysis.Solutions.Select(x => x.SemanticLabel));
+        Assert.Null(analysis.Existing);
         Assert.Empty((await Sources.ListAsync()).Value);
     }
 
@@ -188,20 +178,25 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
             "unknown" => Encoding.UTF8.GetBytes(ProjectTextReader.Header + "\nkind=Spreadsheet\n"),
             _ => Encoding.UTF8.GetBytes(ProjectTextReader.Header + "\nkind=ProjectSource\nsolution=Original|Original|999\nshort\n")
         };
-        var analysis = await Sources.AnalyzeAsync(Write(bytes));
-
-        Assert.True(analysis.Succeeded, analysis.Error.ToString());
-        Assert.Equal(diagnostic, analysis.Value?.Diagnostic);
-        if (diagnostic is not null) Assert.Equal(ArtifactContentClass.UnknownArtifact, analysis.Value!.Classification.ContentClass);
-        // None of them can be saved.
         var path = Write(bytes);
-        var save = await Sources.SaveAsync(new SourceArtifactSaveRequest(path, await AnalysisAsync(path), new SourceArtifactMetadata(), "x", DateTimeOffset.UtcNow, ""));
+        var analysis = Ok(await Sources.AnalyzeAsync(path));
+
+        Assert.Equal(diagnostic, analysis?.Diagnostic);
+        if (diagnostic is not null) Assert.Equal(ArtifactContentClass.UnknownArtifact, analysis!.Classification.ContentClass);
+        // None of them can be saved.
+        var save = await Sources.SaveAsync(new SourceArtifactSaveRequest(path, await AnalysisAsync(path), new SourceArtifactMetadata(), "x", DateTimeOffset.UtcNow));
         Assert.Equal(ErrorCode.InvalidInput, save.Error);
     }
 
     [Fact]
     public async Task Save_stores_the_project_with_its_solutions_and_evidence_and_list_shows_it()
     {
+        // A file changed since the caller's analysis is refused.
+        var changed = Write(StandardProject);
+        var expected = await AnalysisAsync(changed);
+        File.WriteAllBytes(changed, Project("ProjectSource", ("Original", Baseline)));
+        Assert.Equal(ErrorCode.ChangedInput, (await Sources.SaveAsync(new SourceArtifactSaveRequest(changed, expected, new SourceArtifactMetadata(), "x", DateTimeOffset.UtcNow))).Error);
+
         var saved = await SaveAsync(StandardProject);
 
         Assert.Equal(SourceArtifactKind.ProjectSource, saved.Artifact.Kind);
@@ -217,25 +212,12 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Save_refuses_a_file_changed_since_the_callers_analysis()
-    {
-        var path = Write(StandardProject);
-        var expected = await AnalysisAsync(path);
-        File.WriteAllBytes(path, Project("ProjectSource", ("Original", Baseline)));
-
-        var save = await Sources.SaveAsync(new SourceArtifactSaveRequest(path, expected, new SourceArtifactMetadata(), "x", DateTimeOffset.UtcNow, ""));
-        Assert.Equal(ErrorCode.ChangedInput, save.Error);
-        Assert.Empty((await Sources.ListAsync()).Value);
-    }
-
-    [Fact]
     public async Task Export_writes_the_stored_project_file()
     {
         var saved = await SaveAsync(StandardProject);
         var destination = Path.Combine(root, "out.prj");
 
-        var export = await Sources.ExportAsync(saved.Artifact.SourceArtifactId, destination);
-        Assert.True(export.Succeeded && export.Value, export.Error.ToString());
+        Assert.True(Ok(await Sources.ExportAsync(saved.Artifact.SourceArtifactId, destination)));
         Assert.Equal(StandardProject, await File.ReadAllBytesAsync(destination));
         // An existing destination is not overwritten.
         Assert.Equal(ErrorCode.DestinationExists, (await Sources.ExportAsync(saved.Artifact.SourceArtifactId, destination)).Error);
@@ -248,10 +230,9 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
         var id = saved.Artifact.SourceArtifactId;
         var edited = saved.Artifact.Metadata with { Engine = " 2.0 TDI ", Project = "Fleet" };
 
-        var update = await Sources.UpdateMetadataAsync(id, saved.Artifact.Metadata, edited);
-        Assert.True(update.Succeeded, update.Error.ToString());
-        Assert.Equal("2.0 TDI", update.Value.Artifact.Metadata.Engine);
-        Assert.Contains(update.Value.Evidence, x => x.Field == "Project" && x.Value == "Fleet" && x.Origin == EvidenceOrigin.UserAssertion);
+        var update = Ok(await Sources.UpdateMetadataAsync(id, saved.Artifact.Metadata, edited));
+        Assert.Equal("2.0 TDI", update.Artifact.Metadata.Engine);
+        Assert.Contains(update.Evidence, x => x.Field == "Project" && x.Value == "Fleet" && x.Origin == EvidenceOrigin.UserAssertion);
         // The first expected value is stale now.
         Assert.Equal(ErrorCode.ChangedInput, (await Sources.UpdateMetadataAsync(id, saved.Artifact.Metadata, edited with { Engine = "x" })).Error);
         Assert.Equal("2.0 TDI", (await Sources.ListAsync()).Value.Single().Artifact.Metadata.Engine);
@@ -262,8 +243,7 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
     {
         var saved = await SaveAsync(StandardProject);
 
-        var delete = await Sources.DeleteAsync(saved.Artifact.SourceArtifactId);
-        Assert.True(delete.Succeeded && delete.Value, delete.Error.ToString());
+        Assert.True(Ok(await Sources.DeleteAsync(saved.Artifact.SourceArtifactId)));
         Assert.Empty((await Sources.ListAsync()).Value);
         Assert.False((await Sources.DeleteAsync(saved.Artifact.SourceArtifactId)).Value);
         Assert.False((await Sources.ExportAsync(saved.Artifact.SourceArtifactId, Path.Combine(root, "deleted.prj"))).Succeeded);
@@ -302,9 +282,8 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
         var saved = await SaveAsync(StandardProject);
         var original = await ImportAsync(shifted ? Random(5000, 12).Concat(Baseline).ToArray() : Baseline);
 
-        var candidates = await Sources.CandidatesAsync(original);
-        Assert.True(candidates.Succeeded, candidates.Error.ToString());
-        var candidate = Assert.Single(candidates.Value);
+        var candidates = Ok(await Sources.CandidatesAsync(original));
+        var candidate = Assert.Single(candidates);
         Assert.Equal("Stage 1", candidate.Solution.SemanticLabel);
         Assert.Equal(status, candidate.Relation.Status);
         Assert.Equal(readiness, candidate.Readiness);
@@ -337,8 +316,7 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
         Assert.Empty(saved.Relations);
         var original = await ImportAsync(Baseline);
 
-        var refresh = await Sources.RefreshForFirmwareAsync(original);
-        Assert.True(refresh.Succeeded, refresh.Error.ToString());
+        Ok(await Sources.RefreshForFirmwareAsync(original));
         var relation = Assert.Single((await Sources.ListAsync()).Value.Single().Relations);
         Assert.Equal((original, SourceEvidenceStatus.Exact), (relation.FirmwareVariantId, relation.Status));
         Assert.Equal(ErrorCode.InvalidInput, (await Sources.RefreshForFirmwareAsync(Guid.NewGuid())).Error);
@@ -351,14 +329,13 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
         var original = await ImportAsync(Baseline);
         var stage = saved.Solutions.Single(x => x.SemanticLabel == "Stage 1");
 
-        var generated = await Sources.GenerateAsync(new SourceGenerationRequest(saved.Artifact.SourceArtifactId, stage.SolutionId, original, false));
-        Assert.True(generated.Succeeded, generated.Error.ToString());
-        Assert.Equal(SourceGenerationReadiness.Verified, generated.Value.Readiness);
-        var entry = await EntryAsync(generated.Value.OutputVariantId);
+        var generated = Ok(await Sources.GenerateAsync(new SourceGenerationRequest(saved.Artifact.SourceArtifactId, stage.SolutionId, original, false)));
+        Assert.Equal(SourceGenerationReadiness.Verified, generated.Readiness);
+        var entry = await EntryAsync(generated.OutputVariantId);
         Assert.Equal((FirmwareState.Modified, original, "Stage 1"), (entry.Variant.State, entry.ParentOriginalId, entry.ModificationName));
         Assert.Equal(Stage1, await BytesAsync(entry.Variant.VariantId));
         var lineage = Assert.Single((await provider.GetRequiredService<ISyncDatasetStore>().ExportBackupAsync()).GeneratedSolutionLineage);
-        Assert.Equal((generated.Value.OutputVariantId, original, saved.Artifact.SourceArtifactId, stage.SolutionId, SourceGenerationReadiness.Verified),
+        Assert.Equal((generated.OutputVariantId, original, saved.Artifact.SourceArtifactId, stage.SolutionId, SourceGenerationReadiness.Verified),
             (lineage.OutputVariantId, lineage.TargetVariantId, lineage.SourceArtifactId, lineage.SourceSolutionId, lineage.Readiness));
     }
 
@@ -374,11 +351,10 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
         var target = (await AnalysisAsync(bundlePath)).Sha256;
 
         var request = new SourceGenerationRequest(saved.Artifact.SourceArtifactId, stage.SolutionId, original, true) { TargetSha256 = target };
-        var generated = await Sources.GenerateAsync(request);
-        Assert.True(generated.Succeeded, generated.Error.ToString());
-        Assert.Equal(SourceGenerationReadiness.Experimental, generated.Value.Readiness);
-        Assert.Equal(header.Concat(Stage1).ToArray(), await BytesAsync(generated.Value.OutputVariantId));
-        Assert.Equal(original, (await EntryAsync(generated.Value.OutputVariantId)).ParentOriginalId);
+        var generated = Ok(await Sources.GenerateAsync(request));
+        Assert.Equal(SourceGenerationReadiness.Experimental, generated.Readiness);
+        Assert.Equal(header.Concat(Stage1).ToArray(), await BytesAsync(generated.OutputVariantId));
+        Assert.Equal(original, (await EntryAsync(generated.OutputVariantId)).ParentOriginalId);
     }
 
     [Fact]
@@ -388,16 +364,14 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
         var path = Write(Baseline);
         var expected = await AnalysisAsync(path);
 
-        var knowledge = await Sources.CandidatesAsync(path, expected);
-        Assert.True(knowledge.Succeeded, knowledge.Error.ToString());
-        Assert.Equal(SourceEvidenceStatus.Exact, knowledge.Value.MatchStatus);
-        Assert.Equal("Skoda", knowledge.Value.IdentifiedMetadata?.Make);
-        var candidate = Assert.Single(knowledge.Value.Candidates);
+        var knowledge = Ok(await Sources.CandidatesAsync(path, expected));
+        Assert.Equal(SourceEvidenceStatus.Exact, knowledge.MatchStatus);
+        Assert.Equal("Skoda", knowledge.IdentifiedMetadata?.Make);
+        var candidate = Assert.Single(knowledge.Candidates);
         Assert.Equal(SourceGenerationReadiness.Verified, candidate.Readiness);
 
         var destination = Path.Combine(root, "stage1.bin");
-        var export = await Sources.ExportExternalAsync(new ExternalSourceGenerationRequest(saved.Artifact.SourceArtifactId, candidate.Solution.SolutionId, path, expected, false, destination));
-        Assert.True(export.Succeeded && export.Value, export.Error.ToString());
+        Assert.True(Ok(await Sources.ExportExternalAsync(new ExternalSourceGenerationRequest(saved.Artifact.SourceArtifactId, candidate.Solution.SolutionId, path, expected, false, destination))));
         Assert.Equal(Stage1, await File.ReadAllBytesAsync(destination));
         // Unrelated content has no source.
         var other = Write(Random(64 * 1024, 15));
@@ -450,10 +424,9 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
 
         Assert.Equal(ErrorCode.InvalidInput, (await Sources.GenerateAsync(new(id, originalSolution.SolutionId, null, false))).Error);
         Assert.Equal(ErrorCode.InvalidInput, (await Sources.GenerateAsync(new(id, stage.SolutionId, null, true))).Error);
-        var generated = await Sources.GenerateAsync(new(id, originalSolution.SolutionId, null, true));
-        Assert.True(generated.Succeeded, generated.Error.ToString());
-        Assert.Equal(SourceGenerationReadiness.Experimental, generated.Value.Readiness);
-        var entry = await EntryAsync(generated.Value.OutputVariantId);
+        var generated = Ok(await Sources.GenerateAsync(new(id, originalSolution.SolutionId, null, true)));
+        Assert.Equal(SourceGenerationReadiness.Experimental, generated.Readiness);
+        var entry = await EntryAsync(generated.OutputVariantId);
         Assert.Equal(FirmwareState.Original, entry.Variant.State);
         Assert.EndsWith("EXPERIMENTAL", entry.Variant.Label);
         Assert.Equal(Baseline, await BytesAsync(entry.Variant.VariantId));
@@ -471,9 +444,8 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
         Assert.Equal(ErrorCode.InvalidInput, (await Sources.GenerateAsync(new(id, stage, shifted, false))).Error);
         Assert.Equal(ErrorCode.InvalidInput, (await Sources.GenerateAsync(new(id, stage, unrelated, true))).Error);
         Assert.Empty((await Sources.CandidatesAsync(unrelated)).Value);
-        var generated = await Sources.GenerateAsync(new(id, stage, shifted, true));
-        Assert.True(generated.Succeeded, generated.Error.ToString());
-        Assert.Equal(SourceGenerationReadiness.Experimental, generated.Value.Readiness);
+        var generated = Ok(await Sources.GenerateAsync(new(id, stage, shifted, true)));
+        Assert.Equal(SourceGenerationReadiness.Experimental, generated.Readiness);
     }
 
     /// <summary>
@@ -509,12 +481,11 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
         var (original, stage, pops) = await ComposerLibraryAsync();
         await SaveAsync(StandardProject);
 
-        var availability = await Composer.AvailabilityAsync(original);
-        Assert.True(availability.Succeeded, availability.Error.ToString());
-        Assert.Equal(stage, Assert.Single(availability.Value.BaseStages).VariantId);
-        Assert.Equal(pops, Assert.Single(availability.Value.AdditionalFunctions).VariantId);
-        Assert.All(availability.Value.BaseStages.Concat(availability.Value.AdditionalFunctions), x => Assert.True(x.ReferenceOriginalKnown));
-        Assert.Equal("Stage 1", Assert.Single(availability.Value.SourceCandidates).Solution.SemanticLabel);
+        var availability = Ok(await Composer.AvailabilityAsync(original));
+        Assert.Equal(stage, Assert.Single(availability.BaseStages).VariantId);
+        Assert.Equal(pops, Assert.Single(availability.AdditionalFunctions).VariantId);
+        Assert.All(availability.BaseStages.Concat(availability.AdditionalFunctions), x => Assert.True(x.ReferenceOriginalKnown));
+        Assert.Equal("Stage 1", Assert.Single(availability.SourceCandidates).Solution.SemanticLabel);
     }
 
     /// <summary>
@@ -526,14 +497,12 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
     {
         var original = await ImportAsync(Baseline);
         var stage = await ImportAsync(Stage1, "Stage 1", original);
-        var combined = Modify(Stage1, 20000, 20001);
-        var both = await ImportAsync(combined, "Stage 1 + Pops", original);
+        var both = await ImportAsync(Combined, "Stage 1 + Pops", original);
 
         var pops = Assert.Single((await Composer.AvailabilityAsync(original)).Value.AdditionalFunctions);
         Assert.Equal((both, "Pops", stage), (pops.VariantId, pops.ModificationName, pops.DifferenceBaseVariantId));
-        var generated = await Composer.GenerateAsync(new SolutionComposerSelection(original, stage, new[] { both }), "again.bin");
-        Assert.True(generated.Succeeded, generated.Error.ToString());
-        Assert.Equal(combined, await BytesAsync(generated.Value));
+        var generated = Ok(await Composer.GenerateAsync(new SolutionComposerSelection(original, stage, new[] { both }), "again.bin"));
+        Assert.Equal(Combined, await BytesAsync(generated));
     }
 
     /// <summary>
@@ -546,16 +515,14 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
         var (original, stage, pops) = await ComposerLibraryAsync();
         var stageSha = (await EntryAsync(stage)).Binary.Sha256;
 
-        var availability = await Composer.AvailabilityAsync(original, stageSha, stage);
-        Assert.True(availability.Succeeded, availability.Error.ToString());
-        Assert.Equal(stage, Assert.Single(availability.Value.AppliedOptions).VariantId);
-        Assert.Empty(availability.Value.BaseStages);
-        Assert.Equal(pops, Assert.Single(availability.Value.AdditionalFunctions).VariantId);
+        var availability = Ok(await Composer.AvailabilityAsync(original, stageSha, stage));
+        Assert.Equal(stage, Assert.Single(availability.AppliedOptions).VariantId);
+        Assert.Empty(availability.BaseStages);
+        Assert.Equal(pops, Assert.Single(availability.AdditionalFunctions).VariantId);
 
-        var generated = await Composer.GenerateAsync(new SolutionComposerSelection(original, null, new[] { pops }, stageSha) { TargetVariantId = stage }, "on-stage.bin");
-        Assert.True(generated.Succeeded, generated.Error.ToString());
-        Assert.Equal(new[] { "Pops", "Stage 1" }, (await EntryAsync(generated.Value)).ModificationNames.Order());
-        Assert.Equal(Modify(Stage1, 20000, 20001), await BytesAsync(generated.Value));
+        var generated = Ok(await Composer.GenerateAsync(new SolutionComposerSelection(original, null, new[] { pops }, stageSha) { TargetVariantId = stage }, "on-stage.bin"));
+        Assert.Equal(new[] { "Pops", "Stage 1" }, (await EntryAsync(generated)).ModificationNames.Order());
+        Assert.Equal(Combined, await BytesAsync(generated));
     }
 
     [Fact]
@@ -563,25 +530,22 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
     {
         var (original, stage, pops) = await ComposerLibraryAsync();
         var selection = new SolutionComposerSelection(original, stage, new[] { pops });
-        var combined = Modify(Stage1, 20000, 20001);
 
         var match = await Composer.MatchAsync(selection);
         Assert.True(match.Succeeded && match.Value.CanGenerateDemo, match.Value?.BlockingReason ?? match.Error.ToString());
         Assert.Empty(match.Value.ReadySolutions);
 
-        var generated = await Composer.GenerateAsync(selection, "combined.bin");
-        Assert.True(generated.Succeeded, generated.Error.ToString());
-        var entry = await EntryAsync(generated.Value);
+        var generated = Ok(await Composer.GenerateAsync(selection, "combined.bin"));
+        var entry = await EntryAsync(generated);
         Assert.Equal(original, entry.ParentOriginalId);
         Assert.Equal(new[] { "Pops", "Stage 1" }, entry.ModificationNames.Order());
-        Assert.Equal(combined, await BytesAsync(generated.Value));
+        Assert.Equal(Combined, await BytesAsync(generated));
         // The combined variant now stands ready for the same selection.
-        Assert.Equal(generated.Value, Assert.Single((await Composer.MatchAsync(selection)).Value.ReadySolutions).Variant.VariantId);
+        Assert.Equal(generated, Assert.Single((await Composer.MatchAsync(selection)).Value.ReadySolutions).Variant.VariantId);
 
         var destination = Path.Combine(root, "demo.bin");
-        var export = await Composer.ExportDemoAsync(selection, destination);
-        Assert.True(export.Succeeded, export.Error.ToString());
-        Assert.Equal(combined, await File.ReadAllBytesAsync(destination));
+        Ok(await Composer.ExportDemoAsync(selection, destination));
+        Assert.Equal(Combined, await File.ReadAllBytesAsync(destination));
     }
 
     [Fact]
