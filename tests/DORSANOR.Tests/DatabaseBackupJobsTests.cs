@@ -33,10 +33,7 @@ public sealed class DatabaseBackupJobsTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         foreach (var library in libraries) await library.Provider.DisposeAsync();
-        // A commit's fire-and-forget sync trigger may still write its log line for a moment.
-        for (var attempt = 0; ; attempt++)
-            try { Directory.Delete(root, true); return; }
-            catch (IOException) when (attempt < 10) { await Task.Delay(100); }
+        await TestSupport.DeleteRootAsync(root);
     }
 
     private async Task<Library> OpenAsync(string name, bool gate = false)

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using DORSANOR.Application;
 using DORSANOR.Domain;
@@ -29,10 +28,7 @@ public sealed class DorsanorAccountTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         server = await DorsanorServerHost.StartAsync(Path.Combine(root, "server"));
-        var handler = new SocketsHttpHandler();
-        handler.SslOptions.CertificateChainPolicy = new X509ChainPolicy { TrustMode = X509ChainTrustMode.CustomRootTrust };
-        handler.SslOptions.CertificateChainPolicy.CustomTrustStore.Add(X509Certificate2.CreateFromPem(File.ReadAllText(server.CertificatePemPath)));
-        http = new HttpClient(handler);
+        http = TestSupport.TrustingHttpClient(server);
     }
 
     public async Task DisposeAsync()

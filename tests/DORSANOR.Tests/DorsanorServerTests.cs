@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using DORSANOR.Application;
 using DORSANOR.Domain;
 using DORSANOR.Infrastructure;
@@ -24,12 +23,7 @@ public sealed class DorsanorServerTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         server = await DorsanorServerHost.StartAsync(Path.Combine(root, "server"));
-        // SSL_CERT_FILE set inside a running process does not reach the native TLS, so the client
-        // takes an HttpClient that trusts the stand-in's certificate, as the composition hands one in.
-        var handler = new SocketsHttpHandler();
-        handler.SslOptions.CertificateChainPolicy = new X509ChainPolicy { TrustMode = X509ChainTrustMode.CustomRootTrust };
-        handler.SslOptions.CertificateChainPolicy.CustomTrustStore.Add(X509Certificate2.CreateFromPem(File.ReadAllText(server.CertificatePemPath)));
-        http = new HttpClient(handler);
+        http = TestSupport.TrustingHttpClient(server);
     }
 
     public async Task DisposeAsync()

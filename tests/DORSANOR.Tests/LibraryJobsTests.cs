@@ -34,11 +34,7 @@ public sealed class LibraryJobsTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await provider.DisposeAsync();
-        // A commit starts the library's best-effort sync trigger, which still writes in the root
-        // for a moment after the call returns.
-        for (var attempt = 0; ; attempt++)
-            try { Directory.Delete(root, true); return; }
-            catch (IOException) when (attempt < 30) { await Task.Delay(100); }
+        await TestSupport.DeleteRootAsync(root);
     }
 
     private T Get<T>() where T : notnull => provider.GetRequiredService<T>();

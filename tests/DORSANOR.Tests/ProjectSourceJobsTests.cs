@@ -60,12 +60,7 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await provider.DisposeAsync();
-        // A commit's sync trigger runs on after the call returns and may still write its log.
-        for (var attempt = 0; ; attempt++)
-        {
-            try { Directory.Delete(root, true); return; }
-            catch (IOException) when (attempt < 20) { await Task.Delay(100); }
-        }
+        await TestSupport.DeleteRootAsync(root);
     }
 
     private IProjectSourceService Sources => provider.GetRequiredService<IProjectSourceService>();
