@@ -46,9 +46,6 @@ public enum ErrorCode
     IntegrityFailure,
     /// <summary>The operation is not available in the current state (e.g. a password already set).</summary>
     Unavailable,
-    /// <summary>The customer, vehicle or variant named by the call does not exist.</summary>
-    UnknownFirmware,
-    SourceArtifactNotFound,
     /// <summary>A stored record the edit must rewrite was not written.</summary>
     ReadOnly,
     // Names other parts use for the codes above; an alias keeps the number of its twin, and
@@ -56,6 +53,8 @@ public enum ErrorCode
     Validation = InvalidInput,
     InvalidRequest = InvalidInput,
     ArtifactUnavailable = NotFound,
+    UnknownFirmware = NotFound,
+    SourceArtifactNotFound = NotFound,
     ImmutableObjectMissing = MissingFile,
     DatabaseFailure = PersistenceFailure,
     Integrity = SchemaFailure,
@@ -72,7 +71,6 @@ public enum ErrorCode
     ConnectionRequired = DeviceAccessConfirmationRequired,
     ServerAccessDenied = DeviceAccessBlocked
 }
-
 
 /// <summary>
 /// Success is defined solely by Error being None, so a failed outcome may still carry a non-default
