@@ -156,14 +156,11 @@ internal sealed class DorsanorServerSyncControl(
     /// Completes when the server reserved the new hashes for the account; a refusal arrives as
     /// DorsanorServerException.
     /// </summary>
-    public async Task ReserveAccountFirmwareAsync(
+    public Task ReserveAccountFirmwareAsync(
         IReadOnlyCollection<string> currentSha256s,
         IReadOnlyCollection<string> candidateSha256s,
         CancellationToken ct = default)
-    {
-        var session = await RequireSessionAsync(ct);
-        using var _ = await SendCoreAsync(HttpMethod.Post, "dorsanor/entitlements/firmware", JsonContent.Create(new FirmwareReservation(currentSha256s, candidateSha256s), options: Json), session, ct);
-    }
+        => SendSignedInAsync(HttpMethod.Post, "dorsanor/entitlements/firmware", new FirmwareReservation(currentSha256s, candidateSha256s), ct);
 
     /// <summary>
     /// Asks for the signed local-access lease of this device (and account, when signed in); the
