@@ -105,40 +105,25 @@ internal sealed class Accounts
         accounts.MapPost("/register/{challengeId}/resend", (string challengeId) => { lock (Gate) return Resend(challengeId); });
         accounts.MapPost("/register/{challengeId}/verify", (string challengeId, VerificationRequest body) => { lock (Gate) return Verify(challengeId, body.Code); });
         accounts.MapPost("/login", (LoginRequest body) => { lock (Gate) return Login(body); });
-        accounts.MapPost("/logout", (HttpRequest request) =>
+        accounts.MapPost("/logout", (HttpRequest request) => SignedIn(request, (_, _) =>
         {
-            lock (Gate)
-            {
-                if (Authenticate(request, out _, out _) is { } refused) return refused;
-                File.Delete(SessionPath(Token(request)!));
-                return Results.NoContent();
-            }
-        });
+            File.Delete(SessionPath(Token(request)!));
+            return Results.NoContent();
+        }));
         var entitlements = app.MapGroup("/dorsanor/entitlements");
-        entitlements.MapGet("", (HttpRequest request) =>
+        entitlements.MapGet("", (HttpRequest request) => SignedIn(request, (account, _) => Results.Json(EntitlementsOf(account))));
+        entitlements.MapPost("/configuration", (HttpRequest request) => SignedIn(request, (account, _) =>
         {
-            lock (Gate) return Authenticate(request, out var account, out _) ?? Results.Json(EntitlementsOf(account));
-        });
-        entitlements.MapPost("/configuration", (HttpRequest request) =>
+            var (total, recent) = CountConfiguration(account, 0, 0);
+            Save(account);
+            return Results.Json(EntitlementsOf(account) with { ConfigurationUsedTotal = total, ConfigurationUsed24h = recent });
+        }));
+        entitlements.MapPost("/firmware", (HttpRequest request, FirmwareReservation body) => SignedIn(request, (account, _) =>
         {
-            lock (Gate)
-            {
-                if (Authenticate(request, out var account, out _) is { } refused) return refused;
-                var (total, recent) = CountConfiguration(account, 0, 0);
-                Save(account);
-                return Results.Json(EntitlementsOf(account) with { ConfigurationUsedTotal = total, ConfigurationUsed24h = recent });
-            }
-        });
-        entitlements.MapPost("/firmware", (HttpRequest request, FirmwareReservation body) =>
-        {
-            lock (Gate)
-            {
-                if (Authenticate(request, out var account, out _) is { } refused) return refused;
-                if (Reserve(account, body.CurrentSha256s, body.CandidateSha256s) > FirmwareLimit) return Error(403, "DORSANOR_FIRMWARE_LIMIT");
-                Save(account);
-                return Results.NoContent();
-            }
-        });
+            if (Reserve(account, body.CurrentSha256s, body.CandidateSha256s) > FirmwareLimit) return Error(403, "DORSANOR_FIRMWARE_LIMIT");
+            Save(account);
+            return Results.NoContent();
+        }));
         var anonymous = app.MapGroup("/dorsanor/anonymous");
         anonymous.MapPost("/entitlements", (DeviceProof body) =>
         {
@@ -201,6 +186,15 @@ internal sealed class Accounts
         Save(account);
         // A blocked device is refused until the primary restores it.
         return device.BlockedAt is null ? null : Error(403, "DORSANOR_DEVICE_REVOKED");
+    }
+
+    /// <summary>
+    /// Runs an action for the account and device of the request's bearer token under the lock, or
+    /// answers the refusal.
+    /// </summary>
+    public IResult SignedIn(HttpRequest request, Func<Account, Device, IResult> action)
+    {
+        lock (Gate) return Authenticate(request, out var account, out var device) ?? action(account, device);
     }
 
     public void Save(Account account) => File.WriteAllText(Path.Combine(data, "accounts", account.AccountId + ".json"), JsonSerializer.Serialize(account, JsonSerializerOptions.Web));

@@ -82,18 +82,14 @@ internal sealed class Chat(string dataDirectory, Accounts accounts)
     /// <summary>
     /// Runs an action on the messages of the request's account under the lock and keeps them.
     /// </summary>
-    private IResult With(HttpRequest request, Func<Account, Device, List<ChatEntry>, IResult> action)
+    private IResult With(HttpRequest request, Func<Account, Device, List<ChatEntry>, IResult> action) => accounts.SignedIn(request, (account, device) =>
     {
-        lock (accounts.Gate)
-        {
-            if (accounts.Authenticate(request, out var account, out var device) is { } refused) return refused;
-            var path = Path.Combine(Folder(account), "messages.json");
-            var entries = File.Exists(path) ? JsonSerializer.Deserialize<List<ChatEntry>>(File.ReadAllText(path), JsonSerializerOptions.Web)! : [];
-            var result = action(account, device, entries);
-            File.WriteAllText(path, JsonSerializer.Serialize(entries, JsonSerializerOptions.Web));
-            return result;
-        }
-    }
+        var path = Path.Combine(Folder(account), "messages.json");
+        var entries = File.Exists(path) ? JsonSerializer.Deserialize<List<ChatEntry>>(File.ReadAllText(path), JsonSerializerOptions.Web)! : [];
+        var result = action(account, device, entries);
+        File.WriteAllText(path, JsonSerializer.Serialize(entries, JsonSerializerOptions.Web));
+        return result;
+    });
 
     private IResult WithContact(HttpRequest request, string contactId, Func<Account, Device, List<ChatEntry>, IResult> action)
         => With(request, (account, device, entries) => Contacts(account, device).Any(x => x.DeviceId == contactId)

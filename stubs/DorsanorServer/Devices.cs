@@ -20,30 +20,18 @@ internal sealed class Devices(string dataDirectory, Accounts accounts)
 
     public void Map(IEndpointRouteBuilder app)
     {
-        app.MapGet("/dorsanor/account", (HttpRequest request) =>
+        app.MapGet("/dorsanor/account", (HttpRequest request) => accounts.SignedIn(request, (account, device) => Results.Json(new
         {
-            lock (accounts.Gate)
-            {
-                if (accounts.Authenticate(request, out var account, out var device) is { } refused) return refused;
-                return Results.Json(new
-                {
-                    account.AccountId, account.Email, account.Status, account.SyncEnabled, PermanentActivation = false,
-                    ActivationExpiresAt = (DateTimeOffset?)null, Accounts.OfflineGraceHours, device.DeviceId, DeviceName = device.DisplayName,
-                    device.IsPrimary, Entitlements = Accounts.EntitlementsOf(account), DeviceNumber = device.Number,
-                    DeviceLimit = account.SyncDeviceLimit, DeviceSyncAllowed = device.SyncAllowed
-                }, JsonSerializerOptions.Web);
-            }
-        });
+            account.AccountId, account.Email, account.Status, account.SyncEnabled, PermanentActivation = false,
+            ActivationExpiresAt = (DateTimeOffset?)null, Accounts.OfflineGraceHours, device.DeviceId, DeviceName = device.DisplayName,
+            device.IsPrimary, Entitlements = Accounts.EntitlementsOf(account), DeviceNumber = device.Number,
+            DeviceLimit = account.SyncDeviceLimit, DeviceSyncAllowed = device.SyncAllowed
+        }, JsonSerializerOptions.Web)));
         var devices = app.MapGroup("/dorsanor/devices");
-        devices.MapGet("", (HttpRequest request) =>
+        devices.MapGet("", (HttpRequest request) => accounts.SignedIn(request, (account, device) => Results.Json(new
         {
-            lock (accounts.Gate)
-            {
-                if (accounts.Authenticate(request, out var account, out var device) is { } refused) return refused;
-                return Results.Json(new { CurrentDeviceId = device.DeviceId, device.IsPrimary, DeviceLimit = account.SyncDeviceLimit,
-                    Devices = account.Devices.Select(Info) }, JsonSerializerOptions.Web);
-            }
-        });
+            CurrentDeviceId = device.DeviceId, device.IsPrimary, DeviceLimit = account.SyncDeviceLimit, Devices = account.Devices.Select(Info)
+        }, JsonSerializerOptions.Web)));
         devices.MapPatch("/{deviceId}", (HttpRequest request, string deviceId, DeviceUpdate body) => Change(request, deviceId, (caller, target) =>
         {
             // A device renames itself; the primary renames any device and decides on its sync.
@@ -91,17 +79,13 @@ internal sealed class Devices(string dataDirectory, Accounts accounts)
     /// Applies a change to a device of the caller's account and answers the device as it now is,
     /// or the refusal the change gave.
     /// </summary>
-    private IResult Change(HttpRequest request, string deviceId, Func<Device, Device, IResult?> apply)
+    private IResult Change(HttpRequest request, string deviceId, Func<Device, Device, IResult?> apply) => accounts.SignedIn(request, (account, caller) =>
     {
-        lock (accounts.Gate)
-        {
-            if (accounts.Authenticate(request, out var account, out var caller) is { } refused) return refused;
-            if (account.Devices.FirstOrDefault(x => x.DeviceId == deviceId) is not { } target) return Accounts.Error(404, "DORSANOR_DEVICE_NOT_FOUND");
-            if (apply(caller, target) is { } error) return error;
-            accounts.Save(account);
-            return Results.Json(Info(target));
-        }
-    }
+        if (account.Devices.FirstOrDefault(x => x.DeviceId == deviceId) is not { } target) return Accounts.Error(404, "DORSANOR_DEVICE_NOT_FOUND");
+        if (apply(caller, target) is { } error) return error;
+        accounts.Save(account);
+        return Results.Json(Info(target));
+    });
 
     /// <summary>
     /// Only the primary blocks or restores a device, and never itself.

@@ -81,15 +81,32 @@ public sealed class DorsanorServerHost : IAsyncDisposable
     /// <summary>Plays the support desk: adds its reply to a ticket; returns the reply's message id.</summary>
     public string AddSupportReply(string ticketId, string message) => support.Reply(ticketId, message);
 
-    /// <summary>Completes when the server stops (Ctrl+C, SIGTERM or StopAsync).</summary>
+    /// <summary>Completes when the server stops (Ctrl+C or SIGTERM).</summary>
     public Task WaitForShutdownAsync() => app.WaitForShutdownAsync();
-
-    public Task StopAsync() => app.StopAsync();
 
     public async ValueTask DisposeAsync()
     {
         await app.StopAsync();
         await app.DisposeAsync();
+    }
+
+    /// <summary>
+    /// The P-256 signing key <data>/<name>-signing-key.pem, made on first start, and the path of
+    /// its public key, written out as <data>/<name>-public-key.pem.
+    /// </summary>
+    internal static (ECDsa Key, string PublicKeyPemPath) SigningKey(string dataDirectory, string name)
+    {
+        var key = ECDsa.Create();
+        var keyPath = Path.Combine(dataDirectory, name + "-signing-key.pem");
+        if (File.Exists(keyPath)) key.ImportFromPem(File.ReadAllText(keyPath));
+        else
+        {
+            key.GenerateKey(ECCurve.NamedCurves.nistP256);
+            File.WriteAllText(keyPath, key.ExportPkcs8PrivateKeyPem() + "\n");
+        }
+        var publicKeyPemPath = Path.Combine(dataDirectory, name + "-public-key.pem");
+        File.WriteAllText(publicKeyPemPath, key.ExportSubjectPublicKeyInfoPem() + "\n");
+        return (key, publicKeyPemPath);
     }
 
     /// <summary>

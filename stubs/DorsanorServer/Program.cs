@@ -30,8 +30,6 @@ Console.WriteLine($"Registration codes:     {Path.Combine(Path.GetFullPath(data)
 Console.WriteLine();
 Console.WriteLine($"export DORSANOR_SERVER_BASE_URL='{host.BaseUri}'");
 Console.WriteLine($"export SSL_CERT_FILE='{host.CertificatePemPath}'");
-// Debian's curl reads its own bundle setting rather than SSL_CERT_FILE.
-Console.WriteLine($"export CURL_CA_BUNDLE='{host.CertificatePemPath}'");
 Console.WriteLine($"export DORSANOR_UPDATE_PUBLIC_KEY_PEM='{File.ReadAllText(host.UpdatePublicKeyPemPath).Trim()}'");
 Console.WriteLine($"export DORSANOR_RECOVERY_PUBLIC_KEY_PEM='{File.ReadAllText(host.RecoveryPublicKeyPemPath).Trim()}'");
 Console.WriteLine();

@@ -22,22 +22,14 @@ internal sealed class Recovery
     private static readonly TimeSpan CredentialLifetime = TimeSpan.FromHours(1);
     private readonly string data;
     private readonly Accounts accounts;
-    private readonly ECDsa signingKey = ECDsa.Create();
+    private readonly ECDsa signingKey;
 
     public Recovery(string dataDirectory, Accounts accounts)
     {
         data = dataDirectory;
         this.accounts = accounts;
         Directory.CreateDirectory(Path.Combine(data, "recovery"));
-        var keyPath = Path.Combine(data, "recovery-signing-key.pem");
-        if (File.Exists(keyPath)) signingKey.ImportFromPem(File.ReadAllText(keyPath));
-        else
-        {
-            signingKey.GenerateKey(ECCurve.NamedCurves.nistP256);
-            File.WriteAllText(keyPath, signingKey.ExportPkcs8PrivateKeyPem() + "\n");
-        }
-        PublicKeyPemPath = Path.Combine(data, "recovery-public-key.pem");
-        File.WriteAllText(PublicKeyPemPath, signingKey.ExportSubjectPublicKeyInfoPem() + "\n");
+        (signingKey, PublicKeyPemPath) = DorsanorServerHost.SigningKey(data, "recovery");
     }
 
     public string PublicKeyPemPath { get; }

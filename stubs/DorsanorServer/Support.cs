@@ -135,17 +135,13 @@ internal sealed class Support
     /// <summary>
     /// Runs an action on the tickets of the request's account under the lock and keeps them.
     /// </summary>
-    private IResult WithTickets(HttpRequest request, Func<Account, List<Ticket>, IResult> action)
+    private IResult WithTickets(HttpRequest request, Func<Account, List<Ticket>, IResult> action) => accounts.SignedIn(request, (account, _) =>
     {
-        lock (accounts.Gate)
-        {
-            if (accounts.Authenticate(request, out var account, out _) is { } refused) return refused;
-            var tickets = Load(account.AccountId);
-            var result = action(account, tickets);
-            Save(account.AccountId, tickets);
-            return result;
-        }
-    }
+        var tickets = Load(account.AccountId);
+        var result = action(account, tickets);
+        Save(account.AccountId, tickets);
+        return result;
+    });
 
     private IResult WithTicket(HttpRequest request, string ticketId, Func<Account, Ticket, IResult> action)
         => WithTickets(request, (account, list) => list.FirstOrDefault(x => x.Id == ticketId) is { } ticket

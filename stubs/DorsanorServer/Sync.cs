@@ -25,54 +25,41 @@ internal sealed class Sync(string dataDirectory, Accounts accounts)
     public void Map(IEndpointRouteBuilder app)
     {
         var sync = app.MapGroup("/dorsanor/sync");
-        sync.MapPost("/request", (HttpRequest request, SyncRequest body) =>
+        sync.MapPost("/request", (HttpRequest request, SyncRequest body) => accounts.SignedIn(request, (account, _) =>
         {
-            lock (accounts.Gate)
-            {
-                if (accounts.Authenticate(request, out var account, out _) is { } refused) return refused;
-                if (body.RequestedDeviceCount < 1) return Accounts.Error(400, "DORSANOR_INVALID_REQUEST");
-                account.SyncEnabled = true;
-                account.SyncDeviceLimit = body.RequestedDeviceCount;
-                accounts.Save(account);
-                return Results.Json(Access(account));
-            }
-        });
-        sync.MapGet("/changes", (HttpRequest request, long after) =>
+            if (body.RequestedDeviceCount < 1) return Accounts.Error(400, "DORSANOR_INVALID_REQUEST");
+            account.SyncEnabled = true;
+            account.SyncDeviceLimit = body.RequestedDeviceCount;
+            accounts.Save(account);
+            return Results.Json(Access(account));
+        }));
+        sync.MapGet("/changes", (HttpRequest request, long after) => Authorized(request, (account, device) =>
         {
-            lock (accounts.Gate)
-            {
-                if (Authorize(request, out var account, out var device) is { } refused) return refused;
-                var changes = Load(account).Where(x => x.Version > after && x.DeviceId != device.DeviceId)
-                    .Select(x => Deliver(x, device.DeviceId)).OfType<PulledChange>().ToArray();
-                var access = Access(account);
-                return Results.Json(new { Changes = changes, access.ActiveDevices, access.AwaitingDevices }, JsonSerializerOptions.Web);
-            }
-        });
-        sync.MapPost("/changes", (HttpRequest request, PushBody body) =>
+            var changes = Load(account).Where(x => x.Version > after && x.DeviceId != device.DeviceId)
+                .Select(x => Deliver(x, device.DeviceId)).OfType<PulledChange>().ToArray();
+            var access = Access(account);
+            return Results.Json(new { Changes = changes, access.ActiveDevices, access.AwaitingDevices }, JsonSerializerOptions.Web);
+        }));
+        sync.MapPost("/changes", (HttpRequest request, PushBody body) => Authorized(request, (account, device) =>
         {
-            lock (accounts.Gate)
-            {
-                if (Authorize(request, out var account, out var device) is { } refused) return refused;
-                var stored = Load(account);
-                var known = stored.Select(x => x.Change.ChangeId).ToHashSet();
-                // A change id already stored is a repeat of a push whose answer was lost.
-                var fresh = body.Changes.Where(x => !known.Contains(x.ChangeId)).ToArray();
-                if (fresh.Any(change => stored.Any(x => x.Change.EntityType == change.EntityType && x.Change.EntityId == change.EntityId
-                        && x.Version > change.BaseVersion && x.DeviceId != device.DeviceId && Deliver(x, device.DeviceId) is not null)))
-                    return Accounts.Error(409, "DORSANOR_SYNC_CONFLICT");
-                var version = stored.Count == 0 ? 0 : stored[^1].Version;
-                stored.AddRange(fresh.Select(x => new StoredChange(++version, device.DeviceId, x)));
-                File.WriteAllText(ChangesPath(account), JsonSerializer.Serialize(stored, JsonSerializerOptions.Web));
-                return Results.Json(new { Revision = version }, JsonSerializerOptions.Web);
-            }
-        });
+            var stored = Load(account);
+            var known = stored.Select(x => x.Change.ChangeId).ToHashSet();
+            // A change id already stored is a repeat of a push whose answer was lost.
+            var fresh = body.Changes.Where(x => !known.Contains(x.ChangeId)).ToArray();
+            if (fresh.Any(change => stored.Any(x => x.Change.EntityType == change.EntityType && x.Change.EntityId == change.EntityId
+                    && x.Version > change.BaseVersion && x.DeviceId != device.DeviceId && Deliver(x, device.DeviceId) is not null)))
+                return Accounts.Error(409, "DORSANOR_SYNC_CONFLICT");
+            var version = stored.Count == 0 ? 0 : stored[^1].Version;
+            stored.AddRange(fresh.Select(x => new StoredChange(++version, device.DeviceId, x)));
+            File.WriteAllText(ChangesPath(account), JsonSerializer.Serialize(stored, JsonSerializerOptions.Web));
+            return Results.Json(new { Revision = version }, JsonSerializerOptions.Web);
+        }));
         sync.MapPut("/binaries/{sha256}", async (HttpRequest request, string sha256, string? recipients) =>
         {
             using var payload = new MemoryStream();
             await request.Body.CopyToAsync(payload);
-            lock (accounts.Gate)
+            return Authorized(request, (account, _) =>
             {
-                if (Authorize(request, out var account, out _) is { } refused) return refused;
                 if (!IsSha256(sha256)) return Accounts.Error(400, "DORSANOR_INVALID_REQUEST");
                 var path = BinaryPath(account, sha256);
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -84,20 +71,16 @@ internal sealed class Sync(string dataDirectory, Accounts accounts)
                 allowed = allowed is null || previous is null ? null : [.. previous.Union(allowed)];
                 File.WriteAllText(path + ".recipients.json", JsonSerializer.Serialize(allowed));
                 return Results.NoContent();
-            }
+            });
         });
-        sync.MapGet("/binaries/{sha256}", (HttpRequest request, string sha256) =>
+        sync.MapGet("/binaries/{sha256}", (HttpRequest request, string sha256) => Authorized(request, (account, device) =>
         {
-            lock (accounts.Gate)
-            {
-                if (Authorize(request, out var account, out var device) is { } refused) return refused;
-                var path = IsSha256(sha256) ? BinaryPath(account, sha256) : null;
-                if (path is null || !File.Exists(path)) return Accounts.Error(404, "DORSANOR_BINARY_NOT_FOUND");
-                var allowed = JsonSerializer.Deserialize<string[]?>(File.ReadAllText(path + ".recipients.json"));
-                if (allowed is not null && !allowed.Contains(device.DeviceId)) return Accounts.Error(404, "DORSANOR_BINARY_NOT_FOUND");
-                return Results.Bytes(File.ReadAllBytes(path), "application/octet-stream");
-            }
-        });
+            var path = IsSha256(sha256) ? BinaryPath(account, sha256) : null;
+            if (path is null || !File.Exists(path)) return Accounts.Error(404, "DORSANOR_BINARY_NOT_FOUND");
+            var allowed = JsonSerializer.Deserialize<string[]?>(File.ReadAllText(path + ".recipients.json"));
+            if (allowed is not null && !allowed.Contains(device.DeviceId)) return Accounts.Error(404, "DORSANOR_BINARY_NOT_FOUND");
+            return Results.Bytes(File.ReadAllBytes(path), "application/octet-stream");
+        }));
     }
 
     /// <summary>
@@ -109,13 +92,14 @@ internal sealed class Sync(string dataDirectory, Accounts accounts)
         return new SyncAccess(account.SyncEnabled, account.SyncDeviceLimit, active, account.SyncEnabled ? account.Devices.Count - active : 0);
     }
 
-    private IResult? Authorize(HttpRequest request, out Account account, out Device device)
-    {
-        if (accounts.Authenticate(request, out account, out device) is { } refused) return refused;
-        if (!account.SyncEnabled) return Accounts.Error(403, "DORSANOR_SYNC_NOT_ENABLED");
-        if (!device.SyncAllowed) return Accounts.Error(403, "DORSANOR_SYNC_DEVICE_NOT_ALLOWED");
-        return device.Number > account.SyncDeviceLimit ? Accounts.Error(403, "DORSANOR_SYNC_DEVICE_LIMIT") : null;
-    }
+    /// <summary>
+    /// Runs an action for a signed-in device that may sync, or answers the refusal.
+    /// </summary>
+    private IResult Authorized(HttpRequest request, Func<Account, Device, IResult> action) => accounts.SignedIn(request, (account, device) =>
+        !account.SyncEnabled ? Accounts.Error(403, "DORSANOR_SYNC_NOT_ENABLED")
+        : !device.SyncAllowed ? Accounts.Error(403, "DORSANOR_SYNC_DEVICE_NOT_ALLOWED")
+        : device.Number > account.SyncDeviceLimit ? Accounts.Error(403, "DORSANOR_SYNC_DEVICE_LIMIT")
+        : action(account, device));
 
     /// <summary>
     /// A change reaches every device when it names no recipients, else the devices it names; a

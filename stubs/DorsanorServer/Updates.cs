@@ -18,21 +18,13 @@ public sealed record UpdateManifest(string Version, string ReleaseId, long Size,
 internal sealed class Updates
 {
     private readonly string releases;
-    private readonly ECDsa signingKey = ECDsa.Create();
+    private readonly ECDsa signingKey;
 
     public Updates(string dataDirectory)
     {
         releases = Path.Combine(dataDirectory, "updates");
         Directory.CreateDirectory(releases);
-        var keyPath = Path.Combine(dataDirectory, "update-signing-key.pem");
-        if (File.Exists(keyPath)) signingKey.ImportFromPem(File.ReadAllText(keyPath));
-        else
-        {
-            signingKey.GenerateKey(ECCurve.NamedCurves.nistP256);
-            File.WriteAllText(keyPath, signingKey.ExportPkcs8PrivateKeyPem() + "\n");
-        }
-        PublicKeyPemPath = Path.Combine(dataDirectory, "update-public-key.pem");
-        File.WriteAllText(PublicKeyPemPath, signingKey.ExportSubjectPublicKeyInfoPem() + "\n");
+        (signingKey, PublicKeyPemPath) = DorsanorServerHost.SigningKey(dataDirectory, "update");
     }
 
     public string PublicKeyPemPath { get; }

@@ -55,12 +55,10 @@ internal sealed partial class Drive
         var appData = spaces.Split(',').Contains(AppDataFolder);
         if (!TryParseQuery(request.Query["q"].ToString(), out var match)) return Error(400, "invalid", "Invalid Value", "q");
         var pageSize = int.TryParse(request.Query["pageSize"], CultureInfo.InvariantCulture, out var size) ? size : 100;
-        var offset = int.TryParse(request.Query["pageToken"], CultureInfo.InvariantCulture, out var token) ? token : 0;
         if (pageSize is < 1 or > 1000) return Error(400, "invalid", "Invalid Value", "pageSize");
         if (!TryFields(request, ["kind", "incompleteSearch", "files(kind,id,name,mimeType)"], out var fields)) return Error(400, "invalidParameter", "Invalid field selection", "fields");
-        List<DriveFile> found;
-        lock (gate) found = files.Values.Where(x => appData && x.Parents.Contains(AppDataFolder) && match(x)).OrderBy(x => x.Id, StringComparer.Ordinal).ToList();
-        var page = found.Skip(offset).Take(pageSize).ToList();
+        List<DriveFile> page;
+        lock (gate) page = files.Values.Where(x => appData && x.Parents.Contains(AppDataFolder) && match(x)).OrderBy(x => x.Id, StringComparer.Ordinal).Take(pageSize).ToList();
         var body = new Dictionary<string, object?>();
         foreach (var field in fields)
         {
@@ -69,7 +67,6 @@ internal sealed partial class Drive
             {
                 case "kind": body["kind"] = "drive#fileList"; break;
                 case "incompleteSearch": body["incompleteSearch"] = false; break;
-                case "nextPageToken": if (offset + page.Count < found.Count) body["nextPageToken"] = (offset + page.Count).ToString(CultureInfo.InvariantCulture); break;
                 case "files":
                     var projected = new List<Dictionary<string, object?>>();
                     foreach (var file in page)
@@ -112,7 +109,7 @@ internal sealed partial class Drive
         var name = metadata.ValueKind == JsonValueKind.Object && metadata.TryGetProperty("name", out var n) && n.ValueKind == JsonValueKind.String ? n.GetString() : null;
         var parents = metadata.ValueKind == JsonValueKind.Object && metadata.TryGetProperty("parents", out var p) && p.ValueKind != JsonValueKind.Null ? p : (JsonElement?)null;
         var ifMatch = request.Headers.IfMatch.ToString();
-        string sessionId = Random(24);
+        string sessionId = OAuth.Random(24);
         lock (gate)
         {
             if (id is null)
@@ -156,7 +153,7 @@ internal sealed partial class Drive
                 // The precondition holds for the whole session: a write that landed since it began
                 // fails this one.
                 if (current is not null && session.IfMatch is not null && session.IfMatch != ETag(current)) return PreconditionFailed();
-                stored = new DriveFile(current?.Id ?? Random(24), session.Name, session.Parents, (current?.Version ?? 0) + 1, DateTimeOffset.UtcNow, size);
+                stored = new DriveFile(current?.Id ?? OAuth.Random(24), session.Name, session.Parents, (current?.Version ?? 0) + 1, DateTimeOffset.UtcNow, size);
                 File.Move(temporary, ContentPath(stored.Id), true);
                 files[stored.Id] = stored;
                 JsonFile.Save(metadataPath, files);
@@ -273,8 +270,6 @@ internal sealed partial class Drive
         if (location is not null) detail["location"] = location;
         return Results.Json(new { error = new { code = status, message, errors = new[] { detail } } }, statusCode: status);
     }
-
-    private static string Random(int bytes) => Convert.ToBase64String(RandomNumberGenerator.GetBytes(bytes)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     /// <summary>A resumable session starts with 200 and the session URL in Location, as Drive answers.</summary>
     private sealed class Created(string location) : IResult

@@ -2,7 +2,7 @@
 // Google Drive v3 API (www.googleapis.com/drive/v3 and /upload/drive/v3), for the one Google
 // account it knows. It serves every host's paths on one plain-HTTP port on 127.0.0.1: the caller's
 // HttpClient handler sends the Google hosts to it. OAuth.cs holds the sign-in, Drive.cs the files.
-// Tests start it in-process; Program.cs starts it from the command line.
+// Tests start it in-process.
 using System.Net;
 using System.Text.Json;
 
@@ -41,11 +41,6 @@ public sealed class GoogleDriveHost : IAsyncDisposable
         await app.StartAsync();
         return new GoogleDriveHost(app, oauth, new Uri(app.Urls.Single().TrimEnd('/') + "/"));
     }
-
-    /// <summary>Completes when the stand-in stops (Ctrl+C, SIGTERM or StopAsync).</summary>
-    public Task WaitForShutdownAsync() => app.WaitForShutdownAsync();
-
-    public Task StopAsync() => app.StopAsync();
 
     public async ValueTask DisposeAsync()
     {

@@ -160,7 +160,7 @@ internal sealed class OAuth
     private static IResult Error(string error, string description, int status = 400)
         => Results.Json(new Dictionary<string, string> { ["error"] = error, ["error_description"] = description }, statusCode: status);
 
-    private static string Random(int bytes) => Base64Url(RandomNumberGenerator.GetBytes(bytes));
+    internal static string Random(int bytes) => Base64Url(RandomNumberGenerator.GetBytes(bytes));
 
     private static string Base64Url(byte[] value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }

@@ -16,9 +16,7 @@ internal sealed class RegistryKey : IDisposable
     {
         RegistryHive.LocalMachine => "HKEY_LOCAL_MACHINE",
         RegistryHive.CurrentUser => "HKEY_CURRENT_USER",
-        RegistryHive.ClassesRoot => "HKEY_CLASSES_ROOT",
-        RegistryHive.Users => "HKEY_USERS",
-        _ => hive.ToString()
+        _ => throw new ArgumentOutOfRangeException(nameof(hive))
     };
 
     internal static RegistryKey ForPath(string name) => new(Path.Combine(Root, Path.Combine(name.Split('\\', StringSplitOptions.RemoveEmptyEntries))));
@@ -31,9 +29,7 @@ internal sealed class RegistryKey : IDisposable
         return Directory.Exists(folder) ? new RegistryKey(folder) : null;
     }
 
-    public object? GetValue(string? name) => GetValue(name, null);
-
-    public object? GetValue(string? name, object? defaultValue)
+    public object? GetValue(string? name, object? defaultValue = null)
     {
         var file = Path.Combine(_folder, string.IsNullOrEmpty(name) ? "(Default)" : name);
         return File.Exists(file) ? File.ReadAllText(file).TrimEnd('\r', '\n') : defaultValue;
@@ -44,20 +40,7 @@ internal sealed class RegistryKey : IDisposable
 
 internal static class Registry
 {
-    public static readonly RegistryKey CurrentUser = RegistryKey.ForPath("HKEY_CURRENT_USER");
-    public static readonly RegistryKey LocalMachine = RegistryKey.ForPath("HKEY_LOCAL_MACHINE");
-
     /// <summary>Reads a value by its full key name, e.g. HKEY_CURRENT_USER\Software\X; null when the key is missing.</summary>
     public static object? GetValue(string keyName, string? valueName, object? defaultValue)
-    {
-        var key = ForFullName(keyName);
-        return key is null ? null : key.GetValue(valueName, defaultValue);
-    }
-
-    private static RegistryKey? ForFullName(string keyName)
-    {
-        var parts = keyName.Split('\\', 2);
-        var hive = parts[0] == "HKEY_CURRENT_USER" ? CurrentUser : parts[0] == "HKEY_LOCAL_MACHINE" ? LocalMachine : null;
-        return hive is null || parts.Length == 1 ? hive : hive.OpenSubKey(parts[1]);
-    }
+        => RegistryKey.ForPath("").OpenSubKey(keyName)?.GetValue(valueName, defaultValue);
 }
