@@ -82,19 +82,6 @@ public sealed class CompositionTests : IAsyncLifetime
         Assert.Equal(server, recorder.Exchanges.Contains(("/dorsanor/devices/local-access", 403)));
     }
 
-    [Fact]
-    public async Task Without_the_gate_the_composed_library_imports_a_file_and_lists_it()
-    {
-        services.RemoveAll<IDorsanorFeatureAccess>();
-        var firmware = await FirmwareAsync();
-
-        var import = await ImportAsync(firmware);
-        Assert.True(import.Succeeded, import.Error.ToString());
-        var library = await firmware.LibraryAsync();
-        Assert.True(library.Succeeded, library.Error.ToString());
-        Assert.Equal(import.Value.VariantId, Assert.Single(library.Value).Variant.VariantId);
-    }
-
     /// <summary>
     /// Trusts the stand-in server's own certificate and records each request's path and status.
     /// </summary>

@@ -2,11 +2,8 @@ using System.Text;
 using System.Text.Json.Nodes;
 using DORSANOR.Application;
 using DORSANOR.Domain;
-using DORSANOR.Infrastructure;
-using DORSANOR.Stubs.ProjectReader;
 using DORSANOR.Sync;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Xunit;
 
 namespace DORSANOR.Tests;
@@ -38,14 +35,8 @@ public sealed class DatabaseBackupJobsTests : IAsyncLifetime
 
     private async Task<Library> OpenAsync(string name, bool gate = false)
     {
-        var paths = new AppPaths(Path.Combine(root, name));
-        paths.Initialize();
-        var services = new ServiceCollection();
-        services.AddLocalInfrastructure(paths).AddProjectReader();
-        if (!gate) services.RemoveAll<IDorsanorFeatureAccess>();
-        var library = new Library(services.BuildServiceProvider());
+        var library = new Library(await TestSupport.LibraryAsync(Path.Combine(root, name), gate));
         libraries.Add(library);
-        await library.Get<IMetadataRepository>().InitializeAsync();
         return library;
     }
 

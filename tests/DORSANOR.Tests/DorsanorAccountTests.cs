@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using DORSANOR.Application;
-using DORSANOR.Domain;
 using DORSANOR.Infrastructure;
 using DORSANOR.Stubs.DorsanorServer;
 using DORSANOR.Sync;
@@ -43,15 +42,12 @@ public sealed class DorsanorAccountTests : IAsyncLifetime
 
     private async Task<Device> DeviceAsync(string name)
     {
-        var paths = new AppPaths(Path.Combine(root, name));
-        paths.Initialize();
-        var services = new ServiceCollection().AddLocalInfrastructure(paths);
-        services.Replace(ServiceDescriptor.Singleton(new DorsanorServerConfiguration(server.BaseUri, File.ReadAllText(server.RecoveryPublicKeyPemPath))));
-        services.Replace(ServiceDescriptor.Singleton(http));
-        services.RemoveAll<IDorsanorFeatureAccess>();
-        var provider = services.BuildServiceProvider();
+        var provider = await TestSupport.LibraryAsync(Path.Combine(root, name), configure: services =>
+        {
+            services.Replace(ServiceDescriptor.Singleton(new DorsanorServerConfiguration(server.BaseUri, File.ReadAllText(server.RecoveryPublicKeyPemPath))));
+            services.Replace(ServiceDescriptor.Singleton(http));
+        });
         providers.Add(provider);
-        await provider.GetRequiredService<IMetadataRepository>().InitializeAsync();
         return new Device(provider, provider.GetRequiredService<ISyncControl>());
     }
 
@@ -240,17 +236,7 @@ public sealed class DorsanorAccountTests : IAsyncLifetime
     public async Task The_installation_reports_its_library_counts_to_the_server()
     {
         var (a, _) = await SignedInAsync();
-        var payload = RandomNumberGenerator.GetBytes(2048);
-        var sha = Convert.ToHexString(SHA256.HashData(payload));
-        var binary = new BinaryObject(Guid.NewGuid(), sha, payload.Length,
-            await a.Services.GetRequiredService<IVaultStore>().StoreAsync(new MemoryStream(payload), new FileAnalysis(payload.Length, sha)), DateTimeOffset.UtcNow);
-        var firmware = new FirmwareRecord(Guid.NewGuid(), new UserMetadata());
-        await using (var session = await a.Services.GetRequiredService<IMetadataRepository>().BeginImportAsync())
-        {
-            await session.SaveAsync(binary, true, new ProvenanceRecord(Guid.NewGuid(), binary.BinaryId, "ecu.bin", "test", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, ""),
-                firmware, new FirmwareVariant(Guid.NewGuid(), firmware.FirmwareId, binary.BinaryId, FirmwareState.Original, "Stock"), [], default);
-            await session.CommitAsync(default);
-        }
+        await TestSupport.StoreFirmwareAsync(a.Services.GetRequiredService<IVaultStore>(), a.Services.GetRequiredService<IMetadataRepository>(), RandomNumberGenerator.GetBytes(2048));
 
         await a.Control.ReportInstallationActivityAsync();
         var report = JsonDocument.Parse(await File.ReadAllTextAsync(Assert.Single(Directory.GetFiles(Path.Combine(root, "server", "installations"))))).RootElement;

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using DORSANOR.Application;
-using DORSANOR.Domain;
 using DORSANOR.Infrastructure;
 using DORSANOR.Stubs.DorsanorServer;
 using DORSANOR.Sync;
@@ -49,20 +48,6 @@ public sealed class DorsanorServerTests : IAsyncLifetime
             new DorsanorDeviceKeyStore(paths), states, new WindowsSyncKeyStore(paths), new SqliteSyncDatasetStore(paths, vault, states),
             new SyncRestoreCoordinator(), new LibraryLogoSyncStore(paths), new SyncAppliedNotifier(), log, new DorsanorRecoveryRequestStore(paths), repository);
         return new Device(paths, repository, vault, sessions, control);
-    }
-
-    /// <summary>
-    /// Stores a payload in the vault and a firmware variant over it, as an import does.
-    /// </summary>
-    private static async Task StoreFirmwareAsync(Device device, byte[] payload, string[]? recipients = null)
-    {
-        var sha = Convert.ToHexString(SHA256.HashData(payload));
-        var binary = new BinaryObject(Guid.NewGuid(), sha, payload.Length, await device.Vault.StoreAsync(new MemoryStream(payload), new FileAnalysis(payload.Length, sha)), DateTimeOffset.UtcNow);
-        var firmware = new FirmwareRecord(Guid.NewGuid(), new UserMetadata());
-        await using var session = await device.Repository.BeginImportAsync();
-        await session.SaveAsync(binary, true, new ProvenanceRecord(Guid.NewGuid(), binary.BinaryId, "ecu.bin", "test", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, ""), firmware,
-            new FirmwareVariant(Guid.NewGuid(), firmware.FirmwareId, binary.BinaryId, FirmwareState.Original, "Stock") { SyncRecipientDeviceIds = recipients }, [], default);
-        await session.CommitAsync(default);
     }
 
     private async Task RegisterAsync(Device device)
@@ -125,9 +110,9 @@ public sealed class DorsanorServerTests : IAsyncLifetime
 
         var customer = await a.Repository.SaveCustomerAsync(new CustomerEdit(null, "Alice"));
         var payload = RandomNumberGenerator.GetBytes(100_000);
-        await StoreFirmwareAsync(a, payload);
+        await TestSupport.StoreFirmwareAsync(a.Vault, a.Repository, payload);
         // Addressed to another device only, so it does not reach b.
-        await StoreFirmwareAsync(a, RandomNumberGenerator.GetBytes(1000), ["another-device"]);
+        await TestSupport.StoreFirmwareAsync(a.Vault, a.Repository, RandomNumberGenerator.GetBytes(1000), ["another-device"]);
         await a.Control.ConnectAsync("shared passphrase");
         Assert.Equal(2, (await a.Control.StateAsync()).ActiveDevices);
         // Another passphrase cannot read the records, and the key it gave is not kept.

@@ -222,18 +222,14 @@ public sealed class GoogleDriveSyncTests : IAsyncLifetime
 
         public static async Task<Library> OpenAsync(string folder, Uri google)
         {
-            var paths = new AppPaths(folder);
-            paths.Initialize();
-            var collection = new ServiceCollection().AddLocalInfrastructure(paths).AddProjectReader();
-            // Jobs are tested behind the licence gate (DESIGN.md); the services take it as optional.
-            collection.RemoveAll<IDorsanorFeatureAccess>();
-            // The automatic trigger syncs in the background; here the test syncs, and a change is
-            // only marked, durably, before the call returns.
-            collection.RemoveAll<IPersistentChangeNotifier>();
-            collection.AddSingleton<IPersistentChangeNotifier>(sp => sp.GetRequiredService<DurableSyncChangeNotifier>());
-            var services = collection.BuildServiceProvider();
-            await services.GetRequiredService<IMetadataRepository>().InitializeAsync();
-            return new Library(paths, services, google);
+            var services = await TestSupport.LibraryAsync(folder, configure: collection =>
+            {
+                // The automatic trigger syncs in the background; here the test syncs, and a change is
+                // only marked, durably, before the call returns.
+                collection.RemoveAll<IPersistentChangeNotifier>();
+                collection.AddSingleton<IPersistentChangeNotifier>(sp => sp.GetRequiredService<DurableSyncChangeNotifier>());
+            });
+            return new Library(services.GetRequiredService<AppPaths>(), services, google);
         }
 
         private string NewFile(string name, byte[] content)

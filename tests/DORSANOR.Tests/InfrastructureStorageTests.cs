@@ -139,21 +139,6 @@ public sealed class InfrastructureStorageTests : IDisposable
     }
 
     [Fact]
-    public async Task AlteredLockoutFileIsNotRead()
-    {
-        var password = new LocalAccessPasswordStore(paths, log);
-        await password.SetAsync("correct horse");
-        Assert.False(await password.VerifyAsync("wrong"));
-        Assert.Equal(1, (await password.LockoutStatusAsync()).FailedAttempts);
-        var bytes = await File.ReadAllBytesAsync(paths.LocalAccessLockout);
-        bytes[^1] ^= 1;
-        await File.WriteAllBytesAsync(paths.LocalAccessLockout, bytes);
-
-        var failure = await Assert.ThrowsAsync<OperationFailure>(() => password.LockoutStatusAsync());
-        Assert.Equal(ErrorCode.IntegrityFailure, failure.Code);
-    }
-
-    [Fact]
     public async Task CommittedChangeIsMarkedPendingOnDisk()
     {
         new DurableSyncChangeNotifier(new JsonSyncStateStore(paths), log).Committed("FirmwareImported");

@@ -1,9 +1,7 @@
 using DORSANOR.Application;
 using DORSANOR.Domain;
 using DORSANOR.Infrastructure;
-using DORSANOR.Stubs.ProjectReader;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Xunit;
 
 namespace DORSANOR.Tests;
@@ -22,13 +20,8 @@ public sealed class LibraryJobsTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        paths = new AppPaths(Path.Combine(root, "library"));
-        paths.Initialize();
-        var services = new ServiceCollection();
-        services.AddLocalInfrastructure(paths).AddProjectReader();
-        services.RemoveAll<IDorsanorFeatureAccess>();
-        provider = services.BuildServiceProvider();
-        await Get<IMetadataRepository>().InitializeAsync();
+        provider = await TestSupport.LibraryAsync(Path.Combine(root, "library"));
+        paths = Get<AppPaths>();
     }
 
     public async Task DisposeAsync()

@@ -36,15 +36,11 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
     private async Task ComposeAsync(ISourceArtifactAnalyzer? analyzer = null, bool gated = false)
     {
         if (provider is not null) await provider.DisposeAsync();
-        var paths = new AppPaths(Path.Combine(root, "library"));
-        paths.Initialize();
-        var services = new ServiceCollection();
-        services.AddLocalInfrastructure(paths).AddProjectReader();
-        if (gated) services.Replace(ServiceDescriptor.Singleton(new DorsanorServerConfiguration(null, "")));
-        else services.RemoveAll<IDorsanorFeatureAccess>();
-        if (analyzer is not null) services.Replace(ServiceDescriptor.Singleton(analyzer));
-        provider = services.BuildServiceProvider();
-        await provider.GetRequiredService<IMetadataRepository>().InitializeAsync();
+        provider = await TestSupport.LibraryAsync(Path.Combine(root, "library"), gated, services =>
+        {
+            if (gated) services.Replace(ServiceDescriptor.Singleton(new DorsanorServerConfiguration(null, "")));
+            if (analyzer is not null) services.Replace(ServiceDescriptor.Singleton(analyzer));
+        });
     }
 
     /// <summary>The stand-in reader under a newer analyzer version.</summary>

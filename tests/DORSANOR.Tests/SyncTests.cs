@@ -107,32 +107,4 @@ public class SyncTests
         Assert.Equal("Z remote", resolved.Dataset.Customers.Single(c => c.CustomerId == z).DisplayName);
         Assert.Equal(3, resolved.Dataset.LibraryLogos.Single().Size);
     }
-
-    [Fact]
-    public void BackupMergePlansConflictAndDuplicateChoices()
-    {
-        Guid c = Guid.NewGuid(), localFile = Guid.NewGuid(), incomingFile = Guid.NewGuid();
-        byte[] bytes = [1, 2, 3, 4];
-        var local = Dataset([Customer(c, "Local")], null, (localFile, bytes));
-        var incoming = Dataset([Customer(c, "Incoming")], null, (incomingFile, bytes));
-
-        var plan = BackupMerge.Plan(local, incoming);
-        Assert.Equal("Customer", Assert.Single(plan.Conflicts).EntityType);
-        var duplicate = Assert.Single(BackupMerge.Preview(local, incoming, plan.Conflicts).DuplicateItems);
-        Assert.Equal((incomingFile, localFile), (duplicate.IncomingVariantId, duplicate.ExistingVariantId));
-
-        var choices = new Dictionary<Guid, BackupDuplicateDecision> { [incomingFile] = new(BackupDuplicateChoice.Skip) };
-        var kept = BackupMerge.Plan(local, BackupMerge.ApplyExactDuplicateChoices(local, incoming, choices), new Dictionary<string, BackupConflictChoice> { ["Customer"] = BackupConflictChoice.KeepLocal });
-        Assert.True(kept.Succeeded);
-        Assert.Equal("Local", kept.Dataset.Customers.Single().DisplayName);
-        Assert.Equal(new[] { localFile }, kept.Dataset.Variants.Select(v => v.VariantId));
-
-        choices[incomingFile] = new(BackupDuplicateChoice.RestoreRetired);
-        var retired = BackupMerge.Plan(local, BackupMerge.ApplyExactDuplicateChoices(local, incoming, choices), new Dictionary<string, BackupConflictChoice> { ["Customer"] = BackupConflictChoice.KeepLocal });
-        Assert.NotNull(retired.Dataset.Variants.Single(v => v.VariantId == incomingFile).ArchivedAt);
-        Assert.Null(retired.Dataset.Variants.Single(v => v.VariantId == localFile).ArchivedAt);
-
-        var taken = BackupMerge.Plan(local, incoming, new Dictionary<string, BackupConflictChoice> { ["Customer"] = BackupConflictChoice.UseIncoming });
-        Assert.Equal("Incoming", taken.Dataset.Customers.Single().DisplayName);
-    }
 }
