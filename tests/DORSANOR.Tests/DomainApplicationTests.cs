@@ -169,6 +169,15 @@ public sealed class DomainApplicationTests
     }
 
     [Fact]
+    public void EffectiveModificationNamesPreferTheList()
+    {
+        var edit = new LibraryEdit(Guid.NewGuid(), new UserMetadata(), FirmwareState.Solution, "", "Stage1");
+        Assert.Equal(["Stage1"], edit.EffectiveModificationNames);
+        Assert.Equal(["A", "B"], (edit with { ModificationNames = ["A", "B"] }).EffectiveModificationNames);
+        Assert.Empty((edit with { ModificationName = "  " }).EffectiveModificationNames);
+    }
+
+    [Fact]
     public void StoredEnumsStayInTheirColumnsAndKeepTheirOrder()
     {
         // CHECK constraints of the migrations: Status 0..4, Readiness / State / Kind / Origin 0..2.
