@@ -174,8 +174,24 @@ public static class BackupMerge
         var annotations = incoming.RelationshipAnnotations.ToList();
         var associations = incoming.Associations.ToList();
         var bundleFiles = incoming.BundleFiles.ToList();
+        var sourceRelations = incoming.SourceFirmwareRelations.ToList();
+        var lineage = incoming.GeneratedSolutionLineage.ToList();
         var droppedProvenance = new HashSet<Guid>();
         var existingById = local.Variants.ToDictionary(x => x.VariantId);
+        // Source relations and generation lineage that name a removed incoming variant name the
+        // existing local variant instead.
+        void RedirectSourceRows(Guid removedId, Guid existingId)
+        {
+            for (var i = 0; i < sourceRelations.Count; i++)
+                if (sourceRelations[i].FirmwareVariantId == removedId)
+                    sourceRelations[i] = sourceRelations[i] with { FirmwareVariantId = existingId };
+            for (var i = 0; i < lineage.Count; i++)
+                lineage[i] = lineage[i] with
+                {
+                    OutputVariantId = lineage[i].OutputVariantId == removedId ? existingId : lineage[i].OutputVariantId,
+                    TargetVariantId = lineage[i].TargetVariantId == removedId ? existingId : lineage[i].TargetVariantId
+                };
+        }
         foreach (var selected in decisions)
         {
             var item = duplicateItems[selected.Key];
@@ -203,6 +219,7 @@ public static class BackupMerge
                     for (var i = 0; i < relationships.Count; i++)
                         if (relationships[i].ToVariantId == sourceVariant.VariantId)
                             relationships[i] = relationships[i] with { ToVariantId = item.ExistingVariantId };
+                    RedirectSourceRows(sourceVariant.VariantId, item.ExistingVariantId);
                     break;
                 default:
                     // When the IDs already match there is nothing to remap: Merge and Skip are
@@ -250,6 +267,7 @@ public static class BackupMerge
                                 ToVariantId = relationship.ToVariantId == sourceVariant.VariantId ? item.ExistingVariantId : relationship.ToVariantId
                             };
                         }
+                        RedirectSourceRows(sourceVariant.VariantId, item.ExistingVariantId);
                         if (existingById.TryGetValue(item.ExistingVariantId, out var existingVariant))
                         {
                             // The source variant has been removed; link its
@@ -321,7 +339,8 @@ public static class BackupMerge
             Provenance = provenance, Firmware = firmware, Variants = variants,
             Solutions = solutions, Relationships = relationships,
             RelationshipAnnotations = annotations, Associations = associations,
-            BundleFiles = bundleFiles
+            BundleFiles = bundleFiles, SourceFirmwareRelations = sourceRelations,
+            GeneratedSolutionLineage = lineage
         };
     }
 

@@ -62,15 +62,16 @@ public sealed class DatabaseBackupJobsTests : IAsyncLifetime
             return import.Value.VariantId;
         }
 
-        /// <summary>Saves a project source in the stand-in reader's text format.</summary>
-        public async Task SaveProjectAsync(string file)
+        /// <summary>Saves a project source in the stand-in reader's text format, by default a small one.</summary>
+        public async Task<SourceArtifactDetail> SaveProjectAsync(string file, byte[]? content = null)
         {
-            await File.WriteAllTextAsync(file, "DORSANOR-PROJECT-V1\nkind=ProjectSource\nHw=HW1\nSw=SW1\nsolution=Original|Original|4\nABCD\n");
+            await File.WriteAllBytesAsync(file, content ?? Encoding.UTF8.GetBytes("DORSANOR-PROJECT-V1\nkind=ProjectSource\nHw=HW1\nSw=SW1\nsolution=Original|Original|4\nABCD\n"));
             var projects = Get<IProjectSourceService>();
             var analysis = await projects.AnalyzeAsync(file);
             Assert.True(analysis.Succeeded, analysis.Error.ToString());
             var saved = await projects.SaveAsync(new SourceArtifactSaveRequest(file, analysis.Value.File, analysis.Value.Metadata, "test", DateTimeOffset.UtcNow, ""));
             Assert.True(saved.Succeeded, saved.Error.ToString());
+            return saved.Value;
         }
 
         /// <summary>Exports the library's one project source and returns its bytes.</summary>
@@ -295,7 +296,8 @@ public sealed class DatabaseBackupJobsTests : IAsyncLifetime
 
     /// <summary>
     /// Both libraries hold the same file under their own variant; the backup of the first meets the
-    /// second one's copy as an exact duplicate.
+    /// second one's copy as an exact duplicate. The first also holds a project source related to
+    /// that file and a Modified generated from it, whose rows follow the duplicate to the variant kept.
     /// </summary>
     [Theory]
     [InlineData(BackupDuplicateChoice.Merge)]
@@ -307,6 +309,12 @@ public sealed class DatabaseBackupJobsTests : IAsyncLifetime
         await File.WriteAllBytesAsync(At("firmware.bin"), Firmware(13));
         var incomingId = await a.ImportAsync(At("firmware.bin"), "from a", new UserMetadata(Hw: "A"));
         var localId = await b.ImportAsync(At("firmware.bin"), "from b", new UserMetadata(Hw: "B"));
+        var project = Encoding.UTF8.GetBytes("DORSANOR-PROJECT-V1\nkind=ProjectSource\nsolution=Original|Original|4096\n")
+            .Concat(Firmware(13)).Concat(Encoding.UTF8.GetBytes("\nsolution=Stage 1|Stage 1|4096\n")).Concat(Firmware(14)).ToArray();
+        var saved = await a.SaveProjectAsync(At("project.txt"), project);
+        var generated = await a.Get<IProjectSourceService>().GenerateAsync(new SourceGenerationRequest(saved.Artifact.SourceArtifactId,
+            saved.Solutions.Single(x => x.SemanticLabel == "Stage 1").SolutionId, incomingId, false));
+        Assert.True(generated.Succeeded, generated.Error.ToString());
         await a.Backup.CreateAsync(At("backup.lfvbak"), Password);
 
         var duplicate = Assert.Single((await b.Backup.PreviewAsync(At("backup.lfvbak"), Password)).DuplicateItems);
@@ -316,7 +324,10 @@ public sealed class DatabaseBackupJobsTests : IAsyncLifetime
         Assert.True(result.Applied);
 
         var dataset = await b.DatasetAsync();
-        var active = dataset.Variants.Where(x => x.ArchivedAt is null).ToArray();
+        var kept = choice == BackupDuplicateChoice.RestoreRetired ? incomingId : localId;
+        Assert.Equal(kept, Assert.Single(dataset.SourceFirmwareRelations).FirmwareVariantId);
+        Assert.Equal(kept, Assert.Single(dataset.GeneratedSolutionLineage).TargetVariantId);
+        var active = dataset.Variants.Where(x => x.ArchivedAt is null && x.VariantId != generated.Value.OutputVariantId).ToArray();
         var archived = dataset.Variants.Where(x => x.ArchivedAt is not null).Select(x => x.VariantId).ToArray();
         var labels = active.OrderBy(x => x.VariantId == localId ? 0 : 1).Select(x => x.Label).ToArray();
         var counts = result.Counts!;
