@@ -77,12 +77,17 @@ public sealed class AutomaticSyncNotifier(DurableSyncChangeNotifier durable,
         }
         catch (OperationCanceledException) when (stopping.IsCancellationRequested) { }
         catch (Exception exception) { log.Write("AutomaticSync", "Deferred", reason + ":" + exception.GetType().Name); }
-        finally { gate.Release(); }
+        finally
+        {
+            gate.Release();
+            // A commit that found the gate held here left only the rerun flag; it is picked up now.
+            if (Volatile.Read(ref rerun) == 1) _ = Task.Run(() => TriggerAsync("Rerun"));
+        }
     }
     private async Task TriggerAsync(string mutation)
     {
         // When the gate is busy, the already-set rerun flag makes the current holder pick up this
-        // mutation.
+        // mutation: a trigger loops again, a startup or poll sync starts a trigger when it ends.
         if (!await gate.WaitAsync(0)) return;
         try
         {

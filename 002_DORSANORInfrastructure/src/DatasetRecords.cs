@@ -91,7 +91,7 @@ internal static class DatasetRecords
         SyncDataset dataset, Guid binaryId, string ownerDeviceId)
     {
         // Collects recipient lists from this owner's variants and source artifacts that use the
-        // binary, plus bundle files whose owning variant belongs to this owner.
+        // binary, plus bundle files of the binary whose owning variant belongs to this owner.
         var owners = dataset.Variants
             .Where(x => x.BinaryId == binaryId && string.Equals(x.SyncOwnerDeviceId, ownerDeviceId, StringComparison.Ordinal))
             .Select(x => x.SyncRecipientDeviceIds)
@@ -99,7 +99,7 @@ internal static class DatasetRecords
                 .Where(x => x.BinaryId == binaryId && string.Equals(x.SyncOwnerDeviceId, ownerDeviceId, StringComparison.Ordinal))
                 .Select(x => x.SyncRecipientDeviceIds))
             .Concat(dataset.BundleFiles
-                .Where(file => dataset.Variants.Any(variant => variant.VariantId == file.OwnerVariantId
+                .Where(file => file.BinaryId == binaryId && dataset.Variants.Any(variant => variant.VariantId == file.OwnerVariantId
                     && string.Equals(variant.SyncOwnerDeviceId, ownerDeviceId, StringComparison.Ordinal)))
                 .Select(file => dataset.Variants.First(variant => variant.VariantId == file.OwnerVariantId).SyncRecipientDeviceIds))
             .ToArray();

@@ -26,8 +26,7 @@ public static class DorsanorReleaseVersion
 
     public static string Current { get; } = ReadCurrent();
     /// <summary>
-    /// Parse throws when the informational version is not numeric, such as a prerelease suffix,
-    /// making type initialization fail.
+    /// The numeric part of Current: a prerelease suffix such as "-beta.1" is left out.
     /// </summary>
-    public static Version NumericCurrent { get; } = Parse(Current);
+    public static Version NumericCurrent { get; } = Parse(Current.Split('-', 2)[0]);
 }

@@ -100,9 +100,9 @@ internal sealed class LibraryLogoSyncStore
                 string destination=Path.Combine(directory,filename);
                 if(staged.TryGetValue(logo.AssetId,out string? source))
                 {
-                    // Files are named by content hash, so an existing destination already holds
-                    // identical bytes and the staged copy is dropped instead of overwriting.
-                    if(!File.Exists(destination))File.Move(source,destination);else TryDelete(source);
+                    // The staged copy is verified, so it replaces whatever file stands under the
+                    // hash-based name, which may be damaged.
+                    File.Move(source,destination,true);
                 }
                 else
                 {

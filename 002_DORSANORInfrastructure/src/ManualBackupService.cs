@@ -134,6 +134,9 @@ public sealed class ManualBackupService : IBackupService
             if(featureAccess is not null)await featureAccess.EnsureFirmwareCapacityAsync(FirmwareHashes(local),FirmwareHashes(merge.Dataset),ct);
             progress?.Invoke(new BackupProgress(0,1,"applying"));
             await datasets.ApplyBackupAsync(merge.Dataset,staged,ct);applied=true;
+            // Staged binaries that the merge dropped have no row to keep their payload.
+            var dropped=stagedBySha.Where(x=>!staged.ContainsValue(x.Value.Path)).ToDictionary();stagedBySha.Clear();
+            await DiscardStagedAsync(dropped);
             progress?.Invoke(new BackupProgress(1,1,"complete"));
             log.Write("BackupImport","Succeeded");
             return new BackupImportResult(preview,true,BackupMerge.AppliedCounts(local,originalIncoming,merge.Dataset,initial.Conflicts,selections));

@@ -109,7 +109,7 @@ internal static class SelectiveSyncDataset
         return source with
         {
             Binaries = source.Binaries.Where(x => binaryIds.Contains(x.BinaryId)).ToArray(),
-            Provenance = source.Provenance.Where(x => binaryIds.Contains(x.BinaryId)).ToArray(),
+            Provenance = source.Provenance.Where(x => provenanceIds.Contains(x.ProvenanceId)).ToArray(),
             Firmware = source.Firmware.Where(x => firmwareIds.Contains(x.FirmwareId)).ToArray(),
             Variants = variants,
             Solutions = source.Solutions.Where(x => variantIds.Contains(x.VariantId)).ToArray(),

@@ -359,7 +359,7 @@ SELECT
         command.CommandText="UPDATE SourceArtifacts SET SyncEnabled=$enabled,SyncRecipients=$recipients,SyncOwnerDeviceId=COALESCE(SyncOwnerDeviceId,$owner),UpdatedAt=$updated WHERE SourceArtifactId=$id AND Archived=0";
         command.Parameters.AddWithValue("$enabled",recipients.Length>0?1:0);
         command.Parameters.AddWithValue("$recipients",JsonSerializer.Serialize(recipients));
-        command.Parameters.AddWithValue("$owner",ownerDeviceId);
+        command.Parameters.AddWithValue("$owner",(object?)ownerDeviceId??DBNull.Value);
         command.Parameters.AddWithValue("$updated",DateTimeOffset.UtcNow.ToString("O"));
         command.Parameters.AddWithValue("$id",sourceArtifactId.ToString());
         if(await command.ExecuteNonQueryAsync(ct)!=1)throw new OperationFailure(ErrorCode.SourceArtifactNotFound);

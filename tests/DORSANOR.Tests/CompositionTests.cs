@@ -3,6 +3,7 @@ using DORSANOR.Domain;
 using DORSANOR.Infrastructure;
 using DORSANOR.Stubs.DorsanorServer;
 using DORSANOR.Stubs.ProjectReader;
+using DORSANOR.Sync;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using System.Security.Cryptography.X509Certificates;
@@ -80,6 +81,42 @@ public sealed class CompositionTests : IAsyncLifetime
         Assert.Equal(ErrorCode.ConnectionRequired, (await firmware.LibraryAsync()).Error);
         // With a server, the refusal is its answer to the lease request, not a failed connection.
         Assert.Equal(server, recorder.Exchanges.Contains(("/dorsanor/devices/local-access", 403)));
+    }
+
+    /// <summary>
+    /// A save that commits while the startup sync holds the automatic trigger is synced as soon as
+    /// that sync ends, not at the next poll.
+    /// </summary>
+    [Fact]
+    public async Task A_commit_during_the_startup_sync_is_synced_when_it_ends()
+    {
+        var sync = new BlockingSync();
+        services.Replace(ServiceDescriptor.Singleton<ISyncControl>(sync));
+        provider = services.BuildServiceProvider();
+        var settings = provider.GetRequiredService<ISettingsStore>();
+        await settings.SaveAsync(await settings.LoadAsync() with { GoogleSyncEnabled = true });
+        var notifier = provider.GetRequiredService<AutomaticSyncNotifier>();
+
+        await notifier.ResumePendingAsync();
+        Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref sync.Syncs) == 1, TimeSpan.FromSeconds(10)));
+        notifier.Committed("CustomerSaved");
+        // The commit's own trigger finds the gate held and leaves.
+        await Task.Delay(500);
+        sync.Release.SetResult();
+
+        Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref sync.Syncs) == 2, TimeSpan.FromSeconds(10)));
+    }
+
+    /// <summary>A configured sync whose first run waits for Release; counts the runs.</summary>
+    private sealed class BlockingSync : ISyncControl
+    {
+        public readonly TaskCompletionSource Release = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public int Syncs;
+        public Task<bool> IsSyncKeyConfiguredAsync(CancellationToken ct = default) => Task.FromResult(true);
+        public Task SyncNowAsync(CancellationToken ct = default) => Interlocked.Increment(ref Syncs) == 1 ? Release.Task : Task.CompletedTask;
+        public Task<SyncState> StateAsync(CancellationToken ct = default) => throw new NotSupportedException();
+        public Task ConnectAsync(string passphrase, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task DisconnectAsync(CancellationToken ct = default) => throw new NotSupportedException();
     }
 
     /// <summary>

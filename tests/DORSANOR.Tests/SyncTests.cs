@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using DORSANOR.Domain;
+using DORSANOR.Infrastructure;
 using DORSANOR.Sync;
 using Xunit;
 
@@ -42,6 +43,44 @@ public class SyncTests
                 return true;
             });
         return output.ToArray();
+    }
+
+    /// <summary>
+    /// A bundle file of the owner's variant makes only its own binary owned; another device's
+    /// binary keeps its own recipients.
+    /// </summary>
+    [Fact]
+    public void ABinaryIsOwnedOnlyThroughTheRecordsThatUseIt()
+    {
+        var (mine, theirs) = (Guid.NewGuid(), Guid.NewGuid());
+        var dataset = Dataset(null, null, (mine, [1]), (theirs, [2]));
+        dataset = dataset with
+        {
+            Variants = [dataset.Variants[0] with { SyncOwnerDeviceId = "me", SyncRecipientDeviceIds = ["x"] }, dataset.Variants[1] with { SyncOwnerDeviceId = "other", SyncRecipientDeviceIds = ["y"] }],
+            BundleFiles = [new FirmwareBundleFile(Guid.NewGuid(), mine, mine, mine, "Flash", 0)]
+        };
+
+        Assert.Equal(["x"], DatasetRecords.RecipientsForOwnedBinary(dataset, mine, "me").Recipients);
+        Assert.False(DatasetRecords.RecipientsForOwnedBinary(dataset, theirs, "me").Owned);
+    }
+
+    /// <summary>
+    /// Two variants over one binary, one of them not synced: the projection keeps the synced
+    /// variant's provenance and not the other's.
+    /// </summary>
+    [Fact]
+    public void SelectiveProjectionKeepsOnlyTheProvenanceOfTheSelectedVariants()
+    {
+        var shared = Guid.NewGuid();
+        var dataset = Dataset(null, null, (shared, [1]));
+        var copy = new ProvenanceRecord(Guid.NewGuid(), shared, "copy.bin", "test", T0, T0, "");
+        dataset = dataset with
+        {
+            Provenance = [.. dataset.Provenance, copy],
+            Variants = [dataset.Variants[0], new SyncVariant(Guid.NewGuid(), shared, shared, copy.ProvenanceId, FirmwareState.Original, "copy") { SyncEnabled = false, SyncRecipientDeviceIds = [] }]
+        };
+
+        Assert.Equal([shared], SelectiveSyncDataset.Project(dataset).Provenance.Select(x => x.ProvenanceId));
     }
 
     [Fact]
