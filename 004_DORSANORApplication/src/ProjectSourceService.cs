@@ -190,9 +190,11 @@ public sealed class ProjectSourceService : IProjectSourceService
                 evidence.Add(Evidence(artifactId, solutionId, item.Field, item.Value, item.Origin, item.Status, item.Detail, analysis.AnalyzerVersion));
             }
             AddEditedEvidence(evidence, artifactId, analysis.Metadata, request.Metadata, analysis.AnalyzerVersion);
+            bool stored = false;
             try
             {
                 await _store.SaveAsync(artifact, binary, isNew, provenance, solutions, evidence, ct);
+                stored = true;
                 SourceArtifactDetail? saved = await _store.GetAsync(artifactId, ct) ?? throw new OperationFailure(ErrorCode.PersistenceFailure);
                 await RefreshRelationsAsync(saved, null, ct);
                 _changes?.Committed("SourceArtifactSaved");
@@ -203,10 +205,11 @@ public sealed class ProjectSourceService : IProjectSourceService
             }
             catch
             {
-                // Only a payload for a brand-new binary is removed. A payload restored for an
-                // existing binary record is kept even when the save fails. When deletion fails,
-                // the storage key is logged so the object can be removed later.
-                if (createdPayload && isNew)
+                // Only a payload for a brand-new binary whose records were not stored is removed.
+                // A payload restored for an existing binary record is kept even when the save
+                // fails. When deletion fails, the storage key is logged so the object can be
+                // removed later.
+                if (createdPayload && isNew && !stored)
                     {
                         try { await _vault.DeletePayloadAsync(binary, CancellationToken.None); }
                         catch { _log.Write("SourceArtifactCleanup", "EncryptedObjectRequiresRemoval", binary.StorageKey); }
@@ -639,7 +642,7 @@ public sealed class ProjectSourceService : IProjectSourceService
                     candidates.AddRange((await _metadata.BundleFilesAsync(target.Variant.VariantId, ct))
                         .Select(x => x.Binary));
                     string targetHash = string.IsNullOrWhiteSpace(request.TargetSha256) ? target.Binary.Sha256 : request.TargetSha256;
-                    BinaryObject selectedTarget = candidates.SingleOrDefault(x => x.Sha256.Equals(targetHash, StringComparison.OrdinalIgnoreCase))
+                    BinaryObject selectedTarget = candidates.FirstOrDefault(x => x.Sha256.Equals(targetHash, StringComparison.OrdinalIgnoreCase))
                         ?? throw new OperationFailure(ErrorCode.InvalidInput);
                     targetBytes = await ReadAsync(selectedTarget, ct);
                     // The baseline is passed as both of the first two arguments, matching
@@ -899,7 +902,7 @@ public sealed class ProjectSourceService : IProjectSourceService
         }
         List<BinaryObject> candidates = new() { original.Binary };
         candidates.AddRange((await _metadata.BundleFilesAsync(original.Variant.VariantId, ct)).Select(x => x.Binary));
-        BinaryObject? target = candidates.SingleOrDefault(x => x.Sha256.Equals(targetSha256, StringComparison.OrdinalIgnoreCase));
+        BinaryObject? target = candidates.FirstOrDefault(x => x.Sha256.Equals(targetSha256, StringComparison.OrdinalIgnoreCase));
         if (target is null)
         {
             return (SourceEvidenceStatus.Blocked, "Target representation does not belong to this Original");
@@ -960,7 +963,7 @@ public sealed class ProjectSourceService : IProjectSourceService
         }
         List<BinaryObject> representations = new() { original.Binary };
         representations.AddRange((await _metadata.BundleFilesAsync(original.Variant.VariantId, ct)).Select(x => x.Binary));
-        BinaryObject? target = representations.SingleOrDefault(x => x.Sha256.Equals(targetSha256, StringComparison.OrdinalIgnoreCase));
+        BinaryObject? target = representations.FirstOrDefault(x => x.Sha256.Equals(targetSha256, StringComparison.OrdinalIgnoreCase));
         if (target is null)
         {
             return (SourceEvidenceStatus.Blocked, "Target representation does not belong to this Original");

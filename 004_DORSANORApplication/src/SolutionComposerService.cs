@@ -189,8 +189,8 @@ public sealed class SolutionComposerService : ISolutionComposer
         var modifiedCandidates = library.Where(x => x.Binary.BinaryId == targetBinary.BinaryId && x.Variant.State == FirmwareState.ReadyVariant && x.ParentOriginalId == original.Variant.VariantId).ToArray();
         var modified = targetVariantId is { } identifiedVariantId ? modifiedCandidates.SingleOrDefault(x => x.Variant.VariantId == identifiedVariantId) : modifiedCandidates.Length == 1 ? modifiedCandidates[0] : null;
         // An exact match to any original representation means the target is unmodified, so it
-        // serves as its own baseline.
-        var exact = originals.SingleOrDefault(x => x.Bytes.AsSpan().SequenceEqual(current));
+        // serves as its own baseline; identical representations serve alike.
+        var exact = originals.FirstOrDefault(x => x.Bytes.AsSpan().SequenceEqual(current));
         if (exact is not null) return new(current, exact.Bytes, modified);
         // A changed target needs a known ready variant to stand on; without one, or with several
         // ambiguous candidates, the target is rejected.

@@ -202,6 +202,23 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
         Assert.Single((await Sources.ListAsync()).Value);
     }
 
+    /// <summary>
+    /// The project is stored but relating it fails (an Original's payload is gone from the vault):
+    /// the save reports the failure and the stored project keeps its payload.
+    /// </summary>
+    [Fact]
+    public async Task A_save_whose_relation_refresh_fails_keeps_the_stored_payload()
+    {
+        var original = await EntryAsync(await ImportAsync(Random(64 * 1024, 15)));
+        File.Delete(Assert.Single(Directory.GetFiles(root, original.Binary.StorageKey + ".lfvo", SearchOption.AllDirectories)));
+        var path = Write(StandardProject, "tune.prj");
+
+        Assert.False((await Sources.SaveAsync(new SourceArtifactSaveRequest(path, await AnalysisAsync(path),
+            new SourceArtifactMetadata("EDC17C46", "0281017000", "1037512345"), "workshop", DateTimeOffset.UtcNow))).Succeeded);
+        var stored = Assert.Single(Ok(await Sources.ListAsync()));
+        Ok(await Sources.ExportAsync(stored.Artifact.SourceArtifactId, Path.Combine(root, "stored.prj")));
+    }
+
     [Fact]
     public async Task Export_writes_the_stored_project_file()
     {
@@ -251,6 +268,9 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
 
         Assert.True((await Sources.SetSyncEnabledAsync(id, true)).Succeeded);
         Assert.True((await Sources.ListAsync()).Value.Single().Artifact.SyncEnabled);
+        // Without an owner the recipients are stored and the owner is left for a later call.
+        Assert.True((await Sources.SetSyncRecipientsAsync(id, new[] { "a" }, null!)).Succeeded);
+        Assert.Null((await Sources.ListAsync()).Value.Single().Artifact.SyncOwnerDeviceId);
         Assert.True((await Sources.SetSyncRecipientsAsync(id, new[] { " b", "a", "b", "" }, "owner")).Succeeded);
         var artifact = (await Sources.ListAsync()).Value.Single().Artifact;
         Assert.Equal(new[] { "a", "b" }, artifact.SyncRecipientDeviceIds);
@@ -346,6 +366,24 @@ public sealed class ProjectSourceJobsTests : IAsyncLifetime
         Assert.Equal(SourceGenerationReadiness.Experimental, generated.Readiness);
         Assert.Equal(header.Concat(Stage1).ToArray(), await BytesAsync(generated.OutputVariantId));
         Assert.Equal(original, (await EntryAsync(generated.OutputVariantId)).ParentOriginalId);
+    }
+
+    /// <summary>
+    /// An Original whose bundle holds a copy of its main image: that image as the target is its
+    /// own baseline, and a stage is generated onto it.
+    /// </summary>
+    [Fact]
+    public async Task A_target_identical_to_two_files_of_the_Original_is_its_own_baseline()
+    {
+        var saved = await SaveAsync(StandardProject);
+        var copy = Write(Baseline);
+        var original = await ImportAsync(Baseline, additional: new[] { new FirmwareFileImport(copy, await AnalysisAsync(copy), "Flash") });
+        var target = (await AnalysisAsync(copy)).Sha256;
+
+        Ok(await Composer.AvailabilityAsync(original, target));
+        var stage = saved.Solutions.Single(x => x.SemanticLabel == "Stage 1");
+        var generated = Ok(await Sources.GenerateAsync(new SourceGenerationRequest(saved.Artifact.SourceArtifactId, stage.SolutionId, original, true) { TargetSha256 = target }));
+        Assert.Equal(Stage1, await BytesAsync(generated.OutputVariantId));
     }
 
     [Fact]
