@@ -134,6 +134,8 @@ public sealed class GoogleDriveSyncProvider : ISyncProvider
   await authorizationGate.WaitAsync(ct);
   try
   {
+  // A caller that waited here takes the token of the sign-in that ran before it.
+  if(token is not null&&token.ExpiresAt>DateTimeOffset.UtcNow.AddMinutes(2))return token;
   // This is the PKCE verifier. 64 random bytes give 86 base64url characters, and the challenge
   // below is their SHA-256 in base64url form.
   var verifier=Base64Url(RandomNumberGenerator.GetBytes(64));
@@ -180,7 +182,7 @@ public sealed class GoogleDriveSyncProvider : ISyncProvider
   }
   try
   {
-   var tokenResult=await ExchangeAsync(new Dictionary<string,string>{["client_id"]=config.ClientId,["code"]=code,["code_verifier"]=verifier,["redirect_uri"]=redirect.AbsoluteUri,["grant_type"]="authorization_code"},ct);
+   var tokenResult=token=await ExchangeAsync(new Dictionary<string,string>{["client_id"]=config.ClientId,["code"]=code,["code_verifier"]=verifier,["redirect_uri"]=redirect.AbsoluteUri,["grant_type"]="authorization_code"},ct);
    Diagnostic("OAuth token exchange succeeded.","TokenExchangeSuccess");
    return tokenResult;
   }

@@ -12,7 +12,10 @@ public sealed class SyncCoordinator:IPersistentChangeNotifier,IDisposable{
  public SyncCoordinator(ISyncProvider provider,ISyncStateStore stateStore,ISyncPackageTransport packages,TimeSpan? automaticRetryDelay=null,TimeSpan? automaticDebounce=null){this.provider=provider;store=stateStore;this.packages=packages;retryDelay=automaticRetryDelay??TimeSpan.FromSeconds(30);debounceDelay=automaticDebounce??TimeSpan.FromSeconds(2);}
  public void Committed(string mutation){_=MarkPendingAsync(mutation);ScheduleAutomaticSync(debounceDelay);}
  public async Task ResumePendingAsync(CancellationToken ct=default){ if((await store.LoadAsync(ct)).Pending)ScheduleAutomaticSync(TimeSpan.Zero); }
- public async Task MarkPendingAsync(string mutation,CancellationToken ct=default){var state=await store.LoadAsync(ct);await SaveAsync(state with{Pending=true,LocalChangesPending=true,LastError=null},ct);}
+ /// <summary>
+ /// Takes the sync gate, so a running sync cannot save over the mark with the state it loaded before.
+ /// </summary>
+ public async Task MarkPendingAsync(string mutation,CancellationToken ct=default){await gate.WaitAsync(ct);try{var state=await store.LoadAsync(ct);await SaveAsync(state with{Pending=true,LocalChangesPending=true,LastError=null},ct);}finally{gate.Release();}}
  public async Task SyncNowAsync(CancellationToken ct=default){
   await gate.WaitAsync(ct);
   try{
