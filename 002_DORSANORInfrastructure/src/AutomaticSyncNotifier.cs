@@ -87,7 +87,7 @@ public sealed class AutomaticSyncNotifier(DurableSyncChangeNotifier durable,
     private async Task TriggerAsync(string mutation)
     {
         // When the gate is busy, the already-set rerun flag makes the current holder pick up this
-        // mutation: a trigger loops again, a startup or poll sync starts a trigger when it ends.
+        // mutation: a trigger loops again or, like a startup or poll sync, starts one when it ends.
         if (!await gate.WaitAsync(0)) return;
         try
         {
@@ -115,7 +115,12 @@ public sealed class AutomaticSyncNotifier(DurableSyncChangeNotifier durable,
             } while (Interlocked.Exchange(ref rerun, 0) == 1);
         }
         catch (Exception) { log.Write("AutomaticSync", "Deferred", null); }
-        finally { gate.Release(); }
+        finally
+        {
+            gate.Release();
+            // A commit after the last loop check found the gate still held; it is picked up now.
+            if (Volatile.Read(ref rerun) == 1) _ = Task.Run(() => TriggerAsync("Rerun"));
+        }
     }
     private void ScheduleRetry()
     {

@@ -176,7 +176,7 @@ internal static class DatasetRecords
             // A null scope on either side wins, so once any contributor has a null scope the
             // merged entry stays null.
             if (existing is null || recipients is null) target[key] = null;
-            else target[key] = existing.Concat(recipients).Distinct(StringComparer.Ordinal).OrderBy(x => x, StringComparer.Ordinal).ToArray();
+            else target[key] = existing.Concat(recipients.Where(x => !string.IsNullOrWhiteSpace(x))).Distinct(StringComparer.Ordinal).OrderBy(x => x, StringComparer.Ordinal).ToArray();
         }
         else target[key] = recipients?.Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.Ordinal).OrderBy(x => x, StringComparer.Ordinal).ToArray();
     }

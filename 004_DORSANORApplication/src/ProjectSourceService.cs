@@ -889,8 +889,8 @@ public sealed class ProjectSourceService : IProjectSourceService
 
     /// <summary>
     /// Relates the source's baseline to one representation of a stored Original: its main binary or
-    /// a bundle file selected by hash. A hash that is not in that set is Blocked. Duplicate hashes
-    /// in the set also fail, because SingleOrDefault throws.
+    /// a bundle file selected by hash. A hash that is not in that set is Blocked. Of duplicate
+    /// hashes in the set, the first is taken.
     /// </summary>
     private async Task<(SourceEvidenceStatus Status, string Reason)> EvaluateTargetAsync(
         SourceArtifactDetail source, LibraryEntry original, string targetSha256, CancellationToken ct)
