@@ -1,5 +1,5 @@
 // Stand-in for the project-file reader: IArtifactClassifier and its one ISourceArtifactAnalyzer
-// (interfaces in 004_DORSANORApplication/src/ArtifactClassification.cs). The real reader of tuning
+// (interfaces in DORSANOR.Application/src/ArtifactClassification.cs). The real reader of tuning
 // project files is outside code that no served package provides; this one reads a plain text format
 // made for it, so that the library can classify, store and use project sources and their solutions.
 // The library's caller registers it: services.AddLocalInfrastructure(paths).AddProjectReader().

@@ -160,7 +160,7 @@ internal static class TestPaths
     public static string Repository { get; } = FindRepository();
     public static string ShellStubs => Path.Combine(Repository, "stubs", "shell");
     /// <summary>The Bootstrapper's output folder in the configuration the tests were built in.</summary>
-    public static string BootstrapperOutput => Path.Combine(Repository, "003_DORSANORBootstrapper", "bin",
+    public static string BootstrapperOutput => Path.Combine(Repository, "DORSANOR.Bootstrapper", "bin",
         new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent!.Name, "net10.0");
 
     private static string FindRepository()
