@@ -78,10 +78,10 @@ public static class BackupMerge
         var duplicates = ExactDuplicates(local, incoming);
         var duplicateIds = duplicates.Select(x => x.IncomingVariantId).ToHashSet();
         // Archived incoming variants and exact duplicates are not counted as new files.
-        var binaryNew = incoming.Variants.Count(x => x.ArchivedAt is null && !duplicateIds.Contains(x.VariantId));
+        var newFirmware = incoming.Variants.Count(x => x.ArchivedAt is null && !duplicateIds.Contains(x.VariantId));
         var customerDueToConflicts = conflicts.Count(x => x.EntityType == nameof(Customer));
         var vehicleDueToConflicts = conflicts.Count(x => x.EntityType == "Vehicle");
-        return new BackupPreview(binaryNew, duplicates.Count,
+        return new BackupPreview(newFirmware, duplicates.Count,
             incoming.Customers.Count(x => !localCustomers.ContainsKey(x.CustomerId)),
             incoming.Customers.Count(x => localCustomers.TryGetValue(x.CustomerId, out var local) && !SameCustomerData(local, x)),
             incoming.Vehicles.Count(x => local.Vehicles.All(y => y.VehicleId != x.VehicleId)),
@@ -403,7 +403,7 @@ public static class BackupMerge
         // and that one is taken in input order.
         var solutions = incoming.Solutions.GroupBy(x => x.VariantId)
             .ToDictionary(x => x.Key, x => x.First().ModificationName);
-        var provenanceParents = incoming.Relationships
+        var parentByVariant = incoming.Relationships
             .Where(x => x.Kind == RelationshipKind.Modification)
             .GroupBy(x => x.FromVariantId)
             .ToDictionary(x => x.Key, x => (Guid?)x.First().ToVariantId);
@@ -460,7 +460,7 @@ public static class BackupMerge
                 incomingVariant.VariantId, localVariant.VariantId, incomingBinary.Sha256, incomingBinary.Size,
                 provenance.OriginalFilename, incomingFirmware[incomingVariant.FirmwareId].UserMetadata,
                 incomingVariant.State, incomingVariant.Label, solutions.GetValueOrDefault(incomingVariant.VariantId) ?? "",
-                provenanceParents.GetValueOrDefault(incomingVariant.VariantId), provenance.Source,
+                parentByVariant.GetValueOrDefault(incomingVariant.VariantId), provenance.Source,
                 provenance.ObservedAt, provenance.Note, provenanceVehicles.GetValueOrDefault(provenance.ProvenanceId)));
         }
         return duplicates;

@@ -61,14 +61,14 @@ public static class BackupPackage
         // Rejects any stream that does not start with the eight magic bytes, before the version is
         // read.
         if (!CryptographicOperations.FixedTimeEquals(magic, Magic)) throw new SyncPackageException("Unknown backup package.");
-        byte[] version = new byte[4]; await ReadExactlyAsync(input, version, ct); int package = BinaryPrimitives.ReadInt32LittleEndian(version);
+        byte[] version = new byte[4]; await ReadExactlyAsync(input, version, ct); int packageVersion = BinaryPrimitives.ReadInt32LittleEndian(version);
         byte[] salt;
         // Version 1 stores only a 16-byte salt and always uses the current fixed PBKDF2 settings.
-        if (package == LegacyVersion)
+        if (packageVersion == LegacyVersion)
         {
             salt = new byte[SaltSize]; await ReadExactlyAsync(input, salt, ct);
         }
-        else if (package == Version)
+        else if (packageVersion == Version)
         {
             int kdf = await ReadInt32Async(input, ct), iterations = await ReadInt32Async(input, ct), keySize = await ReadInt32Async(input, ct), saltSize = await ReadInt32Async(input, ct);
             // Only the exact settings this class writes are accepted, so a header cannot request a

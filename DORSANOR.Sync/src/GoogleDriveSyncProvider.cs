@@ -72,7 +72,7 @@ public sealed class GoogleDriveSyncProvider : ISyncProvider
   // An existing file must have an ETag, because the If-Match guard below depends on it. The
   // "version:" fallback revision is never sent to Drive.
   if(current!=null&&string.IsNullOrWhiteSpace(current.ConcurrencyToken))throw new SyncRevisionConflictException();
-  var metadata=JsonSerializer.Serialize(new{name="SelviRiaFirmwareVault.lfvsync",parents=current==null?new[]{"appDataFolder"}:null});
+  var metadata=JsonSerializer.Serialize(new{name=SyncConstants.RemoteFileName,parents=current==null?new[]{"appDataFolder"}:null});
   using var begin=new HttpRequestMessage(current==null?HttpMethod.Post:HttpMethod.Patch,current==null?UploadApi+"?uploadType=resumable&fields=id,version":UploadApi+"/"+Uri.EscapeDataString(current.FileId)+"?uploadType=resumable&fields=id,version"){Content=new StringContent(metadata,Encoding.UTF8,"application/json")};
   begin.Headers.Add("X-Upload-Content-Type","application/octet-stream");
   // If-Match makes Drive answer 412 when the file changed since it was read. SendAsync turns that
@@ -154,7 +154,7 @@ public sealed class GoogleDriveSyncProvider : ISyncProvider
   Diagnostic($"OAuth loopback bound to 127.0.0.1:{port}.","Bound");
   // offline access together with prompt=consent asks Google to issue a refresh token, which
   // ConnectAsync needs for silent renewal later.
-  var url=new Uri("https://accounts.google.com/o/oauth2/v2/auth?"+Form(new Dictionary<string,string>{["client_id"]=config.ClientId,["redirect_uri"]=redirect.AbsoluteUri,["response_type"]="code",["scope"]="https://www.googleapis.com/auth/drive.appdata",["code_challenge"]=challenge,["code_challenge_method"]="S256",["state"]=state,["access_type"]="offline",["prompt"]="consent"}));
+  var url=new Uri("https://accounts.google.com/o/oauth2/v2/auth?"+Form(new Dictionary<string,string>{["client_id"]=config.ClientId,["redirect_uri"]=redirect.AbsoluteUri,["response_type"]="code",["scope"]=SyncConstants.GoogleDriveScope,["code_challenge"]=challenge,["code_challenge_method"]="S256",["state"]=state,["access_type"]="offline",["prompt"]="consent"}));
   var closeReason="failure";
   string code;
   try

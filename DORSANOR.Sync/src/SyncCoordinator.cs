@@ -36,12 +36,12 @@ public sealed class SyncCoordinator:IPersistentChangeNotifier,IDisposable{
    var uploadedSize=upload.Length;
    // Passes the last known remote revision so the provider can reject an upload based on a stale
    // remote copy.
-   var endpoint=await provider.UploadAsync(upload,state.RemoteRevision,ct);
+   var uploaded=await provider.UploadAsync(upload,state.RemoteRevision,ct);
    // The same stream is read twice, once for upload and once for the baseline, so it is rewound
    // between the two reads.
    upload.Position=0;
    await packages.CommitBaselineAsync(upload,ct);
-   await SaveAsync(state with{RemoteRevision=endpoint.Revision,Pending=false,LocalChangesPending=false,Conflict=false,Conflicts=null,LastError=null,LastSuccessfulSync=DateTimeOffset.UtcNow,Offline=false,RemoteSize=uploadedSize},ct);
+   await SaveAsync(state with{RemoteRevision=uploaded.Revision,Pending=false,LocalChangesPending=false,Conflict=false,Conflicts=null,LastError=null,LastSuccessfulSync=DateTimeOffset.UtcNow,Offline=false,RemoteSize=uploadedSize},ct);
   }catch(OperationCanceledException) when(ct.IsCancellationRequested){throw;}
   catch(SyncRevisionConflictException error){
    // Reloads with no token so the conflict is recorded even when the caller's token is already

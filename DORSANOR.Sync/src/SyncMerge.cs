@@ -14,7 +14,7 @@ public static partial class SyncMerge
         var customers = MergeMutable(baseline.Customers, local.Customers, remote.Customers, x => x.CustomerId, conflicts, "Customer", resolutions);
         var vehicles = MergeMutable(baseline.Vehicles, local.Vehicles, remote.Vehicles, x => x.VehicleId, conflicts, "Vehicle", resolutions);
         var firmware = MergeMutable(baseline.Firmware, local.Firmware, remote.Firmware, x => x.FirmwareId, conflicts, "Firmware", resolutions);
-        var vehicleVariants = MergeMutable(baseline.Variants, local.Variants, remote.Variants, x => x.VariantId, conflicts, "Variant", resolutions, equivalent: EquivalentVariant);
+        var variants = MergeMutable(baseline.Variants, local.Variants, remote.Variants, x => x.VariantId, conflicts, "Variant", resolutions, equivalent: EquivalentVariant);
         var solutions = MergeMutable(baseline.Solutions, local.Solutions, remote.Solutions, x => x.SolutionId, conflicts, "Solution", resolutions);
         var relationships = MergeMutable(baseline.Relationships, local.Relationships, remote.Relationships, x => x.RelationshipId, conflicts, "Relationship", resolutions);
         var comments = MergeMutable(baseline.Comments, local.Comments, remote.Comments, x => x.CommentId, conflicts, "Comment", resolutions);
@@ -47,13 +47,13 @@ public static partial class SyncMerge
         // holds every raw id. Any reference to a BinaryId outside the merged binaries throws
         // KeyNotFoundException.
         var provenance = Union(baseline.Provenance, local.Provenance, remote.Provenance, x => x.ProvenanceId, conflicts, "Provenance", resolutions).Select(x => x with { BinaryId = binaryMap[x.BinaryId] }).ToArray();
-        vehicleVariants = [.. vehicleVariants.Select(x => x with { BinaryId = binaryMap[x.BinaryId] })];
+        variants = [.. variants.Select(x => x with { BinaryId = binaryMap[x.BinaryId] })];
         bundleFiles = [.. bundleFiles.Select(x => x with { BinaryId = binaryMap[x.BinaryId] })];
         sourceArtifacts = [.. sourceArtifacts.Select(x => x with { BinaryId = binaryMap[x.BinaryId] })];
         // The revision is one above the larger of the two inputs, so the merged dataset always
         // outranks both parents. Provenance is grouped again by id, keeping the first entry for
         // each id.
-        var dataset = new SyncDataset(local.DeviceId, Math.Max(local.BaseRevision, remote.BaseRevision) + 1, DateTimeOffset.UtcNow, binaries, provenance.GroupBy(x => x.ProvenanceId).Select(x => x.First()).ToArray(), firmware, vehicleVariants, solutions, relationships, customers, vehicles, comments, associations)
+        var dataset = new SyncDataset(local.DeviceId, Math.Max(local.BaseRevision, remote.BaseRevision) + 1, DateTimeOffset.UtcNow, binaries, provenance.GroupBy(x => x.ProvenanceId).Select(x => x.First()).ToArray(), firmware, variants, solutions, relationships, customers, vehicles, comments, associations)
         { BundleFiles = bundleFiles, RelationshipAnnotations = annotations, LibraryLogos = logos, FirmwareDatabaseHiddenVariants = hiddenVariants, AccountSettings = account } with
         { SourceArtifacts = sourceArtifacts, SourceArtifactSolutions = sourceSolutions, SourceArtifactEvidence = sourceEvidence, SourceFirmwareRelations = sourceRelations, GeneratedSolutionLineage = lineage };
         return new SyncMergeResult(dataset, conflicts);
@@ -64,10 +64,10 @@ public static partial class SyncMerge
         // Two nulls count as the same, while one null and one value differ. A custom equivalence,
         // when given, replaces record equality.
         bool Same(T? left, T? right) => left is null || right is null ? left is null && right is null : equivalent?.Invoke(left, right) ?? EqualityComparer<T>.Default.Equals(left, right);
-        var base0 = baseline.ToDictionary(key); var l = local.ToDictionary(key); var r = remote.ToDictionary(key); var output = new List<T>();
-        foreach (var id in base0.Keys.Concat(l.Keys).Concat(r.Keys).Distinct())
+        var baseById = baseline.ToDictionary(key); var localById = local.ToDictionary(key); var remoteById = remote.ToDictionary(key); var output = new List<T>();
+        foreach (var id in baseById.Keys.Concat(localById.Keys).Concat(remoteById.Keys).Distinct())
         {
-            l.TryGetValue(id, out var localValue); r.TryGetValue(id, out var remoteValue); base0.TryGetValue(id, out var baseValue);
+            localById.TryGetValue(id, out var localValue); remoteById.TryGetValue(id, out var remoteValue); baseById.TryGetValue(id, out var baseValue);
             // The resolution is looked up before the skip below, so entities deleted on both sides
             // simply disappear without consulting it.
             var resolution = Resolve(type, id, resolutions, transportId);
@@ -122,13 +122,13 @@ public static partial class SyncMerge
 
     private static IReadOnlyList<T> Union<T, TKey>(IEnumerable<T> baseline, IEnumerable<T> local, IEnumerable<T> remote, Func<T, TKey> key, List<SyncConflict> conflicts, string type, IReadOnlyDictionary<SyncEntityKey, SyncConflictResolution>? resolutions) where T : class where TKey : notnull
     {
-        var b = baseline.ToDictionary(key); var l = local.ToDictionary(key); var r = remote.ToDictionary(key); var output = new List<T>();
+        var baseById = baseline.ToDictionary(key); var localById = local.ToDictionary(key); var remoteById = remote.ToDictionary(key); var output = new List<T>();
         // Keys present only in the baseline are ignored, so records deleted on both devices
         // vanish. A deletion on one device is undone by the other side's copy, because this path
         // has no delete handling.
-        foreach (var id in l.Keys.Concat(r.Keys).Distinct())
+        foreach (var id in localById.Keys.Concat(remoteById.Keys).Distinct())
         {
-            l.TryGetValue(id, out var localValue); r.TryGetValue(id, out var remoteValue); b.TryGetValue(id, out var baseValue);
+            localById.TryGetValue(id, out var localValue); remoteById.TryGetValue(id, out var remoteValue); baseById.TryGetValue(id, out var baseValue);
             if (localValue is null) output.Add(remoteValue!);
             else if (remoteValue is null) output.Add(localValue);
             else if (EqualityComparer<T>.Default.Equals(localValue, remoteValue)) output.Add(localValue);
