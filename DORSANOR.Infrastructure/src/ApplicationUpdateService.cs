@@ -147,10 +147,10 @@ public sealed class ApplicationUpdateService(HttpClient http, DorsanorServerConf
             // not verify.
             var timestamp = update.PublishedAt.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture);
             var canonical = System.Text.Encoding.UTF8.GetBytes($"DORSANOR-UPDATE-V1\n{update.Version}\n{update.Size}\n{update.Sha256.ToUpperInvariant()}\n{update.FileName}\n{update.ReleaseId}\n{timestamp}");
-            using var signer = ECDsa.Create();
-            signer.ImportFromPem(publicKeyPem);
+            using var verifier = ECDsa.Create();
+            verifier.ImportFromPem(publicKeyPem);
             // The signature is expected in DER encoding, not the raw r||s form.
-            return signer.VerifyData(canonical, Convert.FromBase64String(update.Signature), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+            return verifier.VerifyData(canonical, Convert.FromBase64String(update.Signature), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
         }
         catch (Exception exception) when (exception is CryptographicException or FormatException) { return false; }
     }

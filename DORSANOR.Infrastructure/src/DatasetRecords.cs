@@ -67,16 +67,16 @@ internal static class DatasetRecords
                 // Recipients present in the old scope but absent from the new one; a null new
                 // scope counts as empty, so every old recipient is listed. A null old scope yields
                 // none.
-                var grantedRecipients = oldScope is null
+                var revokedRecipients = oldScope is null
                     ? []
                     : oldScope.Except(newScope ?? [], StringComparer.Ordinal).ToArray();
                 // Marks an upsert or delete of a record that existed before but had no recipient
                 // scope, as opposed to one that existed with a scope and merely changed.
-                var replacesDeletedEntity = oldValue is not null && oldScope is null && (newValue is null || newScope is not null);
+                var revokeUnlisted = oldValue is not null && oldScope is null && (newValue is null || newScope is not null);
                 changes.Add(new(Guid.NewGuid().ToString("N"), type, id,
                     newValue is null ? "delete" : "upsert", version,
                     newValue is null ? "" : Encrypt(newValue, key),
-                    newScope, grantedRecipients, replacesDeletedEntity));
+                    newScope, revokedRecipients, revokeUnlisted));
             }
         return changes;
     }
@@ -291,8 +291,8 @@ internal static class DatasetRecords
     // Length-delimited identity of kind and name.
     internal static string LibraryLogoEntityId(SyncLibraryLogo logo)
     {
-        var sensitive = $"{logo.Kind.Length}:{logo.Kind}{logo.Name}";
-        return "logo:" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(sensitive)));
+        var identity = $"{logo.Kind.Length}:{logo.Kind}{logo.Name}";
+        return "logo:" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(identity)));
     }
     internal static string HiddenVariantEntityId(SyncFirmwareDatabaseHiddenVariant marker)
     {

@@ -48,8 +48,7 @@ internal sealed class DorsanorDeviceKeyStore
             var protectedBytes = ProtectedData.Protect(privateKey, Entropy, DataProtectionScope.CurrentUser);
             try
             {
-                const int exists = 1;
-                var result = 0;
+                var lostRace = false;
                 try
                 {
                     Directory.CreateDirectory(this._paths.Keys);
@@ -63,12 +62,12 @@ internal sealed class DorsanorDeviceKeyStore
                 }
                 catch (IOException) when (File.Exists(this._paths.DorsanorDeviceKey))
                 {
-                    result = exists;
+                    lostRace = true;
                 }
 
                 // After losing the race, our fresh key is discarded and the persisted one is
                 // loaded so every caller returns the same identity.
-                if (result == exists)
+                if (lostRace)
                 {
                     CryptographicOperations.ZeroMemory(privateKey);
                     var persisted = await File.ReadAllBytesAsync(this._paths.DorsanorDeviceKey, ct);

@@ -152,7 +152,7 @@ public sealed class FirmwareDatabaseService(
         try { package = await JsonSerializer.DeserializeAsync<FirmwareDatabasePackage>(input, Json, ct); }
         catch (JsonException) { throw new OperationFailure(ErrorCode.Validation); }
         // Versions 1 and 2 are both accepted. Sources are read only from version 2 packages.
-        if (package is null || package.Format != PackageFormat || package.Version is < 1 or > 2 || package.Variants is null) throw new OperationFailure(ErrorCode.Validation);
+        if (package is null || package.Format != PackageFormat || package.Version is < 1 or > PackageVersion || package.Variants is null) throw new OperationFailure(ErrorCode.Validation);
         // Variants are imported before any source. A later source failure throws with the variants
         // already stored.
         var result = await store.ImportAsync(package.Variants, ct);
@@ -183,8 +183,8 @@ public sealed class FirmwareDatabaseService(
                     if (raw.Length != sourceItem.RawSize || !Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(raw)).Equals(sourceItem.RawSha256, StringComparison.OrdinalIgnoreCase)) throw new OperationFailure(ErrorCode.Validation);
                     var analysisMetadata = new FileAnalysis(sourceItem.RawSize, sourceItem.RawSha256, "Unknown", ConfidenceLevel.Unknown, ChecksumStatus.Unknown);
                     await using var payload = new MemoryStream(raw, writable: false);
-                    var path = await vault.StoreAsync(payload, analysisMetadata, ct);
-                    var binary = new BinaryObject(Guid.NewGuid(), sourceItem.RawSha256, sourceItem.RawSize, path, DateTimeOffset.UtcNow);
+                    var storageKey = await vault.StoreAsync(payload, analysisMetadata, ct);
+                    var binary = new BinaryObject(Guid.NewGuid(), sourceItem.RawSha256, sourceItem.RawSize, storageKey, DateTimeOffset.UtcNow);
                     // The exported artifact id is kept unless it is already taken locally, in
                     // which case a new id is used.
                     var artifactId = await sourceStore.GetAsync(sourceItem.Artifact.SourceArtifactId, ct) is null ? sourceItem.Artifact.SourceArtifactId : Guid.NewGuid();

@@ -75,7 +75,7 @@ public sealed class SettingsStore : ISettingsStore
                 {
                     UiCulture = SupportedUiCultures.Contains(initialCulture)
                         ? initialCulture!
-                        : "uk-UA"
+                        : SupportedUiCultures.Fallback
                 };
                 // Writing to a unique temporary file and then moving it keeps a partial file from
                 // ever sitting at the settings path.
@@ -175,7 +175,7 @@ public sealed class SettingsStore : ISettingsStore
     private static UserSettings? NormalizeCulture(UserSettings? settings) =>
         settings is null || SupportedUiCultures.Contains(settings.UiCulture)
             ? settings
-            : settings with { UiCulture = "uk-UA" };
+            : settings with { UiCulture = SupportedUiCultures.Fallback };
 
     private static void Validate(UserSettings? s)
     {

@@ -71,7 +71,7 @@ public sealed partial class SqliteMetadataRepository : IMetadataRepository, IFir
         HashSet<string> localKeys = local.Select(FirmwareDatabaseIdentity.LogicalVariantKey).ToHashSet(StringComparer.Ordinal);
         HashSet<string> localLegacyKeys = local.Select(FirmwareDatabaseIdentity.LegacyLogicalVariantKey).ToHashSet(StringComparer.Ordinal);
         Dictionary<string, FirmwareDatabaseVariant> imported = (await ReadImportedFirmwareDatabaseRowsAsync(connection, null, ct))
-            .ToDictionary(x => x.Item1, x => x.Item2, StringComparer.Ordinal);
+            .ToDictionary(x => x.Key, x => x.Variant, StringComparer.Ordinal);
         using SqliteTransaction transaction = connection.BeginTransaction();
         int added = 0;
         int existing = 0;
@@ -114,15 +114,15 @@ public sealed partial class SqliteMetadataRepository : IMetadataRepository, IFir
                     existing++;
                     continue;
                 }
-                using(SqliteCommand unhide=connection.CreateCommand())
+                using(SqliteCommand update=connection.CreateCommand())
                 {
-                    unhide.Transaction=transaction;
-                    unhide.CommandText="UPDATE FirmwareDatabaseVariants SET Sha256=$sha,SnapshotJson=$json,ImportedAt=$at WHERE VariantKey=$key";
-                    unhide.Parameters.AddWithValue("$key",logicalKey);
-                    unhide.Parameters.AddWithValue("$sha",variant.Sha256);
-                    unhide.Parameters.AddWithValue("$json",JsonSerializer.Serialize(variant,FirmwareDatabaseJson));
-                    unhide.Parameters.AddWithValue("$at",DateTimeOffset.UtcNow.ToString("O"));
-                    await unhide.ExecuteNonQueryAsync(ct);
+                    update.Transaction=transaction;
+                    update.CommandText="UPDATE FirmwareDatabaseVariants SET Sha256=$sha,SnapshotJson=$json,ImportedAt=$at WHERE VariantKey=$key";
+                    update.Parameters.AddWithValue("$key",logicalKey);
+                    update.Parameters.AddWithValue("$sha",variant.Sha256);
+                    update.Parameters.AddWithValue("$json",JsonSerializer.Serialize(variant,FirmwareDatabaseJson));
+                    update.Parameters.AddWithValue("$at",DateTimeOffset.UtcNow.ToString("O"));
+                    await update.ExecuteNonQueryAsync(ct);
                 }
                 imported[logicalKey]=variant;
                 updated++;
@@ -138,16 +138,16 @@ public sealed partial class SqliteMetadataRepository : IMetadataRepository, IFir
             // matches, which is why the key is tested here.
             if(!string.IsNullOrEmpty(legacyCurrent.Key))
             {
-                using(SqliteCommand unhide=connection.CreateCommand())
+                using(SqliteCommand rekey=connection.CreateCommand())
                 {
-                    unhide.Transaction=transaction;
-                    unhide.CommandText="UPDATE FirmwareDatabaseVariants SET VariantKey=$newKey,Sha256=$sha,SnapshotJson=$json,ImportedAt=$at WHERE VariantKey=$oldKey";
-                    unhide.Parameters.AddWithValue("$newKey",logicalKey);
-                    unhide.Parameters.AddWithValue("$oldKey",legacyCurrent.Key);
-                    unhide.Parameters.AddWithValue("$sha",variant.Sha256);
-                    unhide.Parameters.AddWithValue("$json",JsonSerializer.Serialize(variant,FirmwareDatabaseJson));
-                    unhide.Parameters.AddWithValue("$at",DateTimeOffset.UtcNow.ToString("O"));
-                    await unhide.ExecuteNonQueryAsync(ct);
+                    rekey.Transaction=transaction;
+                    rekey.CommandText="UPDATE FirmwareDatabaseVariants SET VariantKey=$newKey,Sha256=$sha,SnapshotJson=$json,ImportedAt=$at WHERE VariantKey=$oldKey";
+                    rekey.Parameters.AddWithValue("$newKey",logicalKey);
+                    rekey.Parameters.AddWithValue("$oldKey",legacyCurrent.Key);
+                    rekey.Parameters.AddWithValue("$sha",variant.Sha256);
+                    rekey.Parameters.AddWithValue("$json",JsonSerializer.Serialize(variant,FirmwareDatabaseJson));
+                    rekey.Parameters.AddWithValue("$at",DateTimeOffset.UtcNow.ToString("O"));
+                    await rekey.ExecuteNonQueryAsync(ct);
                 }
                 // The cache must mirror the rename, or a later entry in the same batch would find
                 // the old key again and insert a second row.
@@ -230,8 +230,8 @@ public sealed partial class SqliteMetadataRepository : IMetadataRepository, IFir
         // The fallback accepts a unique core-key match, then a variant that is the only local one
         // for this hash. With two or more candidates and no unique match, the result is null
         // rather than a guess.
-        FirmwareDatabaseVariant[] protocolMatches=localByHash.Where(x=>FirmwareDatabaseIdentity.CoreVariantKey(x)==key).ToArray();
-        if(protocolMatches.Length==1)return LocalVariantId(connection,protocolMatches[0].LogicalVariantId);
+        FirmwareDatabaseVariant[] coreMatches=localByHash.Where(x=>FirmwareDatabaseIdentity.CoreVariantKey(x)==key).ToArray();
+        if(coreMatches.Length==1)return LocalVariantId(connection,coreMatches[0].LogicalVariantId);
         if(localByHash.Length==1)return LocalVariantId(connection,localByHash[0].LogicalVariantId);
         return null;
     }

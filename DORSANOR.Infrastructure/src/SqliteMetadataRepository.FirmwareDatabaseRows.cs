@@ -84,7 +84,7 @@ ORDER BY r.RelationshipId
         // Maps core keys to logical keys; the last row for each core key wins.
         var legacyMap=new Dictionary<string,string>(StringComparer.Ordinal);foreach(var row in rows)legacyMap[FirmwareDatabaseIdentity.CoreVariantKey(row.Variant)]=FirmwareDatabaseIdentity.LogicalVariantKey(row.Variant);
         // Ties in Created keep the earlier row, because OrderByDescending is a stable sort.
-        var current=rows.Select(row=>(Created:row.Created,Variant:row.Variant with{AddedAt=row.Variant.AddedAt,UpdatedAt=row.Variant.UpdatedAt})).GroupBy(row=>FirmwareDatabaseIdentity.LogicalVariantKey(row.Variant),StringComparer.Ordinal).Select(g=>g.OrderByDescending(x=>x.Created).First()).ToArray();
+        var current=rows.Select(row=>(Created:row.Created,Variant:row.Variant)).GroupBy(row=>FirmwareDatabaseIdentity.LogicalVariantKey(row.Variant),StringComparer.Ordinal).Select(g=>g.OrderByDescending(x=>x.Created).First()).ToArray();
         // The delete and the reinsert share one transaction, so a failure partway leaves the
         // previous rows in place once the transaction is rolled back.
         using var transaction=connection.BeginTransaction();
@@ -99,7 +99,7 @@ ORDER BY r.RelationshipId
         // Sha256 must be 64 hex characters, State must be a defined enum value, there may be at
         // most 128 modification names, and every text field must be non-null and at most 4096
         // characters. An empty LogicalVariantId is allowed; a non-empty one must pass IsIdentity.
-        if(!ValidSha(value.Sha256)||!Enum.IsDefined(value.State)||value.ModificationNames.Count>128||(!string.IsNullOrEmpty(value.LogicalVariantId)&&!FirmwareDatabaseIdentity.IsIdentity(value.LogicalVariantId))||new[]{value.Metadata.Make,value.Metadata.Model,value.Metadata.Engine,value.Metadata.EcuManufacturer,value.Metadata.EcuFamily,value.Metadata.Hw,value.Metadata.Sw,value.Metadata.MemoryReadType,value.Metadata.SoftwareVersion,value.Metadata.VehicleGroup,value.Metadata.CalibrationId,value.VariantLabel,value.Source,value.Note,value.OriginalFilename}.Concat(value.ModificationNames).Any(x=>x==null||x.Length>4096))throw new OperationFailure(ErrorCode.InvalidRequest);
+        if(!ValidSha(value.Sha256)||!Enum.IsDefined(value.State)||value.ModificationNames.Count>128||(!string.IsNullOrEmpty(value.LogicalVariantId)&&!FirmwareDatabaseIdentity.IsIdentity(value.LogicalVariantId))||new[]{value.Metadata.Make,value.Metadata.Model,value.Metadata.Engine,value.Metadata.EcuManufacturer,value.Metadata.EcuFamily,value.Metadata.Hw,value.Metadata.Sw,value.Metadata.MemoryReadType,value.Metadata.SoftwareVersion,value.Metadata.VehicleGroup,value.Metadata.CalibrationId,value.VariantLabel,value.Source,value.Note,value.OriginalFilename}.Concat(value.ModificationNames).Any(x=>x==null||x.Length>InputLimits.MaximumMetadataLength))throw new OperationFailure(ErrorCode.InvalidRequest);
         ValidateReference(value.ParentOriginal);ValidateReference(value.SameSoftware);
     }
     private static void ValidateReference(FirmwareDatabaseReference? reference)

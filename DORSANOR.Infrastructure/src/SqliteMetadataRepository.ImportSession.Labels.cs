@@ -38,7 +38,7 @@ public sealed partial class SqliteMetadataRepository : IMetadataRepository, IFir
   // label, or the requested one when there is no sibling.
   if(distinct.Count<2){
    var sibling=sameConfiguration.FirstOrDefault(x=>x.BinaryId!=binary.BinaryId);
-   // A default tuple from FirmwareDefaultOrDefault means no sibling was found.
+   // A default tuple from FirstOrDefault means no sibling was found.
    return sibling.VariantId==Guid.Empty&&sibling.BinaryId==Guid.Empty&&sibling.Label==null?requested:sibling.Label;
   }
   var labels=distinct.Select((x,index)=>(Id:x.BinaryId,Label:$"V{index+1}")).ToDictionary(x=>x.Id,x=>x.Label);

@@ -184,28 +184,28 @@ public sealed partial class SqliteMetadataRepository : IMetadataRepository, IFir
         /// Provenance, record and variant rows are always new. They are written in this order, so
         /// each row refers to ids inserted before it.
         /// </summary>
-        public async Task SaveAsync(BinaryObject b, bool isNew, ProvenanceRecord p, FirmwareRecord f, FirmwareVariant v,
+        public async Task SaveAsync(BinaryObject binary, bool isNew, ProvenanceRecord provenance, FirmwareRecord firmware, FirmwareVariant variant,
             IReadOnlyList<SolutionVariant> solutions, CancellationToken ct)
         {
             if (isNew) await Execute("INSERT INTO BinaryObjects VALUES($id,$hash,$size,$key,$created)", ct,
-                ("$id", b.BinaryId.ToString()), ("$hash", b.Sha256), ("$size", b.Size), ("$key", b.StorageKey), ("$created", b.CreatedAt.ToString("O")));
+                ("$id", binary.BinaryId.ToString()), ("$hash", binary.Sha256), ("$size", binary.Size), ("$key", binary.StorageKey), ("$created", binary.CreatedAt.ToString("O")));
             await Execute("INSERT INTO ProvenanceRecords VALUES($id,$binary,$filename,$source,$observed,$imported,$note)", ct,
-                ("$id", p.ProvenanceId.ToString()), ("$binary", b.BinaryId.ToString()), ("$filename", p.OriginalFilename),
-                ("$source", p.Source), ("$observed", p.ObservedAt.ToString("O")), ("$imported", p.ImportedAt.ToString("O")), ("$note", p.Note));
+                ("$id", provenance.ProvenanceId.ToString()), ("$binary", binary.BinaryId.ToString()), ("$filename", provenance.OriginalFilename),
+                ("$source", provenance.Source), ("$observed", provenance.ObservedAt.ToString("O")), ("$imported", provenance.ImportedAt.ToString("O")), ("$note", provenance.Note));
             await Execute("INSERT INTO FirmwareRecords VALUES($id,$metadata)", ct,
-                ("$id", f.FirmwareId.ToString()), ("$metadata", JsonSerializer.Serialize(f.UserMetadata)));
+                ("$id", firmware.FirmwareId.ToString()), ("$metadata", JsonSerializer.Serialize(firmware.UserMetadata)));
             await Execute("INSERT INTO FirmwareVariants(VariantId,FirmwareId,BinaryId,State,Label,ProvenanceId,PracticallyVerified,SyncEnabled,SyncRecipients,SyncOwnerDeviceId) VALUES($id,$firmware,$binary,$state,$label,$provenance,$verified,$syncEnabled,$syncRecipients,$syncOwner)", ct,
-                ("$id", v.VariantId.ToString()), ("$firmware", f.FirmwareId.ToString()), ("$binary", b.BinaryId.ToString()),
-                ("$state", (int)v.State), ("$label", v.Label), ("$provenance", p.ProvenanceId.ToString()), ("$verified", v.PracticallyVerified ? 1 : 0),
-                ("$syncEnabled", v.SyncEnabled ? 1 : 0),
-                ("$syncRecipients", v.SyncRecipientDeviceIds is null ? (object)DBNull.Value : JsonSerializer.Serialize(v.SyncRecipientDeviceIds)),
-                ("$syncOwner", v.SyncOwnerDeviceId ?? (object)DBNull.Value));
+                ("$id", variant.VariantId.ToString()), ("$firmware", firmware.FirmwareId.ToString()), ("$binary", binary.BinaryId.ToString()),
+                ("$state", (int)variant.State), ("$label", variant.Label), ("$provenance", provenance.ProvenanceId.ToString()), ("$verified", variant.PracticallyVerified ? 1 : 0),
+                ("$syncEnabled", variant.SyncEnabled ? 1 : 0),
+                ("$syncRecipients", variant.SyncRecipientDeviceIds is null ? (object)DBNull.Value : JsonSerializer.Serialize(variant.SyncRecipientDeviceIds)),
+                ("$syncOwner", variant.SyncOwnerDeviceId ?? (object)DBNull.Value));
             // Each solution's SortOrder is its index in the list, which keeps the caller's order.
             for (var position = 0; position < solutions.Count; position++)
             {
                 var solution = solutions[position];
                 await Execute("INSERT INTO SolutionVariants(SolutionId,VariantId,ModificationName,SortOrder) VALUES($id,$variant,$name,$position)", ct,
-                    ("$id", solution.SolutionId.ToString()), ("$variant", v.VariantId.ToString()), ("$name", solution.ModificationName), ("$position", position));
+                    ("$id", solution.SolutionId.ToString()), ("$variant", variant.VariantId.ToString()), ("$name", solution.ModificationName), ("$position", position));
             }
         }
 

@@ -17,8 +17,8 @@ public sealed partial class SqliteMetadataRepository : IMetadataRepository, IFir
     private static async Task<Dictionary<Guid,string>> ReadAutomaticVersionLabelsAsync(SqliteConnection connection, string[]? requestedVariants, CancellationToken ct)
     {
         await using var command=connection.CreateCommand();
-        // GROUP_CONCAT joins the variant's modification names with char(31), which line 34 splits
-        // on, so the inner query's SortOrder/name order fixes the order handed to
+        // GROUP_CONCAT joins the variant's modification names with char(31), which the reader loop
+        // splits on, so the inner query's SortOrder/name order fixes the order handed to
         // ConfigurationKey.
         command.CommandText=@"SELECT v.VariantId,v.BinaryId,r.ToVariantId,b.CreatedAt,
        COALESCE((SELECT GROUP_CONCAT(x.ModificationName,char(31)) FROM
@@ -54,7 +54,7 @@ WHERE v.State=2"+(requestedVariants is null?" ":@" AND r.ToVariantId IN (
                 .OrderBy(x=>x.ImportedAt).ThenBy(x=>x.BinaryId).ToArray();
             // A single binary in a group is not a version sequence, so it stays unlabelled.
             if(lineage.Length<2)continue;
-            var labelsByBinary=lineage.Select((x,index)=>( x.BinaryId,$"V{index+1}")).ToDictionary(x=>x.BinaryId,x=>x.Item2);
+            var labelsByBinary=lineage.Select((x,index)=>(x.BinaryId,Label:$"V{index+1}")).ToDictionary(x=>x.BinaryId,x=>x.Label);
             // Every variant sharing a binary within the group gets that binary's label.
             foreach(var row in binaryRows)labels[row.Variant]=labelsByBinary[row.Binary];
         }

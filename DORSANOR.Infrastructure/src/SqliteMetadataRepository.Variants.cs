@@ -28,12 +28,11 @@ public sealed partial class SqliteMetadataRepository : IFirmwareDatabaseStore, I
   command.CommandText="INSERT INTO ArchivedFirmwareVariants(VariantId,ArchivedAt)\r\nSELECT VariantId,$archived FROM FirmwareVariants WHERE VariantId=$variant\r\nON CONFLICT(VariantId) DO NOTHING";
   command.Parameters.AddWithValue("$archived",DateTimeOffset.UtcNow.ToString("O"));
   if(await command.ExecuteNonQueryAsync(ct)!=1)throw new OperationFailure(ErrorCode.NotFound);
-  int activeReferences;
   command.Parameters.AddWithValue("$binary",binary.BinaryId.ToString());
   // Counted after the archive row is written, so this variant no longer counts; zero means the
   // main payload has no live user left and may be deleted.
   command.CommandText="SELECT\r\n  (SELECT COUNT(*) FROM FirmwareVariants v WHERE v.BinaryId=$binary\r\n    AND NOT EXISTS(SELECT 1 FROM ArchivedFirmwareVariants a WHERE a.VariantId=v.VariantId))\r\n  +\r\n  (SELECT COUNT(*) FROM FirmwareBundleFiles c WHERE c.BinaryId=$binary\r\n    AND NOT EXISTS(SELECT 1 FROM ArchivedFirmwareVariants a WHERE a.VariantId=c.OwnerVariantId))";
-  activeReferences=Convert.ToInt32(await command.ExecuteScalarAsync(ct),CultureInfo.InvariantCulture);
+  var activeReferences=Convert.ToInt32(await command.ExecuteScalarAsync(ct),CultureInfo.InvariantCulture);
   // Bundle files owned by this variant whose binary no other live variant or live bundle owner
   // still uses; these payloads become deletable together with the main binary.
   command.CommandText="SELECT DISTINCT b.BinaryId,b.Sha256,b.Size,b.StorageKey,b.CreatedAt\r\nFROM FirmwareBundleFiles c JOIN BinaryObjects b ON b.BinaryId=c.BinaryId\r\nWHERE c.OwnerVariantId=$variant AND NOT EXISTS(\r\n  SELECT 1 FROM FirmwareVariants v WHERE v.BinaryId=c.BinaryId\r\n  AND NOT EXISTS(SELECT 1 FROM ArchivedFirmwareVariants a WHERE a.VariantId=v.VariantId))\r\n  AND NOT EXISTS(SELECT 1 FROM FirmwareBundleFiles other WHERE other.BinaryId=c.BinaryId\r\n  AND other.OwnerVariantId<>$variant AND NOT EXISTS(SELECT 1 FROM ArchivedFirmwareVariants a WHERE a.VariantId=other.OwnerVariantId))";
@@ -48,9 +47,9 @@ public sealed partial class SqliteMetadataRepository : IFirmwareDatabaseStore, I
   using var connection=Open();using var transaction=connection.BeginTransaction();using var command=connection.CreateCommand();command.Transaction=transaction;
   command.Parameters.AddWithValue("$variant",edit.VariantId.ToString());
   command.CommandText="SELECT v.FirmwareId,v.ProvenanceId,v.BinaryId,p.OriginalFilename FROM FirmwareVariants v JOIN ProvenanceRecords p ON p.ProvenanceId=v.ProvenanceId WHERE v.VariantId=$variant";
-  string firmwareId,previousProvenanceId,binary,originalFilename;
-  using(var reader=await command.ExecuteReaderAsync(ct)){if(!await reader.ReadAsync(ct))throw new OperationFailure(ErrorCode.NotFound);firmwareId=reader.GetString(0);previousProvenanceId=reader.GetString(1);binary=reader.GetString(2);originalFilename=reader.GetString(3);}
-  command.Parameters.AddWithValue("$binary",binary);
+  string firmwareId,previousProvenanceId,binaryId,originalFilename;
+  using(var reader=await command.ExecuteReaderAsync(ct)){if(!await reader.ReadAsync(ct))throw new OperationFailure(ErrorCode.NotFound);firmwareId=reader.GetString(0);previousProvenanceId=reader.GetString(1);binaryId=reader.GetString(2);originalFilename=reader.GetString(3);}
+  command.Parameters.AddWithValue("$binary",binaryId);
   // A parent must be in state 1, must not be the variant itself, and must not share its binary;
   // any miss fails the whole edit before anything is written.
   if(edit.ParentOriginalId is {} parentId){command.Parameters.AddWithValue("$parent",parentId.ToString());command.CommandText="SELECT COUNT(*) FROM FirmwareVariants WHERE VariantId=$parent AND State=1 AND VariantId<>$variant AND BinaryId<>$binary";if(Convert.ToInt32(await command.ExecuteScalarAsync(ct),CultureInfo.InvariantCulture)!=1)throw new OperationFailure(ErrorCode.NotFound);}
@@ -106,14 +105,14 @@ public sealed partial class SqliteMetadataRepository : IFirmwareDatabaseStore, I
    // Blank names are dropped and duplicates that differ only by case keep the first spelling;
    // position follows input order starting at 0, for example " A", "a", "B" yields A at 0 and B at
    // 1.
-   foreach(var raw in edit.EffectiveModificationNames.Select(x=>x.Trim()).Where(x=>x.Length>0).Distinct(StringComparer.OrdinalIgnoreCase)){
+   foreach(var modification in edit.EffectiveModificationNames.Select(x=>x.Trim()).Where(x=>x.Length>0).Distinct(StringComparer.OrdinalIgnoreCase)){
     // The command is reused across iterations, so the parameters from the previous pass are
     // removed before they are added again.
     if(command.Parameters.IndexOf("$solution")>=0)command.Parameters.RemoveAt("$solution");
     if(command.Parameters.IndexOf("$modification")>=0)command.Parameters.RemoveAt("$modification");
     if(command.Parameters.IndexOf("$position")>=0)command.Parameters.RemoveAt("$position");
     command.Parameters.AddWithValue("$solution",Guid.NewGuid().ToString());
-    command.Parameters.AddWithValue("$modification",raw.Trim());
+    command.Parameters.AddWithValue("$modification",modification);
     command.Parameters.AddWithValue("$position",position++);
     command.CommandText="INSERT INTO SolutionVariants(SolutionId,VariantId,ModificationName,SortOrder) VALUES($solution,$variant,$modification,$position)";
     await command.ExecuteNonQueryAsync(ct);

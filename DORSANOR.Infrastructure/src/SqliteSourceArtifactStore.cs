@@ -8,13 +8,13 @@ namespace DORSANOR.Infrastructure;
 
 public sealed class SqliteSourceArtifactStore : ISourceArtifactStore
 {
-    private AppPaths Paths;
+    private readonly AppPaths paths;
 
     /// <summary>
     /// Each operation opens its own connection with pooling off, so the store holds no connection
-    /// between calls and each open reads the current Paths.Database.
+    /// between calls and each open reads the current paths.Database.
     /// </summary>
-    public SqliteSourceArtifactStore(AppPaths paths) => Paths = paths;
+    public SqliteSourceArtifactStore(AppPaths paths) => this.paths = paths;
 
     public async Task<IReadOnlyList<string>> ListHashesAsync(CancellationToken ct = default)
     {
@@ -32,7 +32,7 @@ public sealed class SqliteSourceArtifactStore : ISourceArtifactStore
         // ForeignKeys must be set per connection because SQLite leaves enforcement off by default;
         // the 30 second timeout lets a writer wait for another connection's lock instead of
         // failing at once.
-        var builder = new SqliteConnectionStringBuilder { DataSource = Paths.Database, ForeignKeys = true, DefaultTimeout = 30, Pooling = false };
+        var builder = new SqliteConnectionStringBuilder { DataSource = paths.Database, ForeignKeys = true, DefaultTimeout = 30, Pooling = false };
         var db = new SqliteConnection(builder.ToString());
         db.Open();
         return db;

@@ -8,9 +8,9 @@ using System.Text.Json;
 namespace DORSANOR.Infrastructure;
 
 public sealed class SqliteSyncDatasetStore:ISyncDatasetStore {
- private AppPaths p;private IVaultStore vault;private ISyncStateStore states;
+ private AppPaths paths;private IVaultStore vault;private ISyncStateStore states;
  private IReadOnlyDictionary<string,BinaryObject> backupBinarySnapshot;
- public SqliteSyncDatasetStore(AppPaths paths,IVaultStore vault,ISyncStateStore states){p=paths;this.vault=vault;this.states=states;backupBinarySnapshot=new Dictionary<string,BinaryObject>(StringComparer.OrdinalIgnoreCase);}
+ public SqliteSyncDatasetStore(AppPaths paths,IVaultStore vault,ISyncStateStore states){this.paths=paths;this.vault=vault;this.states=states;backupBinarySnapshot=new Dictionary<string,BinaryObject>(StringComparer.OrdinalIgnoreCase);}
 
  public async Task<SyncDataset> ExportAsync(CancellationToken ct=default){
   return await ExportCoreAsync(includeLocalOnly:false,ct);
@@ -86,9 +86,9 @@ public sealed class SqliteSyncDatasetStore:ISyncDatasetStore {
   var archived=new Dictionary<Guid,DateTimeOffset>();
   using(var q=db.CreateCommand()){q.CommandText="SELECT VariantId,ArchivedAt FROM ArchivedFirmwareVariants";using var r=await q.ExecuteReaderAsync(ct);
    while(await r.ReadAsync(ct))archived[Guid.Parse(r.GetString(0))]=Date(r.GetString(1));}
-  var hiddenMetadata=new List<SyncFirmwareDatabaseHiddenVariant>();
+  var hiddenVariants=new List<SyncFirmwareDatabaseHiddenVariant>();
   using(var q=db.CreateCommand()){q.CommandText="SELECT Sha256,LogicalVariantId FROM FirmwareDatabaseHiddenVariants";using var r=await q.ExecuteReaderAsync(ct);
-   while(await r.ReadAsync(ct))hiddenMetadata.Add(new SyncFirmwareDatabaseHiddenVariant(r.GetString(0),r.GetString(1)));}
+   while(await r.ReadAsync(ct))hiddenVariants.Add(new SyncFirmwareDatabaseHiddenVariant(r.GetString(0),r.GetString(1)));}
   var sourceArtifacts=new List<SourceArtifact>();
   using(var q=db.CreateCommand()){
    q.CommandText="SELECT SourceArtifactId,BinaryId,ProvenanceId,Kind,Format,AnalyzerVersion,Metadata,CreatedAt,UpdatedAt,Archived,SyncEnabled,SyncRecipients,SyncOwnerDeviceId FROM SourceArtifacts";
@@ -126,7 +126,7 @@ public sealed class SqliteSyncDatasetStore:ISyncDatasetStore {
     solutions,relationships,customers,vehicles,comments,
     associations)
    {BundleFiles=bundleFiles,RelationshipAnnotations=relationshipAnnotations,
-    FirmwareDatabaseHiddenVariants=hiddenMetadata,
+    FirmwareDatabaseHiddenVariants=hiddenVariants,
     SourceArtifacts=sourceArtifacts,SourceArtifactSolutions=sourceSolutions,
     SourceArtifactEvidence=sourceEvidence,SourceFirmwareRelations=sourceRelations,
     GeneratedSolutionLineage=generatedLineage};
@@ -352,8 +352,7 @@ public sealed class SqliteSyncDatasetStore:ISyncDatasetStore {
    .ToHashSet();
   using(var q=db.CreateCommand()){q.Transaction=tx;
    foreach(var b in merged.Binaries){q.Parameters.Clear();q.CommandText="SELECT BinaryId,Size FROM BinaryObjects WHERE Sha256=$hash";q.Parameters.AddWithValue("$hash",b.Sha256);
-    SqliteDataReader? r=await q.ExecuteReaderAsync(ct);
-    try
+    using(var r=await q.ExecuteReaderAsync(ct))
     {
      if(await r.ReadAsync(ct))
      {
@@ -378,7 +377,6 @@ public sealed class SqliteSyncDatasetStore:ISyncDatasetStore {
       historyStorageKeys[b.BinaryId]=Guid.NewGuid().ToString("N");}
      else throw new OperationFailure(ErrorCode.ImmutableObjectMissing);
     }
-    finally{r?.Dispose();}
    }}
   // retained holds every local binary id the dataset maps to. currentActive holds only those used
   // by an unarchived variant, a bundle file of an active owner, or an unarchived source artifact.
@@ -459,13 +457,13 @@ public sealed class SqliteSyncDatasetStore:ISyncDatasetStore {
    ? UniqueBackupSolutions(merged.Solutions)
    : merged.Solutions;
   var solutionPositions=new Dictionary<Guid,int>();
-  foreach(var b in archivableSolutions)
+  foreach(var solution in archivableSolutions)
   {
    // SortOrder counts from 0 within each variant in input order. Example: three solutions for V1
    // and one for V2 give 0, 1, 2 and 0.
-   var position=solutionPositions.GetValueOrDefault(b.VariantId);
-   solutionPositions[b.VariantId]=position+1;
-   await Exec(db,tx,"INSERT INTO SolutionVariants(SolutionId,VariantId,ModificationName,SortOrder) VALUES($id,$variant,$name,$position)",ct,("$id",b.SolutionId),("$variant",b.VariantId),("$name",b.ModificationName),("$position",position));
+   var position=solutionPositions.GetValueOrDefault(solution.VariantId);
+   solutionPositions[solution.VariantId]=position+1;
+   await Exec(db,tx,"INSERT INTO SolutionVariants(SolutionId,VariantId,ModificationName,SortOrder) VALUES($id,$variant,$name,$position)",ct,("$id",solution.SolutionId),("$variant",solution.VariantId),("$name",solution.ModificationName),("$position",position));
   }
   foreach(var g in merged.Relationships)await Exec(db,tx,"INSERT INTO FirmwareRelationships VALUES($id,$from,$to,$kind)",ct,("$id",g.RelationshipId),("$from",g.FromVariantId),("$to",g.ToVariantId),("$kind",(int)g.Kind));
   foreach(var annotation in merged.RelationshipAnnotations)
@@ -519,7 +517,7 @@ public sealed class SqliteSyncDatasetStore:ISyncDatasetStore {
  /// A new unpooled connection is opened on each call, with foreign keys enforced and a 30 second
  /// busy timeout.
  /// </summary>
- private SqliteConnection Open(){var c=new SqliteConnection(new SqliteConnectionStringBuilder{DataSource=p.Database,ForeignKeys=true,Pooling=false,DefaultTimeout=30}.ToString());c.Open();return c;}
+ private SqliteConnection Open(){var c=new SqliteConnection(new SqliteConnectionStringBuilder{DataSource=paths.Database,ForeignKeys=true,Pooling=false,DefaultTimeout=30}.ToString());c.Open();return c;}
  private static DateTimeOffset Date(string value)=>DateTimeOffset.Parse(value,CultureInfo.InvariantCulture,DateTimeStyles.RoundtripKind);
  /// <summary>
  /// DateTimeOffset values are stored as UTC round-trip strings, which Date parses back. Guids are
