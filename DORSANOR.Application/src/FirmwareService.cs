@@ -331,8 +331,7 @@ public sealed class FirmwareService : IFirmwareService
                 else if (await vaultStore.PayloadExistsAsync(binary, ct)) await vaultStore.CopyVerifiedAsync(binary, Stream.Null, ct);
                 else { input.Position = 0; await vaultStore.RestoreAsync(input, binary, actual, ct); restored = true; restoredPayloads.Add(binary); }
                 var now = DateTimeOffset.UtcNow;
-                var provenanceId = Guid.NewGuid();
-                var provenance = new ProvenanceRecord(provenanceId, binary.BinaryId, Path.GetFileName(request.ExternalPath),
+                var provenance = new ProvenanceRecord(Guid.NewGuid(), binary.BinaryId, Path.GetFileName(request.ExternalPath),
                     request.Source.Trim(), request.ObservedAt.ToUniversalTime(), now, request.Note.Trim());
                 if (request.ReactivateVariantId.HasValue)
                 {
@@ -354,11 +353,11 @@ public sealed class FirmwareService : IFirmwareService
                         await RefreshSourceRelationsAsync([reactivateId], CancellationToken.None);
                     return new ImportResult(binary.BinaryId, false, reactivateId);
                 }
-                var versionLabel2 = await session.ResolveAutomaticVersionLabelAsync(
+                var automaticVersionLabel = await session.ResolveAutomaticVersionLabelAsync(
                     binary, request, ct);
                 var firmware = new FirmwareRecord(Guid.NewGuid(), request.Metadata);
                 var variant = new FirmwareVariant(Guid.NewGuid(), firmware.FirmwareId, binary.BinaryId, request.State,
-                    versionLabel2, request.PracticallyVerified)
+                    automaticVersionLabel, request.PracticallyVerified)
                 {
                     SyncEnabled = request.SyncEnabled,
                     SyncRecipientDeviceIds = request.SyncRecipientDeviceIds,
@@ -483,7 +482,7 @@ public sealed class FirmwareService : IFirmwareService
         {
             await RequireAsync(DorsanorFeature.LibraryWrite, ct);
             if (variantId == Guid.Empty || relatedVariantId == Guid.Empty ||
-                variantId == relatedVariantId || note is null || note.Length > 4096)
+                variantId == relatedVariantId || note is null || note.Length > InputLimits.MaximumMetadataLength)
                 throw new OperationFailure(ErrorCode.InvalidInput);
             await repository.LinkRelatedFirmwareAsync(variantId, relatedVariantId, note.Trim(), ct);
             changeNotifier?.Committed("FirmwareRelationshipLinked");
@@ -529,22 +528,22 @@ public sealed class FirmwareService : IFirmwareService
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { auditLog.Write(operation, "AccessFailed", null); return Outcome<T>.Failure(ErrorCode.AccessFailed); }
         catch (Exception) { auditLog.Write(operation, "UnexpectedFailure", null); return Outcome<T>.Failure(ErrorCode.PersistenceFailure); }
     }
-    static void Validate(ImportRequest r)
+    static void Validate(ImportRequest request)
     {
-        var text = new[] { r.Metadata.Make, r.Metadata.Model, r.Metadata.Engine, r.Metadata.EcuManufacturer, r.Metadata.EcuFamily,
-            r.Metadata.Hw, r.Metadata.Sw, r.Metadata.MemoryReadType, r.Metadata.SoftwareVersion, r.Metadata.VehicleGroup,
-            r.Metadata.CalibrationId, r.VariantLabel, r.ModificationName, r.Source, r.Note }
-            .Concat(r.EffectiveModificationNames).ToArray();
+        var text = new[] { request.Metadata.Make, request.Metadata.Model, request.Metadata.Engine, request.Metadata.EcuManufacturer, request.Metadata.EcuFamily,
+            request.Metadata.Hw, request.Metadata.Sw, request.Metadata.MemoryReadType, request.Metadata.SoftwareVersion, request.Metadata.VehicleGroup,
+            request.Metadata.CalibrationId, request.VariantLabel, request.ModificationName, request.Source, request.Note }
+            .Concat(request.EffectiveModificationNames).ToArray();
         // A SHA-256 must be 64 hex characters. A parent original is allowed only for Solution
         // variants, a Solution needs at least one modification name, and explicit empty link ids
         // are rejected.
-        if (string.IsNullOrWhiteSpace(r.ExternalPath) || r.Expected.Size <= 0 || string.IsNullOrWhiteSpace(r.Expected.Sha256) ||
-            r.Expected.Sha256.Length != 64 || !Enum.IsDefined(typeof(FirmwareState), r.State) || text.Any(x => x is null || x.Length > 4096) ||
-            ((r.ParentOriginalId is not null && r.State != FirmwareState.Solution) ||
-             r.SameSoftwareVariantId == Guid.Empty || r.RelatedFirmwareVariantId == Guid.Empty ||
-             (r.State == FirmwareState.Solution && r.EffectiveModificationNames.Count == 0)) ||
-            r.AdditionalFiles.Any(x => string.IsNullOrWhiteSpace(x.ExternalPath) || x.Expected.Size <= 0 ||
-                x.Expected.Sha256.Length != 64 || x.Role.Length > 4096))
+        if (string.IsNullOrWhiteSpace(request.ExternalPath) || request.Expected.Size <= 0 || string.IsNullOrWhiteSpace(request.Expected.Sha256) ||
+            request.Expected.Sha256.Length != 64 || !Enum.IsDefined(typeof(FirmwareState), request.State) || text.Any(x => x is null || x.Length > InputLimits.MaximumMetadataLength) ||
+            ((request.ParentOriginalId is not null && request.State != FirmwareState.Solution) ||
+             request.SameSoftwareVariantId == Guid.Empty || request.RelatedFirmwareVariantId == Guid.Empty ||
+             (request.State == FirmwareState.Solution && request.EffectiveModificationNames.Count == 0)) ||
+            request.AdditionalFiles.Any(x => string.IsNullOrWhiteSpace(x.ExternalPath) || x.Expected.Size <= 0 ||
+                x.Expected.Sha256.Length != 64 || x.Role.Length > InputLimits.MaximumMetadataLength))
             throw new OperationFailure(ErrorCode.InvalidInput);
     }
     static void Validate(LibraryEdit edit)
@@ -555,12 +554,12 @@ public sealed class FirmwareService : IFirmwareService
             edit.Metadata.CalibrationId, edit.VariantLabel, edit.ModificationName, edit.Source, edit.Note }
             .Concat(edit.EffectiveModificationNames).ToArray();
         if (edit.VariantId == Guid.Empty || !Enum.IsDefined(typeof(FirmwareState), edit.State) ||
-            text.Any(x => x is null || x.Length > 4096) ||
+            text.Any(x => x is null || x.Length > InputLimits.MaximumMetadataLength) ||
             ((edit.ParentOriginalId is not null && edit.State != FirmwareState.Solution) ||
              edit.SameSoftwareVariantId == Guid.Empty || edit.RelatedFirmwareVariantId == Guid.Empty ||
              (edit.State == FirmwareState.Solution && edit.EffectiveModificationNames.Count == 0)) ||
             edit.AdditionalFiles.Any(x => string.IsNullOrWhiteSpace(x.ExternalPath) || x.Expected.Size <= 0 ||
-            x.Expected.Sha256.Length != 64 || x.Role.Length > 4096) ||
+            x.Expected.Sha256.Length != 64 || x.Role.Length > InputLimits.MaximumMetadataLength) ||
             edit.RemovedBundleFileIds.Any(x => x == Guid.Empty) ||
             edit.RemovedBundleFileIds.Distinct().Count() != edit.RemovedBundleFileIds.Count)
             throw new OperationFailure(ErrorCode.InvalidInput);

@@ -33,9 +33,9 @@ public interface IMetadataRepository
     Task<IReadOnlyList<Customer>> CustomersAsync(string search = "", CancellationToken ct = default);
     /// <summary>One customer with its vehicles, comments and linked firmware; null when it does not exist.</summary>
     Task<CustomerDetails?> CustomerAsync(Guid id, CancellationToken ct = default);
-    /// <summary>Create (<c>edit.Id</c> null) or update a customer. Returns the customer's id.</summary>
+    /// <summary>Create (<c>edit.CustomerId</c> null) or update a customer. Returns the customer's id.</summary>
     Task<Guid> SaveCustomerAsync(CustomerEdit edit, CancellationToken ct = default);
-    /// <summary>Create (<c>edit.Id</c> null) or update a vehicle. Returns the vehicle's id.</summary>
+    /// <summary>Create (<c>edit.VehicleId</c> null) or update a vehicle. Returns the vehicle's id.</summary>
     Task<Guid> SaveVehicleAsync(CustomerVehicleEdit edit, CancellationToken ct = default);
     /// <summary>Delete a customer together with its vehicles, comments and firmware links.</summary>
     Task DeleteCustomerAsync(Guid customerId, CancellationToken ct = default);

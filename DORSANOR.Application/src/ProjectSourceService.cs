@@ -269,7 +269,7 @@ public sealed class ProjectSourceService : IProjectSourceService
             }
             // The length limit is checked on trimmed values, because Fields trims before
             // measuring.
-            if (sourceArtifactId == Guid.Empty || Fields(updated).Any(field => field.Value.Length > 4096))
+            if (sourceArtifactId == Guid.Empty || Fields(updated).Any(field => field.Value.Length > InputLimits.MaximumMetadataLength))
             {
                 throw new OperationFailure(ErrorCode.InvalidInput);
             }
@@ -386,7 +386,7 @@ public sealed class ProjectSourceService : IProjectSourceService
                 throw new OperationFailure(ErrorCode.InvalidInput);
             }
             LibraryEntry original = (await _metadata.ListAsync("", null, ct))
-                .SingleOrDefault(x => x.Variant.VariantId == originalVariantId && x.Variant.State == DORSANOR.Domain.FirmwareState.Original)
+                .SingleOrDefault(x => x.Variant.VariantId == originalVariantId && x.Variant.State == FirmwareState.Original)
                 ?? throw new OperationFailure(ErrorCode.InvalidInput);
             foreach (SourceArtifactDetail source in await _store.ListAsync(ct))
             {
@@ -405,7 +405,7 @@ public sealed class ProjectSourceService : IProjectSourceService
         => Guard<IReadOnlyList<SourceFirmwareCandidate>>(async () =>
         {
             LibraryEntry original = (await _metadata.ListAsync("", null, ct))
-                .SingleOrDefault(x => x.Variant.VariantId == originalVariantId && x.Variant.State == DORSANOR.Domain.FirmwareState.Original)
+                .SingleOrDefault(x => x.Variant.VariantId == originalVariantId && x.Variant.State == FirmwareState.Original)
                 ?? throw new OperationFailure(ErrorCode.InvalidInput);
             // Candidate generation is the public product-proof path: it must prove the complete structural
             // format before showing contained solutions, rather than trusting list-only classifier heuristics.
@@ -584,12 +584,8 @@ public sealed class ProjectSourceService : IProjectSourceService
         SourceGenerationRequest request, CancellationToken ct = default)
         => Guard(async () =>
         {
-            SourceArtifactDetail? fetchedSource = await _store.GetAsync(request.SourceArtifactId, ct);
-            if (fetchedSource is null)
-            {
-                throw new OperationFailure(ErrorCode.InvalidInput);
-            }
-            SourceArtifactDetail source = fetchedSource;
+            SourceArtifactDetail source = await _store.GetAsync(request.SourceArtifactId, ct)
+                ?? throw new OperationFailure(ErrorCode.InvalidInput);
             SourceArtifactSolution solution = source.Solutions.SingleOrDefault(x => x.SolutionId == request.SourceSolutionId)
                 ?? throw new OperationFailure(ErrorCode.InvalidInput);
             // Generation needs the same filtered mapping used by project opening. Persist the known target first
@@ -608,7 +604,7 @@ public sealed class ProjectSourceService : IProjectSourceService
                     && x.SourceSolutionId == OriginalSolution(source)?.SolutionId);
                 effectiveStatus = relation?.Status ?? SourceEvidenceStatus.Missing;
                 target = (await _metadata.ListAsync("", null, ct))
-                    .SingleOrDefault(x => x.Variant.VariantId == targetVariantId && x.Variant.State == DORSANOR.Domain.FirmwareState.Original)
+                    .SingleOrDefault(x => x.Variant.VariantId == targetVariantId && x.Variant.State == FirmwareState.Original)
                     ?? throw new OperationFailure(ErrorCode.InvalidInput);
                 string targetHash = string.IsNullOrWhiteSpace(request.TargetSha256) ? target.Binary.Sha256 : request.TargetSha256;
                 (SourceEvidenceStatus status, string reason) = await EvaluateSolutionTargetAsync(source, solution, target, targetHash, ct);
@@ -736,7 +732,7 @@ public sealed class ProjectSourceService : IProjectSourceService
             // Generating the Original solution produces an Original-state variant. Anything else
             // is a Solution variant, and only Solution variants get modification links and a
             // lineage target.
-            FirmwareState state = isOriginal ? DORSANOR.Domain.FirmwareState.Original : DORSANOR.Domain.FirmwareState.Solution;
+            FirmwareState state = isOriginal ? FirmwareState.Original : FirmwareState.Solution;
             string label = readiness == SourceGenerationReadiness.Experimental
                 ? solution.RawLabel + " · EXPERIMENTAL" : solution.RawLabel;
             FirmwareVariant variant = new(Guid.NewGuid(), record.FirmwareId, binary.BinaryId, state, label, false)
@@ -747,33 +743,23 @@ public sealed class ProjectSourceService : IProjectSourceService
             string modification = solution.SemanticLabel.Length > 0 ? solution.SemanticLabel : solution.RawLabel;
             // Modification labels are the chosen solution plus any other non-Original solutions
             // whose payload hash equals the target hash, with duplicates removed ignoring case.
-            string[] bundle = source.Solutions
+            string[] modificationLabels = source.Solutions
                 .Where(x => x.PayloadSha256.Equals(targetSha256, StringComparison.OrdinalIgnoreCase)
                     && x.SemanticLabel.Length > 0 && !x.SemanticLabel.Equals("Original", StringComparison.OrdinalIgnoreCase))
                 .Select(x => x.SemanticLabel).Append(modification).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-            SolutionVariant[] metadataLinks = state == DORSANOR.Domain.FirmwareState.Solution
-                ? bundle.Select(x => new SolutionVariant(Guid.NewGuid(), variant.VariantId, x)).ToArray()
+            SolutionVariant[] modificationLinks = state == FirmwareState.Solution
+                ? modificationLabels.Select(x => new SolutionVariant(Guid.NewGuid(), variant.VariantId, x)).ToArray()
                 : Array.Empty<SolutionVariant>();
             ProvenanceRecord provenance = new(Guid.NewGuid(), binary.BinaryId,
                 SafeOutputName(source.Provenance.OriginalFilename, solution.RawLabel), "Project/Solution Sources Bank", now, now,
                 readiness == SourceGenerationReadiness.Experimental
                     ? "UNVERIFIED / EXPERIMENTAL / USER TEST REQUIRED; target SHA-256: " + targetSha256
                     : "Generated from verified project source evidence; ECU checksum/CVN not verified; target SHA-256: " + targetSha256);
-            await session.SaveAsync(binary, isNew, provenance, record, variant, metadataLinks, ct);
-            string lineageSha = "";
-            FileAnalysis lineageAnalysis = new(output.Length, sha, "Unknown", ConfidenceLevel.High, ChecksumStatus.NotFound);
-            UserMetadata lineageMetadata = user;
-            FirmwareState lineageState = state;
-            string lineageVariantLabel = label;
-            string lineageModification = modification;
-            string lineageSource = provenance.Source;
-            DateTimeOffset lineageImportedAt = now;
-            string lineageNote = provenance.Note;
-            Guid? lineageTargetId = state == DORSANOR.Domain.FirmwareState.Solution ? targetVariantId : null;
-            ImportRequest metadataSave = new(lineageSha, lineageAnalysis, lineageMetadata, lineageState,
-                lineageVariantLabel, lineageModification, lineageSource, lineageImportedAt, lineageNote,
-                lineageTargetId, null, false, null, null);
-            await session.SaveLinksAsync(variant.VariantId, provenance.ProvenanceId, metadataSave, ct);
+            await session.SaveAsync(binary, isNew, provenance, record, variant, modificationLinks, ct);
+            ImportRequest linkRequest = new("", new FileAnalysis(output.Length, sha, "Unknown", ConfidenceLevel.High, ChecksumStatus.NotFound),
+                user, state, label, modification, provenance.Source, now, provenance.Note,
+                state == FirmwareState.Solution ? targetVariantId : null, null, false, null, null);
+            await session.SaveLinksAsync(variant.VariantId, provenance.ProvenanceId, linkRequest, ct);
             // Lineage never records Missing. An untargeted generation, which has already passed
             // the acknowledgement guard, is stored as Structural.
             SourceEvidenceStatus lineageEffective = effectiveStatus == SourceEvidenceStatus.Missing
@@ -833,7 +819,7 @@ public sealed class ProjectSourceService : IProjectSourceService
             }
             RepresentationFingerprint baselineFingerprint = await RepresentationFingerprint.CreateAsync(new MemoryStream(baseline, false), baseline.Length, ct);
             LibraryEntry[] originalVariants = (await _metadata.ListAsync("", null, ct))
-                .Where(x => x.Variant.State == DORSANOR.Domain.FirmwareState.Original
+                .Where(x => x.Variant.State == FirmwareState.Original
                     && (onlyVariantId is null || x.Variant.VariantId == onlyVariantId.Value)).ToArray();
             List<SourceFirmwareRelation> relations = new();
             foreach (LibraryEntry original in originalVariants)
@@ -1343,8 +1329,8 @@ public sealed class ProjectSourceService : IProjectSourceService
     private static void Validate(SourceArtifactSaveRequest request)
     {
         if (request.Expected.Size <= 0 || request.Expected.Sha256.Length != 64
-            || Fields(request.Metadata).Any(x => x.Value.Length > 4096)
-            || request.Source.Length > 4096 || request.Note?.Length > 4096)
+            || Fields(request.Metadata).Any(x => x.Value.Length > InputLimits.MaximumMetadataLength)
+            || request.Source.Length > InputLimits.MaximumMetadataLength || request.Note?.Length > InputLimits.MaximumMetadataLength)
         {
             throw new OperationFailure(ErrorCode.InvalidInput);
         }

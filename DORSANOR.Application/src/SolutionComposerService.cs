@@ -87,8 +87,7 @@ public sealed class SolutionComposerService : ISolutionComposer
 
     public Task<Outcome<Guid>> GenerateAsync(SolutionComposerSelection selection, string filename, CancellationToken ct = default) => Guard(async () =>
     {
-        var resolved = await ResolveAsync(selection, ct);
-        var (original, sources, library) = resolved;
+        var (original, sources, library) = await ResolveAsync(selection, ct);
         if (ValidateSources(original, sources) is not null) throw new OperationFailure(ErrorCode.InvalidInput);
         var output = await BuildDemoAsync(original, sources, selection.TargetOriginalSha256, selection.TargetVariantId, ct);
         BinaryObject? binary = null;
@@ -199,8 +198,7 @@ public sealed class SolutionComposerService : ISolutionComposer
         // Only representations of the same length can be byte-compared with the target.
         foreach (var representation in originals.Where(x => x.Bytes.Length == current.Length))
             if (await RepresentationPatchMapper.HasReferenceEvidenceAsync(representation.Bytes, current, ct)) possibleRepresentations.Add(representation);
-        var paired = ChooseUnambiguousReference(possibleRepresentations, current);
-        var reference = paired ?? throw new OperationFailure(ErrorCode.InvalidInput);
+        var reference = ChooseUnambiguousReference(possibleRepresentations, current) ?? throw new OperationFailure(ErrorCode.InvalidInput);
         return new(current, reference.Bytes, modifiedTarget);
     }
 
