@@ -44,7 +44,7 @@ internal static class Program
             using var httpClient = new HttpClient();
             var updateService = new ApplicationUpdateService(httpClient, configuration, paths, new JsonAuditLog(paths));
             var release = await updateService.GetLatestAsync(CancellationToken.None);
-            if (release is null) return 30;
+            if (release is null) return ReleaseUnavailable;
             progress.Write("Checking");
             // This probe mode is chosen by an environment variable and is checked only after a
             // release has been fetched, so a probe still fails with 30 when no release is
@@ -54,14 +54,14 @@ internal static class Program
                 // With the health-check switch, success means the recovery launcher sits next to
                 // this executable; otherwise 41.
                 if (args.Any(x => x.Equals("/LFVBOOTSTRAPHEALTHCHECK", StringComparison.OrdinalIgnoreCase)))
-                    return File.Exists(Path.Combine(AppContext.BaseDirectory, "DORSANOR.RecoveryLauncher.exe")) ? 0 : 41;
+                    return File.Exists(Path.Combine(AppContext.BaseDirectory, "DORSANOR.RecoveryLauncher.exe")) ? 0 : SetupOrHealthCheckFailure;
                 // With the release-check switch the result is 0; with neither switch it is 40.
-                return args.Any(x => x.Equals("/LFVBOOTSTRAPRELEASECHECK", StringComparison.OrdinalIgnoreCase)) ? 0 : 40;
+                return args.Any(x => x.Equals("/LFVBOOTSTRAPRELEASECHECK", StringComparison.OrdinalIgnoreCase)) ? 0 : SetupStartFailure;
             }
             // Only x64 releases with a standard or gap-fill scope are accepted. Anything else is
             // reported as 30.
-            if (!release.SupportsArchitecture(DorsanorReleaseArchitecture.WindowsX64)) return 30;
-            if (release.UpdateScope is not (ApplicationUpdateScope.Standard or ApplicationUpdateScope.GapFill)) return 30;
+            if (!release.SupportsArchitecture(DorsanorReleaseArchitecture.WindowsX64)) return ReleaseUnavailable;
+            if (release.UpdateScope is not (ApplicationUpdateScope.Standard or ApplicationUpdateScope.GapFill)) return ReleaseUnavailable;
             if (await TryLaunchCurrentInstallationAsync(release)) return 0;
             var downloadProgress = new InlineProgress(
                 value => progress.Write("Downloading", value));
